@@ -1,0 +1,94 @@
+using Calnenia.Updater.Libs.Configuration;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Calnenia.Updater.Libs.Classes
+{
+    public class UdpBroadcast
+    {
+        public static List<UpdaterServerAckResponse> BroadcastMessage(string ipAddress, UpdaterAckMessage message)
+        {
+            List<UpdaterServerAckResponse> result = new List<UpdaterServerAckResponse>();
+            List<IPAddress> hostAddresses = new List<IPAddress>();
+
+            if (!string.IsNullOrEmpty(ipAddress))
+                hostAddresses.Add(IPAddress.Parse(ipAddress));
+            else
+            {
+                IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
+                hostAddresses.AddRange(host.AddressList);
+            }
+
+            foreach (IPAddress hostAddress in hostAddresses)
+            {
+                if (hostAddress.AddressFamily == AddressFamily.InterNetwork)
+                {
+                    try
+                    {
+                        using (UdpClient listener = new UdpClient(new IPEndPoint(hostAddress, 0)))
+                        {
+                            listener.Client.SendTimeout = 2000;
+                            listener.Client.ReceiveTimeout = 3000;
+
+                            byte[] buffer = Helper.Serialize(message);
+                            IPEndPoint ep = new IPEndPoint(Helper.GetDefaultClientBroadcastAddress(hostAddress), UDPListener.LISTEN_PORT);
+
+                            listener.Send(buffer, buffer.Length, ep);
+                            DateTime startTime = DateTime.Now;
+
+                            while (DateTime.Now - startTime < TimeSpan.FromSeconds(3.0))
+                            {
+                                IPEndPoint destendPoint = null;
+                                byte[] data = listener.Receive(ref destendPoint);
+                                object response = Helper.Deserialize(data);
+
+                                result.Add(new UpdaterServerAckResponse(destendPoint)
+                                {
+                                    MachineName = (response as UpdaterAckMessage).MachineName,
+                                    ServicePort = (response as UpdaterAckMessage).ServicePort
+                                });
+                            }
+
+                            listener.Close();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(ex, "Unable to connect");
+                        System.Console.WriteLine("Unable to connect.");
+                    }
+                }
+            }
+
+            return result.Distinct().ToList();
+        }
+
+        public static void SendUdpMessage(IPEndPoint remoteEndPoint, IPEndPoint localEndPoint, UpdaterAckMessage message)
+        {
+            try
+            {
+                using (Socket newsock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    if (localEndPoint != null)
+                        newsock.Bind(localEndPoint);
+
+                    byte[] data = Helper.Serialize(message);
+
+                    if (message != null)
+                    {
+                        newsock.SendTo(data, remoteEndPoint);
+                        Console.WriteLine("Message sent to the broadcast address");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex);
+                Logger.Error(ex);
+            }
+        }
+    }
+}

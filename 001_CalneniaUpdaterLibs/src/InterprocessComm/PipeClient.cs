@@ -1,0 +1,283 @@
+using Calnenia.Updater.Libs.Classes;
+using Calnenia.Updater.Libs.Configuration;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Calnenia.Updater.Libs.InterprocessComm
+{
+    public sealed class PipeClient : IDisposable
+    {
+        #region Fields
+
+        public const int CONNECT_TIMEOUT = 3000;
+        private bool _Disposed;
+        private static PipeClient _PipeClient;
+        private MemoryStream _ReadStream;
+        private Dictionary<string, IPCInvokeResponse> _PendingResponses = new Dictionary<string, IPCInvokeResponse>();
+        private object _Owner;
+
+        #endregion
+
+        #region Constructor
+
+        public PipeClient(string pipeName, PipeDirection pipeDirection, object owner)
+        {
+            _ClientStream = new NamedPipeClientStream(".", pipeName, pipeDirection, PipeOptions.Asynchronous);
+            _ReadStream = new MemoryStream();
+            _Owner = owner;
+        }
+
+        #endregion
+
+        #region Events
+
+        public event EventHandler<MessageReceivedEventArgs> MessageReceived;
+
+        #endregion
+        #region Properties
+
+        public bool Connected => Convert.ToBoolean(_ClientStream?.IsConnected);
+
+        #endregion
+
+        #region Private Properties
+
+        private NamedPipeClientStream _ClientStream { get; set; }
+
+        #endregion
+
+        #region Public Methods
+
+        public void Connect(int timeout = -1)
+        {
+            if (_Disposed)
+                throw new ObjectDisposedException(nameof(PipeClient));
+
+            _ClientStream.Connect(timeout);
+            _ClientStream.ReadMode = PipeTransmissionMode.Message;
+
+            var state = new PipeClientState(_ClientStream);
+
+            _ClientStream.BeginRead(state.Buffer, 0, state.Buffer.Length, ReadCallback, state);
+        }
+
+        public void Disconnect()
+        {
+            if (_Disposed)
+                throw new ObjectDisposedException(nameof(PipeClient));
+
+            if (_ClientStream.IsConnected)
+            {
+                _ClientStream.Close();
+            }
+        }
+
+        public void Send(IPCObj res)
+        {
+            if (_Disposed)
+                throw new ObjectDisposedException(nameof(PipeClient));
+
+            var buffer = Helper.Serialize(res);
+            _ClientStream.BeginWrite(buffer, 0, buffer.Length,
+                (ares) =>
+                {
+                    _ClientStream.EndWrite(ares);
+                }, _ClientStream);
+        }
+
+        public object InvokeServerMethod(string methodName, params object[] args)
+        {
+            IPCInvokeResponse invokeResponse = null;
+            
+            try
+            {
+                if (_Disposed)
+                    throw new ObjectDisposedException(nameof(PipeClient));
+
+                // Send the MethodInfo to the server
+                var invokeRequest = new IPCInvokeParams(methodName, args);
+                var buffer = Helper.Serialize(invokeRequest);
+                if (!_ClientStream.IsConnected)
+                {
+                    try
+                    {
+                        Connect(CONNECT_TIMEOUT);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (ex is TimeoutException)
+                        {
+                            throw new Exception(Resources.sServiceNotRunning);
+                        }
+                    }
+                }
+
+                _ClientStream.BeginWrite(buffer, 0, buffer.Length,
+                    (ares) =>
+                    {
+                        _ClientStream.EndWrite(ares);
+                    }, invokeRequest.CallID);
+
+                // Wait for the response
+                invokeResponse = WaitForResponse(invokeRequest.CallID);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex);
+            }
+
+            // Pass the return value to the caller
+            if (!string.IsNullOrEmpty(invokeResponse.ErrorMessage))
+            {
+                throw new Exception(invokeResponse.ErrorMessage);
+            }
+            return invokeResponse.Result;
+        }
+
+        public T InvokeServerMethod<T>(string methodName, params object[] args)
+        {
+            return (T)InvokeServerMethod(methodName, args);
+        }
+
+        #endregion
+
+        #region Private Methods
+
+        private IPCInvokeResponse WaitForResponse(string id)
+        {
+            // Wait for up to 10 seconds for a response message to
+            // arrive from the server
+            var sendTime = DateTime.Now;
+            while (!_PendingResponses.ContainsKey(id))
+            {
+                if ((DateTime.Now - sendTime).TotalMilliseconds > 10000)
+                    break;
+
+                Thread.Sleep(200);
+            }
+
+            // If we got a response, return the value to  the caller
+            // Otherwise return an empty response to the caller
+            var rv = new IPCInvokeResponse();
+            if (_PendingResponses.ContainsKey(id))
+            {
+                rv = _PendingResponses[id];
+                _PendingResponses.Remove(id);
+            }
+            return rv;
+        }
+
+        private void SendCallback(IAsyncResult ares)
+        {
+            var client = (NamedPipeClientStream)ares.AsyncState;
+            client.EndWrite(ares);
+        }
+
+        private void ReadCallback(IAsyncResult ares)
+        {
+            IPCObj parms;
+            var clientState = (PipeClientState)ares.AsyncState;
+            if (!clientState.PipeClient.IsConnected)
+                return;
+
+            var recv = clientState.PipeClient.EndRead(ares);
+            _ReadStream.Write(clientState.Buffer, 0, recv);
+            if (clientState.PipeClient.IsMessageComplete)
+            {
+                if (_ReadStream.Length > 0)
+                {
+                    parms = (IPCObj)Helper.Deserialize(_ReadStream.ToArray());
+                    Task.Run(() =>
+                    {
+                        OnMessageReceived(new MessageReceivedEventArgs(parms.CallID) { Result = parms });
+                    });
+                }
+                _ReadStream.SetLength(0);
+            }
+            if (clientState.PipeClient.IsConnected)
+            {
+                clientState.PipeClient.BeginRead(clientState.Buffer, 0, 255, ReadCallback, clientState);
+            }
+        }
+
+        
+        #endregion
+
+        #region Event Handlers
+
+        private async void OnMessageReceived(MessageReceivedEventArgs e)
+        {
+            #region Reflection
+
+            // The server send this client a method invocation request so look up
+            // the method, invoke it, and send back the return value
+            if (!string.IsNullOrEmpty(e.CallID) && e.Result is IPCInvokeParams)
+            {
+                try
+                {
+                    var invokeRequest = e.Result as IPCInvokeParams;
+                    // Find the method that the server is calling
+                    var method = _Owner.GetType().GetMethod(invokeRequest.MethodName);
+                    if (method == null)
+                    {
+                        throw new MissingMemberException();
+                    }
+                    // Call the method
+                    var returnValue = method.Invoke(_Owner, invokeRequest.Args);
+                    Send(new IPCInvokeResponse { CallID = invokeRequest.CallID, Result = returnValue });
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex);
+                    Send(new IPCInvokeResponse { CallID = e.CallID, ErrorMessage = ex.Message });
+                }
+            }
+            #endregion
+
+            if (e.Result is IPCInvokeResponse)
+            {
+                try
+                {
+                    _PendingResponses[e.CallID] = (IPCInvokeResponse)e.Result;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex);
+                    _PendingResponses[e.CallID] = new IPCInvokeResponse { CallID = e.CallID, ErrorMessage = ex.Message };
+                }
+            }
+
+            MessageReceived?.Invoke(this, e);
+        }
+
+        #endregion
+
+        #region Dispose
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private void Dispose(bool disposing)
+        {
+            if (!_Disposed)
+            {
+                if (disposing)
+                {
+                    _ClientStream.Dispose();
+                    _ReadStream.Dispose();
+                }
+                _Disposed = true;
+            }
+        }
+        private static object _Lock = new object();
+        #endregion
+    }
+}

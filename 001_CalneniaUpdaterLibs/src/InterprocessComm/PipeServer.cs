@@ -1,0 +1,194 @@
+namespace Calnenia.Updater.Libs.InterprocessComm {
+    using Calnenia.Updater.Libs.Classes;
+    using Calnenia.Updater.Libs.Configuration;
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.IO.Pipes;
+    using System.Linq;
+    using System.Reflection;
+    using System.Threading;
+    using System.Threading.Tasks;
+
+    public sealed class PipeServer : IDisposable {
+        private static Object _Lock = new object();
+
+        private Boolean _Disposed;
+        private CancellationTokenSource _CancellationTokenSource;
+        private CancellationToken _CancellationToken;
+        private static PipeServer _PipeServer;
+        private MemoryStream _ReadStream;
+        private Object _Owner;
+        private String _PipeName;
+        private PipeDirection _PipeDirection;
+        private Dictionary<String, IPCInvokeResponse> _PendingResponses = new Dictionary<string, IPCInvokeResponse>(); //Key is CallID
+        public event EventHandler<MessageReceivedEventArgs> MessageReceived;
+        public NamedPipeServerStream ServerStream { get; private set; }
+
+        public PipeServer(String pipeName, PipeDirection pipeDirection, Object owner) {
+            this._ReadStream = new MemoryStream();
+            this._Owner = owner;
+            this._PipeName = pipeName;
+            this._PipeDirection = pipeDirection;
+        }
+
+        public void Start() {
+            try {
+                this.InitPipe();
+                this.Start(this._CancellationTokenSource.Token);
+            } catch (Exception ex) {
+                Logger.Error(ex);
+                throw ex;
+            }
+        }
+
+        public void Start(CancellationToken token) {
+            if (this._Disposed) {
+                throw new ObjectDisposedException(typeof(PipeServer).Name);
+            }
+            PipeServerState state = new PipeServerState(this.ServerStream, token);
+            this.ServerStream.BeginWaitForConnection(this.ConnectionCallback, state);
+        }
+        private void InitPipe() {
+            this.ServerStream = new NamedPipeServerStream(this._PipeName, this._PipeDirection, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+            this._CancellationTokenSource = new CancellationTokenSource();
+        }
+
+        private void ConnectionCallback(IAsyncResult ares) {
+            PipeServerState state = (PipeServerState)ares.AsyncState;
+
+            state.PipeServer.EndWaitForConnection(ares);
+
+            state.PipeServer.BeginRead(state.Buffer, 0, 255, this.ReadCallback, state);
+        }
+
+        public void Stop() {
+            if (this._Disposed) {
+                throw new ObjectDisposedException(typeof(PipeServer).Name);
+            }
+            try {
+                if (this.ServerStream.IsConnected) {
+                    this.ServerStream.Disconnect();
+                }
+            } catch (Exception ex) {
+                throw;
+            } finally {
+                this.ServerStream.Close();
+                this.Dispose();
+            }
+        }
+
+        public void Send(IPCObj res) {
+            if (this._Disposed) {
+                throw new ObjectDisposedException(typeof(PipeServer).Name);
+            }
+            Byte[] message = Helper.Serialize(res);
+            this.ServerStream.BeginWrite(message, 0, message.Length, (IAsyncResult ares) => {
+                ServerStream.EndWrite(ares);
+            }, this.ServerStream);
+        }
+
+        public object InvokeClientMethod(String methodName, params Object[] args) {
+            IPCInvokeResponse result = null;
+            try {
+                if (this._Disposed) {
+                    throw new ObjectDisposedException(typeof(PipeServer).Name);
+                }
+                IPCInvokeParams param = new IPCInvokeParams(methodName, args);
+                Byte[] message = Helper.Serialize(param);
+                if (!this.ServerStream.IsConnected) {
+                    return null;
+                }
+                this.ServerStream.BeginWrite(message, 0, message.Length, (IAsyncResult ares) => {
+                    ServerStream.EndWrite(ares);
+                }, param.CallID);
+                result = this.WaitForResponse(param.CallID);
+            } catch (Exception ex) {
+                Logger.Error(ex);
+            }
+            if (result != null && !String.IsNullOrEmpty(result.ErrorMessage)) {
+                throw new Exception(result.ErrorMessage);
+            }
+            return result?.Result;
+        }
+
+        private IPCInvokeResponse WaitForResponse(String id) {
+            DateTime start = DateTime.Now;
+            while (!this._PendingResponses.ContainsKey(id)) {
+                if ((DateTime.Now - start).TotalMilliseconds > PipesCommon.TOTAL_PROCESS_WAIT) {
+                    break; //After TOTAL_PROCESS_WAIT milliseconds, abort expectation...
+                }
+                Thread.Sleep(200);
+            }
+            IPCInvokeResponse obj = new IPCInvokeResponse();
+            if (this._PendingResponses.ContainsKey(id)) {
+                obj = this._PendingResponses[id];
+                this._PendingResponses.Remove(id);
+            }
+            return obj;
+        }
+
+        private void ReadCallback(IAsyncResult ares) {
+            IPCObj parms = null;
+            PipeServerState state = (PipeServerState)ares.AsyncState;
+            int readBytes = state.PipeServer.EndRead(ares);
+            this._ReadStream.Write(state.Buffer, 0, readBytes);
+            if (state.PipeServer.IsMessageComplete) {
+                if (this._ReadStream.Length > 0) {
+                    parms = (IPCObj)Helper.Deserialize(this._ReadStream.ToArray());
+                    Task.Run(() => {
+                        this.OnMessageReceived(new MessageReceivedEventArgs(parms.CallID) { Result = parms });
+                    });
+                }
+                this._ReadStream.SetLength(0);
+            }
+            if (!this._CancellationToken.IsCancellationRequested && !state.ExternalCancellationToken.IsCancellationRequested) {
+                if (state.PipeServer.IsConnected) {
+                    state.PipeServer.BeginRead(state.Buffer, 0, 255, this.ReadCallback, state);
+                    return;
+                }
+                state.PipeServer.Close();
+                state.PipeServer.Dispose();
+                this.Start();
+            }
+        }
+
+        private async void OnMessageReceived(MessageReceivedEventArgs e) {
+            if (!String.IsNullOrEmpty(e.CallID) && e.Result is IPCInvokeParams) {
+                try {
+                    var passedParam = e.Result as IPCInvokeParams;
+                    MethodInfo method = this._Owner.GetType().GetMethod(passedParam.MethodName);
+                    if (method == null) {
+                        throw new MissingMemberException();
+                    }
+                    var val = method.Invoke(this._Owner, passedParam.Args);
+                    this.Send(new IPCInvokeResponse() { CallID = passedParam.CallID, Result = val });
+                } catch (Exception ex) {
+                    Logger.Error(ex);
+                    this.Send(new IPCInvokeResponse() { CallID = e.CallID, ErrorMessage = ex.Message });
+                }
+            }
+            if (e.Result is IPCInvokeResponse) {
+                try {
+                    this._PendingResponses[e.CallID] = (IPCInvokeResponse)e.Result;
+                } catch (Exception ex) {
+                    Logger.Error(ex);
+                    this._PendingResponses[e.CallID] = new IPCInvokeResponse() {
+                        CallID = e.CallID,
+                        ErrorMessage = ex.Message
+                    };
+                }
+            }
+            this.MessageReceived?.Invoke(this, e);
+        }
+        public void Dispose() {
+            if (!this._Disposed) {
+                this._CancellationTokenSource?.Dispose();
+                this.ServerStream?.Dispose();
+                this._ReadStream.Dispose();
+                this._Disposed = true;
+            }
+        }
+    }
+
+}
