@@ -180,7 +180,7 @@ namespace Calnenia.Updater.Service
             MessageLogger log = new MessageLogger();
             // Only manually published repositories accept uploads. Any other mode returns a log
             // holding the error, and nothing reaches the engine.
-            if (repository.Mode != SetupRepository.ModeEnum.ManuallyPublished)
+            if (repository.Mode != SetupRepository.ModeEnum.Manual)
             {
                 log.AddError(Resources.sModeIsNotManual); // attempts to upload a version a non manual repo is disallowed
                 return log;

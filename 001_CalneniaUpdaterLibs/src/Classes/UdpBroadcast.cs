@@ -30,6 +30,7 @@ namespace Calnenia.Updater.Libs.Classes
                     {
                         using (UdpClient listener = new UdpClient(new IPEndPoint(hostAddress, 0)))
                         {
+                            listener.EnableBroadcast = true;
                             listener.Client.SendTimeout = 2000;
                             listener.Client.ReceiveTimeout = 3000;
 

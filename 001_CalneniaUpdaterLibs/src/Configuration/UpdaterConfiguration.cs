@@ -369,6 +369,12 @@ namespace Calnenia.Updater.Libs.Configuration
         public bool EnableAutoDownloads { get; set; }
 
         /// <summary>
+        /// Address of the cloud update service; empty means no cloud checks.
+        /// </summary>
+        [XmlElement]
+        public string CloudServerUrl { get; set; }
+
+        /// <summary>
         /// Defaults depend on Mode. Server gets fixed ports, including a passive file server range
         /// of 9103 to 9107. Standalone and Client clear every server port and the external address.
         /// Every mode except Standalone takes the local IP address.
@@ -403,7 +409,8 @@ namespace Calnenia.Updater.Libs.Configuration
         {
             Standalone,
             Server,
-            Client
+            Client,
+            Undefined
         }
     }
 

@@ -59,7 +59,6 @@ namespace Calnenia.Updater.Libs.InterprocessComm
                 throw new ObjectDisposedException(nameof(PipeClient));
 
             _ClientStream.Connect(timeout);
-            _ClientStream.ReadMode = PipeTransmissionMode.Message;
 
             var state = new PipeClientState(_ClientStream);
 
@@ -82,7 +81,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm
             if (_Disposed)
                 throw new ObjectDisposedException(nameof(PipeClient));
 
-            var buffer = Helper.Serialize(res);
+            var buffer = PipesCommon.Frame(Helper.Serialize(res));
             _ClientStream.BeginWrite(buffer, 0, buffer.Length,
                 (ares) =>
                 {
@@ -101,7 +100,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm
 
                 // Send the MethodInfo to the server
                 var invokeRequest = new IPCInvokeParams(methodName, args);
-                var buffer = Helper.Serialize(invokeRequest);
+                var buffer = PipesCommon.Frame(Helper.Serialize(invokeRequest));
                 if (!_ClientStream.IsConnected)
                 {
                     try
@@ -187,19 +186,16 @@ namespace Calnenia.Updater.Libs.InterprocessComm
 
             var recv = clientState.PipeClient.EndRead(ares);
             _ReadStream.Write(clientState.Buffer, 0, recv);
-            if (clientState.PipeClient.IsMessageComplete)
+            for (var message = PipesCommon.TakeMessage(_ReadStream); message != null; message = PipesCommon.TakeMessage(_ReadStream))
             {
-                if (_ReadStream.Length > 0)
+                parms = (IPCObj)Helper.Deserialize(message);
+                var received = parms;
+                Task.Run(() =>
                 {
-                    parms = (IPCObj)Helper.Deserialize(_ReadStream.ToArray());
-                    Task.Run(() =>
-                    {
-                        OnMessageReceived(new MessageReceivedEventArgs(parms.CallID) { Result = parms });
-                    });
-                }
-                _ReadStream.SetLength(0);
+                    OnMessageReceived(new MessageReceivedEventArgs(received.CallID) { Result = received });
+                });
             }
-            if (clientState.PipeClient.IsConnected)
+            if (recv > 0 && clientState.PipeClient.IsConnected)
             {
                 clientState.PipeClient.BeginRead(clientState.Buffer, 0, 255, ReadCallback, clientState);
             }

@@ -50,7 +50,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             this.ServerStream.BeginWaitForConnection(this.ConnectionCallback, state);
         }
         private void InitPipe() {
-            this.ServerStream = new NamedPipeServerStream(this._PipeName, this._PipeDirection, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+            this.ServerStream = new NamedPipeServerStream(this._PipeName, this._PipeDirection, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             this._CancellationTokenSource = new CancellationTokenSource();
         }
 
@@ -82,7 +82,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             if (this._Disposed) {
                 throw new ObjectDisposedException(typeof(PipeServer).Name);
             }
-            Byte[] message = Helper.Serialize(res);
+            Byte[] message = PipesCommon.Frame(Helper.Serialize(res));
             this.ServerStream.BeginWrite(message, 0, message.Length, (IAsyncResult ares) => {
                 ServerStream.EndWrite(ares);
             }, this.ServerStream);
@@ -95,7 +95,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
                     throw new ObjectDisposedException(typeof(PipeServer).Name);
                 }
                 IPCInvokeParams param = new IPCInvokeParams(methodName, args);
-                Byte[] message = Helper.Serialize(param);
+                Byte[] message = PipesCommon.Frame(Helper.Serialize(param));
                 if (!this.ServerStream.IsConnected) {
                     return null;
                 }
@@ -133,17 +133,15 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             PipeServerState state = (PipeServerState)ares.AsyncState;
             int readBytes = state.PipeServer.EndRead(ares);
             this._ReadStream.Write(state.Buffer, 0, readBytes);
-            if (state.PipeServer.IsMessageComplete) {
-                if (this._ReadStream.Length > 0) {
-                    parms = (IPCObj)Helper.Deserialize(this._ReadStream.ToArray());
-                    Task.Run(() => {
-                        this.OnMessageReceived(new MessageReceivedEventArgs(parms.CallID) { Result = parms });
-                    });
-                }
-                this._ReadStream.SetLength(0);
+            for (Byte[] message = PipesCommon.TakeMessage(this._ReadStream); message != null; message = PipesCommon.TakeMessage(this._ReadStream)) {
+                parms = (IPCObj)Helper.Deserialize(message);
+                IPCObj received = parms;
+                Task.Run(() => {
+                    this.OnMessageReceived(new MessageReceivedEventArgs(received.CallID) { Result = received });
+                });
             }
             if (!this._CancellationToken.IsCancellationRequested && !state.ExternalCancellationToken.IsCancellationRequested) {
-                if (state.PipeServer.IsConnected) {
+                if (readBytes > 0 && state.PipeServer.IsConnected) {
                     state.PipeServer.BeginRead(state.Buffer, 0, 255, this.ReadCallback, state);
                     return;
                 }

@@ -57,7 +57,7 @@ namespace Calnenia.Updater.Libs.Server
             {
                 lock (_Lock)
                 {
-                    return Connected ? HubConnectionStatus.Connected : HubConnectionStatus.Disconnected;
+                    return Connected ? HubConnectionStatus.Online : HubConnectionStatus.Offline;
                 }
             }
             

@@ -343,7 +343,7 @@ namespace Calnenia.Updater.Libs.Updater
                         });
                         last++;
                             
-                        if ((installation.ProductClassification == ProductClassificationEnum.Custom || installation.ProductClassification == ProductClassificationEnum.Undefined))
+                        if ((installation.ProductClassification == ProductClassificationEnum.Custom || installation.ProductClassification == ProductClassificationEnum.Product))
                         {
 
                             Logger.Info($"Installation started: {installation.ProductName}, {installation.Version} for Work Area {installation.WorkAreaAlias}");
@@ -691,11 +691,11 @@ namespace Calnenia.Updater.Libs.Updater
                                 {                                    
                                     Logger.Info($"Retry {retries}: DOWNLOAD FROM {connectionInfo.DownloadUrl}");
                                     
-                                    ftpClient.OnLogEvent = (FtpTraceLevel, s) =>
+                                    ftpClient.LegacyLogger = (FtpTraceLevel, s) =>
                                     {
                                         File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ftplog.txt"), $"{FtpTraceLevel} | {s}\r\n");
                                     };
-                                    ftpClient.Download(fileStream, connectionInfo.DownloadUrl, 0, (pr) =>
+                                    ftpClient.DownloadStream(fileStream, connectionInfo.DownloadUrl, 0, (pr) =>
                                     {
                                         if (!notify)
                                         {

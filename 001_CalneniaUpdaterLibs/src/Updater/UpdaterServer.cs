@@ -103,11 +103,10 @@ namespace Calnenia.Updater.Libs.Updater
             // answer each other's replies.
             if (message != null && !message.IsServer)
             {
-                // The configured IP address takes precedence over the detected local one. An unset
-                // UDP port becomes 0.
-                var receiver = new IPEndPoint(!string.IsNullOrEmpty(Settings.IPAddress) ? IPAddress.Parse(Settings.IPAddress) : Helper.GetLocalIPAddress(), Settings.UdpPort.GetValueOrDefault());
-                // The reply carries the service port so the client can reach the web service.
-                UdpBroadcast.SendUdpMessage(sender, receiver, new UpdaterAckMessage { IsServer = true, ServicePort = Settings.ServicePort.GetValueOrDefault() });
+                // The reply goes out through the listening socket, so it comes from the UDP port. It
+                // carries the service port so the client can reach the web service.
+                var reply = Helper.Serialize(new UpdaterAckMessage { IsServer = true, ServicePort = Settings.ServicePort.GetValueOrDefault() });
+                client.Send(reply, reply.Length, sender);
             }
         }
 
@@ -117,13 +116,6 @@ namespace Calnenia.Updater.Libs.Updater
             {
                 string uri = UpdaterServiceSetup.GetUpdaterServiceUrl(!string.IsNullOrEmpty(Settings.IPAddress) ? IPAddress.Parse(Settings.IPAddress) : Helper.GetLocalIPAddress(), null);
                 _Host = new WebServiceHost(typeof(Server.UpdaterServiceHost), new Uri[] { new Uri(uri) });
-
-                ServiceMetadataBehavior metadataBehavior = new ServiceMetadataBehavior();
-                metadataBehavior.HttpGetEnabled = true;
-                metadataBehavior.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
-                _Host.Description.Behaviors.Add(metadataBehavior);
-
-                _Host.AddServiceEndpoint(typeof(IMetadataExchange), MetadataExchangeBindings.CreateMexHttpBinding(), "MEX");
 
                 WebHttpBinding webHttp = new WebHttpBinding(WebHttpSecurityMode.None);
                 // All size quotas are raised to int.MaxValue and timeouts to 10 minutes, so large
@@ -531,7 +523,7 @@ namespace Calnenia.Updater.Libs.Updater
                 {
                     Host = !string.IsNullOrEmpty(Settings.ExternalAddress) ? Settings.ExternalAddress : Settings.IPAddress,
                     Port = Settings.FileServerPort,
-                    SecretKey = "<file-server-secret-key>",
+                    SecretKey = UpdaterFileServer.FILESERVERKEY,
                     DownloadUrl = "/" + directory.Name + "/" + file.Name
                 },
                 WorkAreaIDs = remoteWorkAreaIDs,
@@ -559,7 +551,7 @@ namespace Calnenia.Updater.Libs.Updater
                 {
                     Host = !string.IsNullOrEmpty(Settings.ExternalAddress) ? Settings.ExternalAddress : Settings.IPAddress,
                     Port = Settings.FileServerPort,
-                    SecretKey = "<file-server-secret-key>",
+                    SecretKey = UpdaterFileServer.FILESERVERKEY,
                     DownloadUrl = "/" + directory.Name + "/" + file.Name
                 },
                 ProductName = "Calnenia Updater",

@@ -36,7 +36,7 @@ namespace Calnenia.Updater.UI.Forms
         public AddWorkAreaF()
         {
             InitializeComponent();
-            _WorkArea = new WorkArea() { Origin = WorkArea.OriginEnum.General };
+            _WorkArea = new WorkArea() { Origin = WorkArea.OriginEnum.User };
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace Calnenia.Updater.UI.Forms
         /// <param name="workArea"></param>
         public AddWorkAreaF(WorkArea workArea) : this()
         {
-            // Replaces the General-origin default that the chained constructor created.
+            // Replaces the User-origin default that the chained constructor created.
             _WorkArea = workArea;
         }
 

@@ -61,14 +61,14 @@ namespace Calnenia.Updater.UI.HelperClasses
             {
                 switch (Kind)
                 {
-                    case WorkAreaBinding.KindEnum.Assigned:
+                    case WorkAreaBinding.KindEnum.Default:
                         return Resources.sAssigned;
 
                     case WorkAreaBinding.KindEnum.Unknown:
                         return Resources.sUnknown;
                 }
 
-                // Kinds other than Assigned and Unknown have no text.
+                // Kinds other than Default and Unknown have no text.
                 return null;
             }
         }
@@ -118,8 +118,8 @@ namespace Calnenia.Updater.UI.HelperClasses
 
         public WorkAreaInfo()
         {
-            // Rows created in the UI start with Uploaded origin.
-            UpdaterObject = new WorkArea() { Origin = WorkArea.OriginEnum.Uploaded };
+            // Rows created in the UI start with User origin.
+            UpdaterObject = new WorkArea() { Origin = WorkArea.OriginEnum.User };
             InitProps(_WorkArea);
         }
 
@@ -135,7 +135,7 @@ namespace Calnenia.Updater.UI.HelperClasses
         {
             get
             {
-                // Resource key is "s" plus the enum name, e.g. Uploaded gives "sUploaded". A
+                // Resource key is "s" plus the enum name, e.g. User gives "sUser". A
                 // missing resource gives null.
                 return Resources.ResourceManager.GetString("s" + Origin);
             }

@@ -45,7 +45,7 @@ namespace Calnenia.Updater.UI.HelperClasses
             switch (columnName)
             {
                 case nameof(HubServerPort):
-                    if (Mode == UpdaterModeEnum.UpdaterServer)
+                    if (Mode == UpdaterModeEnum.Server)
                     {
                         if ((HubServerPort == null) || (HubServerPort == 0))
                         {
@@ -61,7 +61,7 @@ namespace Calnenia.Updater.UI.HelperClasses
                     break;
                 case nameof(FileServerPort):
                     // when file server was chosen
-                    if (Mode == UpdaterModeEnum.UpdaterServer)
+                    if (Mode == UpdaterModeEnum.Server)
                     {
                         if ((FileServerPort == null) || (FileServerPort == 0))
                         {
@@ -80,13 +80,13 @@ namespace Calnenia.Updater.UI.HelperClasses
                     }
                     break;
                 case nameof(ServerAddress):
-                    if (Mode == UpdaterModeEnum.UpdaterClient)
+                    if (Mode == UpdaterModeEnum.Client)
                     {
                         if (string.IsNullOrEmpty(ServerAddress)) return Resources.sRequired;
                     }
                     break;
                 case nameof(ServerPort):
-                    if (Mode == UpdaterModeEnum.UpdaterClient)
+                    if (Mode == UpdaterModeEnum.Client)
                     {
                         // Only null is rejected here; unlike the server ports, 0 passes.
                         if (ServerPort == null) return Resources.sRequired;

@@ -230,7 +230,7 @@ namespace Calnenia.Updater.UI.HelperClasses
                 obj.ObjectState = heCustomBaseObject.ObjectStateEnum.Unchanged;
 
                 var propInfoList = obj.GetType().GetProperties()
-                    .Where(x => (!x.Name.Equals(nameof(Owner), StringComparison.OrdinalIgnoreCase)) &&
+                    .Where(x => (!x.Name.Equals(nameof(heCustomBaseObject.Owner), StringComparison.OrdinalIgnoreCase)) &&
                                 (typeof(heCustomBaseCollection).IsAssignableFrom(x.PropertyType)));
 
                 foreach (PropertyInfo propertyInfo in propInfoList)

@@ -1,0 +1,6 @@
+using System.Reflection;
+
+internal sealed class GenericContext
+{
+  public MethodBase Method { get; set; }
+}

@@ -1,0 +1,4 @@
+internal sealed class TreePair {
+    internal HuffmanNode LiteralTree;
+    internal HuffmanNode DistanceTree;
+}

@@ -1,0 +1,10 @@
+internal enum TypeKind
+{
+	Simple,
+	Type,
+	Named,
+	Generic,
+	Array,
+	RankedArray,
+	Pointer
+}
