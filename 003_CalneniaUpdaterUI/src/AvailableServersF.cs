@@ -36,6 +36,10 @@ namespace Calnenia.Updater.UI
             BindingSource.DataSource = _AvailableServers
                 .Select(x => new ServerInfo(x))
                 .ToList();
+            // Mono binds the columns by name only when the grid's data source is set, so it is set
+            // again now that the list holds ServerInfo rows.
+            dataGridView1.DataSource = null;
+            dataGridView1.DataSource = BindingSource;
 
             btnConnect.Click += BtnConnect_Click;
 

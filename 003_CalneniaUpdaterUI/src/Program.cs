@@ -20,7 +20,7 @@ namespace Calnenia.Updater.UI
             bool instanceMutexCreated;
             string mutexName = "CalneniaUpdater";
             var user = WindowsIdentity.GetCurrent().Name;
-            user = user.Split('\\')[1];
+            user = user.Split('\\').Last();
             mutexName = user + mutexName;
             var instanceMutex = new Mutex(true, mutexName, out instanceMutexCreated);
             // The mutex is requested as initially owned. False means another process already holds

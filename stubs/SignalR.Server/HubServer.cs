@@ -35,12 +35,15 @@ namespace Microsoft.AspNet.SignalR.Hosting
 
         private readonly JsonSerializer _Serializer = JsonSerializer.Create(new JsonSerializerSettings());
 
+        private readonly HubConfiguration _Configuration;
+
         private Timer _Reaper;
 
         private volatile bool _Stopped;
 
-        public HubServer(string url, IEnumerable<Type> hubTypes)
+        public HubServer(string url, HubConfiguration configuration, IEnumerable<Type> hubTypes)
         {
+            _Configuration = configuration;
             _Listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
             foreach (var type in hubTypes)
             {
@@ -163,6 +166,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
                     }
                 }
 
+                if (Environment.GetEnvironmentVariable("SIGNALR_STUB_TRACE") == "1") Console.WriteLine("TRACE-REQ " + request.HttpMethod + " " + request.Url.PathAndQuery + " BODY " + string.Join("&", parameters.AllKeys.Where(k => request.QueryString[k] == null).Select(k => k + "=" + parameters[k])));
                 var transport = parameters["transport"];
                 Connection connection = null;
                 var token = parameters["connectionToken"];
@@ -188,7 +192,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
                             break;
                         }
 
-                        connection = new Connection(token, ParseHubs(parameters["connectionData"]));
+                        connection = new Connection(token, ParseHubs(parameters["connectionData"]), 0);
                         _Connections[token] = connection;
                         var connecting = Receive(context, connection, transport, 0, true);
                         RunLifetimeEvent(connection, hub => hub.OnConnected());
@@ -196,14 +200,20 @@ namespace Microsoft.AspNet.SignalR.Hosting
                         return;
                     case "reconnect":
                     case "poll":
+                        long messageId;
+                        long.TryParse(parameters["messageId"], out messageId);
+                        var reconnect = path.EndsWith("reconnect", StringComparison.OrdinalIgnoreCase);
+                        if (connection == null && reconnect && token != null)
+                        {
+                            // A client of an earlier server instance on this URL (restart): it keeps its id.
+                            connection = _Connections.GetOrAdd(token, x => new Connection(x, ParseHubs(parameters["connectionData"]), messageId));
+                        }
+
                         if (connection == null)
                         {
                             break;
                         }
 
-                        long messageId;
-                        long.TryParse(parameters["messageId"], out messageId);
-                        var reconnect = path.EndsWith("reconnect", StringComparison.OrdinalIgnoreCase);
                         var receiving = Receive(context, connection, transport, messageId, false);
                         if (reconnect)
                         {
@@ -433,16 +443,14 @@ namespace Microsoft.AspNet.SignalR.Hosting
                     module.RunIncomingError(new ExceptionContext(error), context);
                 }
 
-                result["E"] = error.Message;
                 var hubException = error as HubException;
+                result["E"] = hubException != null || _Configuration.EnableDetailedErrors
+                                  ? error.Message
+                                  : "There was an error invoking Hub method '" + hubDescriptor.Name + "." + method.Name + "'.";
                 if (hubException != null)
                 {
                     result["H"] = true;
                     result["D"] = hubException.ErrorData == null ? JValue.CreateNull() : JToken.FromObject(hubException.ErrorData, _Serializer);
-                }
-                else
-                {
-                    result["T"] = error.StackTrace;
                 }
             }
 
@@ -493,10 +501,10 @@ namespace Microsoft.AspNet.SignalR.Hosting
                 return hubs;
             }
 
-            foreach (var item in JArray.Parse(connectionData))
+            foreach (JObject item in JArray.Parse(connectionData))
             {
                 HubDescriptor descriptor;
-                if (_Hubs.TryGetValue((string)item["name"] ?? "", out descriptor))
+                if (_Hubs.TryGetValue((string)item.GetValue("name", StringComparison.OrdinalIgnoreCase) ?? "", out descriptor))
                 {
                     hubs.Add(descriptor);
                 }
@@ -584,10 +592,11 @@ namespace Microsoft.AspNet.SignalR.Hosting
 
             private TaskCompletionSource<bool> _Signal = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            public Connection(string id, List<HubDescriptor> hubs)
+            public Connection(string id, List<HubDescriptor> hubs, long lastId)
             {
                 Id = id;
                 Hubs = hubs;
+                _LastId = lastId;
             }
 
             public string Id { get; private set; }

@@ -58,7 +58,7 @@ namespace Microsoft.Owin.Hosting
                 throw new InvalidOperationException("MapSignalR was not called by " + typeof(TStartup).FullName);
             }
 
-            var server = new HubServer(url, FindHubs(typeof(TStartup).Assembly));
+            var server = new HubServer(url, app.SignalRConfiguration, FindHubs(typeof(TStartup).Assembly));
             server.Start();
             return server;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -37,11 +38,14 @@ namespace Calnenia.Updater.Libs.Classes
 
         /// <summary>
         /// Null, blank or unparsable text gives 0.0.0.0. Missing parts count as 0, so 1.2 equals
-        /// 1.2.0.0.
+        /// 1.2.0.0, and a plain number (a custom version) is the major part.
         /// </summary>
         public static Version ParseVersion(string version)
         {
             Version v;
+            int major;
+            if (int.TryParse(version, out major) && major >= 0)
+                return new Version(major, 0, 0, 0);
             if (!Version.TryParse(version?.Trim() ?? "", out v))
                 return new Version(0, 0, 0, 0);
 
@@ -59,7 +63,7 @@ namespace Calnenia.Updater.Libs.Classes
         /// </summary>
         public static IPAddress GetLocalIPAddress()
         {
-            return GetIPv4Addresses().Select(x => x.Address).FirstOrDefault() ?? IPAddress.Loopback;
+            return GetIPv4Addresses(false).Select(x => x.Address).FirstOrDefault() ?? IPAddress.Loopback;
         }
 
         /// <summary>
@@ -68,7 +72,7 @@ namespace Calnenia.Updater.Libs.Classes
         /// </summary>
         public static IPAddress GetDefaultClientBroadcastAddress(IPAddress hostAddress)
         {
-            var info = GetIPv4Addresses().FirstOrDefault(x => x.Address.Equals(hostAddress));
+            var info = GetIPv4Addresses(true).FirstOrDefault(x => x.Address.Equals(hostAddress));
             if (info?.IPv4Mask == null)
                 return IPAddress.Broadcast;
 
@@ -81,12 +85,12 @@ namespace Calnenia.Updater.Libs.Classes
             return new IPAddress(address);
         }
 
-        private static System.Collections.Generic.IEnumerable<UnicastIPAddressInformation> GetIPv4Addresses()
+        private static IEnumerable<UnicastIPAddressInformation> GetIPv4Addresses(bool withLoopback)
         {
             return NetworkInterface.GetAllNetworkInterfaces()
-                .Where(x => x.OperationalStatus != OperationalStatus.Down && x.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .Where(x => x.OperationalStatus != OperationalStatus.Down)
                 .SelectMany(x => x.GetIPProperties().UnicastAddresses)
-                .Where(x => x.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(x.Address));
+                .Where(x => x.Address.AddressFamily == AddressFamily.InterNetwork && (withLoopback || !IPAddress.IsLoopback(x.Address)));
         }
 
         /// <summary>
@@ -102,7 +106,7 @@ namespace Calnenia.Updater.Libs.Classes
             string product = download?.ProductName ?? install?.ProductName;
             string version = download?.Version ?? install?.Version;
             var ids = download?.WorkAreaIDs ?? install?.WorkAreaIDs;
-            return $"{product} {version} WorkAreas [{string.Join(",", ids ?? new System.Collections.Generic.List<string>())}] Configurations {message.ServerConfigInfos?.Count ?? 0} Command {message.CommandInfo?.Command}";
+            return $"{product} {version} WorkAreas [{string.Join(",", ids ?? new List<string>())}] Configurations {message.ServerConfigInfos?.Count ?? 0} Command {message.CommandInfo?.Command}";
         }
 
         public static string ConvertToBase64Str(object graph)

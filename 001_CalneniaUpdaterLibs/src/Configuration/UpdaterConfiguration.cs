@@ -129,7 +129,9 @@ namespace Calnenia.Updater.Libs.Configuration
             {
                 repositoriesFolder.Create();
                 // The updater's own repository folder is hidden only when this method creates it.
-                // An existing folder keeps its attributes.
+                // An existing folder keeps its attributes. Refresh drops the cached "missing"
+                // state, which Mono checks before setting attributes.
+                repositoriesFolder.Refresh();
                 repositoriesFolder.Attributes = FileAttributes.Hidden | FileAttributes.Directory;
             }
 

@@ -128,6 +128,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                invokeResponse = new IPCInvokeResponse { ErrorMessage = ex.Message };
             }
 
             // Pass the return value to the caller

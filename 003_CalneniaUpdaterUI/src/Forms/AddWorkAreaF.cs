@@ -97,7 +97,9 @@ namespace Calnenia.Updater.UI.Forms
 
         private void btnSave_Click(object sender, EventArgs e)
         {
-            // Commits pending edits to the proxy before the path check reads it.
+            // Commits pending edits to the proxy before the path check reads it. Mono pushes no
+            // SelectedItem change through its binding, so the product is written here.
+            ctrlProductName.DataBindings[0].WriteValue();
             bsWorkArea.EndEdit();
 
             // On failure DialogResult stays unset, so the dialog remains open.
