@@ -52,7 +52,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
             }
         }
 
-        private static ConfigurationManager Config
+        private static IConfigurationManager Config
         {
             get
             {
@@ -106,7 +106,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
                                   ["H"] = invocation.Hub,
                                   ["M"] = invocation.Method,
                                   ["A"] = JArray.FromObject(invocation.Args, _Serializer)
-                              };
+                              }.ToString(Formatting.None);
             Connection connection;
             if (connectionId == null)
             {
@@ -166,7 +166,6 @@ namespace Microsoft.AspNet.SignalR.Hosting
                     }
                 }
 
-                if (Environment.GetEnvironmentVariable("SIGNALR_STUB_TRACE") == "1") Console.WriteLine("TRACE-REQ " + request.HttpMethod + " " + request.Url.PathAndQuery + " BODY " + string.Join("&", parameters.AllKeys.Where(k => request.QueryString[k] == null).Select(k => k + "=" + parameters[k])));
                 var transport = parameters["transport"];
                 Connection connection = null;
                 var token = parameters["connectionToken"];
@@ -184,7 +183,12 @@ namespace Microsoft.AspNet.SignalR.Hosting
                         Respond(context, 200, new JObject { ["Response"] = "pong" });
                         return;
                     case "start":
-                        Respond(context, connection == null ? 404 : 200, new JObject { ["Response"] = "started" });
+                        if (connection == null)
+                        {
+                            break;
+                        }
+
+                        Respond(context, 200, new JObject { ["Response"] = "started" });
                         return;
                     case "connect":
                         if (token == null)
@@ -305,7 +309,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
                 await WriteEvent(stream, "initialized");
                 if (initialize)
                 {
-                    await WriteEvent(stream, Frame(cursor, new JArray(), true));
+                    await WriteEvent(stream, Frame(cursor, new List<string>(), true));
                 }
 
                 while (true)
@@ -324,7 +328,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
                     }
 
                     var keepAlive = Config.KeepAlive > TimeSpan.Zero ? Config.KeepAlive : Timeout.InfiniteTimeSpan;
-                    if (await Task.WhenAny(signal, Task.Delay(keepAlive)) != signal)
+                    if (!await Wait(signal, keepAlive))
                     {
                         await WriteEvent(stream, "{}");
                     }
@@ -345,7 +349,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
             try
             {
                 var deadline = DateTime.UtcNow + (immediate ? TimeSpan.Zero : Config.ConnectionTimeout);
-                JArray messages;
+                List<string> messages;
                 while (true)
                 {
                     Task signal;
@@ -356,10 +360,10 @@ namespace Microsoft.AspNet.SignalR.Hosting
                         break;
                     }
 
-                    await Task.WhenAny(signal, Task.Delay(wait));
+                    await Wait(signal, wait);
                 }
 
-                var frame = Frame(cursor, messages ?? new JArray(), initialize);
+                var frame = Frame(cursor, messages ?? new List<string>(), initialize);
                 var body = _Utf8.GetBytes(frame);
                 response.ContentType = "application/json; charset=UTF-8";
                 response.ContentLength64 = body.Length;
@@ -391,7 +395,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
                                       .FirstOrDefault(
                                           x => string.Equals(x.Name, methodName, StringComparison.OrdinalIgnoreCase)
                                                && typeof(Hub).IsAssignableFrom(x.DeclaringType)
-                                               && x.DeclaringType != typeof(Hub)
+                                               && x.GetBaseDefinition().DeclaringType != typeof(Hub)
                                                && !x.IsSpecialName
                                                && x.GetParameters().Length == args.Count);
             if (method == null)
@@ -513,16 +517,20 @@ namespace Microsoft.AspNet.SignalR.Hosting
             return hubs;
         }
 
-        private static string Frame(long cursor, JArray messages, bool initialize)
+        private static string Frame(long cursor, List<string> messages, bool initialize)
         {
-            var frame = new JObject { ["C"] = cursor.ToString() };
-            if (initialize)
-            {
-                frame["S"] = 1;
-            }
+            return "{\"C\":\"" + cursor + (initialize ? "\",\"S\":1" : "\"") + ",\"M\":[" + string.Join(",", messages) + "]}";
+        }
 
-            frame["M"] = messages;
-            return frame.ToString(Formatting.None);
+        /// <summary>Waits for signal or timeout; the timer is cancelled so that none piles up.</summary>
+        private static async Task<bool> Wait(Task signal, TimeSpan timeout)
+        {
+            using (var cancel = new CancellationTokenSource())
+            {
+                var signalled = await Task.WhenAny(signal, Task.Delay(timeout, cancel.Token)) == signal;
+                cancel.Cancel();
+                return signalled;
+            }
         }
 
         private static async Task WriteEvent(Stream stream, string data)
@@ -580,7 +588,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
         /// </summary>
         private sealed class Connection
         {
-            private readonly List<KeyValuePair<long, JObject>> _Messages = new List<KeyValuePair<long, JObject>>();
+            private readonly List<KeyValuePair<long, string>> _Messages = new List<KeyValuePair<long, string>>();
 
             private long _LastId;
 
@@ -614,11 +622,11 @@ namespace Microsoft.AspNet.SignalR.Hosting
                 }
             }
 
-            public void Enqueue(JObject message)
+            public void Enqueue(string message)
             {
                 lock (_Messages)
                 {
-                    _Messages.Add(new KeyValuePair<long, JObject>(++_LastId, message));
+                    _Messages.Add(new KeyValuePair<long, string>(++_LastId, message));
                     if (_Messages.Count > _MaxBufferedMessages)
                     {
                         _Messages.RemoveAt(0);
@@ -652,7 +660,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
             }
 
             /// <summary>Messages after cursor for this receiver (null once it is replaced or the connection closed).</summary>
-            public JArray Take(object receiver, ref long cursor, out Task signal)
+            public List<string> Take(object receiver, ref long cursor, out Task signal)
             {
                 lock (_Messages)
                 {
@@ -662,7 +670,7 @@ namespace Microsoft.AspNet.SignalR.Hosting
                         return null;
                     }
 
-                    var messages = new JArray();
+                    var messages = new List<string>();
                     foreach (var message in _Messages)
                     {
                         if (message.Key > cursor)

@@ -59,13 +59,13 @@ namespace Microsoft.AspNet.SignalR
         public bool EnableJavaScriptProxies { get; set; }
     }
 
-    public class ConfigurationManager
+    public interface IConfigurationManager
     {
-        public TimeSpan ConnectionTimeout { get; set; } = TimeSpan.FromSeconds(110);
+        TimeSpan ConnectionTimeout { get; set; }
 
-        public TimeSpan DisconnectTimeout { get; set; } = TimeSpan.FromSeconds(30);
+        TimeSpan DisconnectTimeout { get; set; }
 
-        public TimeSpan KeepAlive { get; set; } = TimeSpan.FromSeconds(10);
+        TimeSpan KeepAlive { get; set; }
     }
 
     public class HubPipeline
@@ -96,9 +96,18 @@ namespace Microsoft.AspNet.SignalR
 
     public static class GlobalHost
     {
-        public static ConfigurationManager Configuration { get; } = new ConfigurationManager();
+        public static IConfigurationManager Configuration { get; } = new ConfigurationManager();
 
         public static HubPipeline HubPipeline { get; } = new HubPipeline();
+
+        private class ConfigurationManager : IConfigurationManager
+        {
+            public TimeSpan ConnectionTimeout { get; set; } = TimeSpan.FromSeconds(110);
+
+            public TimeSpan DisconnectTimeout { get; set; } = TimeSpan.FromSeconds(30);
+
+            public TimeSpan KeepAlive { get; set; } = TimeSpan.FromSeconds(10);
+        }
     }
 }
 
@@ -169,6 +178,11 @@ namespace Microsoft.AspNet.SignalR.Hubs
 
         public dynamic Client(string connectionId)
         {
+            if (string.IsNullOrEmpty(connectionId))
+            {
+                throw new ArgumentException("Argument cannot be null or empty", nameof(connectionId));
+            }
+
             return new ClientProxy(_Server, _HubName, connectionId);
         }
 

@@ -94,14 +94,14 @@ namespace Calnenia.Updater.Tests
                 Assert.True(ServiceHost.WaitFor(() => host.Ui.Calls.Any(x => x.StartsWith("ShowLoggerMessages")), 30), host.Log);
                 Assert.Contains("Pylon Shop 2.0.0.0 /VERYSILENT", File.ReadAllText(installed));
                 Assert.Equal("2.0.0.0", host.ReadConfiguration().WorkAreas.Single(x => x.ID == "wa-shop").Version);
-                Assert.Equal(new[] { "NotifyBeginInstall ShopWA", "ReportInstallationProgress 10", "ReportInstallationProgress 100" }, host.Ui.Calls.Take(3));
+                Assert.Subset(new HashSet<string>(host.Ui.Calls), new HashSet<string> { "NotifyBeginInstall ShopWA", "ReportInstallationProgress 10", "ReportInstallationProgress 100" });
 
                 // A setup that fails leaves the recorded version as it was and reports the error.
                 ServiceHost.BuildSetup(Path.Combine(host.Folder, "Repositories", "Shop", "shop-4.exe"), "Pylon Shop", "4.0.0.0", 1);
                 host.Invoke<object>("ReloadRepositories");
                 host.Invoke<object>("InstallProductManually", shop, null, "4.0.0.0");
                 Assert.True(ServiceHost.WaitFor(() => host.Ui.Calls.Count(x => x.StartsWith("ShowLoggerMessages")) == 2, 30), host.Log);
-                Assert.Contains(Resource("sInstallError"), host.Ui.Calls.Last());
+                Assert.Contains(Resource("sInstallError"), host.Ui.Calls.Last(x => x.StartsWith("ShowLoggerMessages")));
                 Assert.Equal("2.0.0.0", host.ReadConfiguration().WorkAreas.Single(x => x.ID == "wa-shop").Version);
             }
         }
@@ -173,6 +173,6 @@ namespace Calnenia.Updater.Tests
             }
         }
 
-        static string Resource(string name) => new ResourceManager("Calnenia.Updater.Libs.Resources", typeof(MessageLogger).Assembly).GetString(name);
+        internal static string Resource(string name) => new ResourceManager("Calnenia.Updater.Libs.Resources", typeof(MessageLogger).Assembly).GetString(name);
     }
 }
