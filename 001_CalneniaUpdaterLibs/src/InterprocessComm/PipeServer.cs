@@ -57,7 +57,11 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
         private void ConnectionCallback(IAsyncResult ares) {
             PipeServerState state = (PipeServerState)ares.AsyncState;
 
-            state.PipeServer.EndWaitForConnection(ares);
+            try {
+                state.PipeServer.EndWaitForConnection(ares);
+            } catch (Exception) when (state.ExternalCancellationToken.IsCancellationRequested) {
+                return; // stopped while waiting
+            }
 
             state.PipeServer.BeginRead(state.Buffer, 0, 255, this.ReadCallback, state);
         }
@@ -66,6 +70,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             if (this._Disposed) {
                 throw new ObjectDisposedException(typeof(PipeServer).Name);
             }
+            this._CancellationTokenSource.Cancel();
             try {
                 if (this.ServerStream.IsConnected) {
                     this.ServerStream.Disconnect();
@@ -131,7 +136,12 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
         private void ReadCallback(IAsyncResult ares) {
             IPCObj parms = null;
             PipeServerState state = (PipeServerState)ares.AsyncState;
-            int readBytes = state.PipeServer.EndRead(ares);
+            int readBytes;
+            try {
+                readBytes = state.PipeServer.EndRead(ares);
+            } catch (Exception) when (state.ExternalCancellationToken.IsCancellationRequested) {
+                return; // stopped while reading
+            }
             this._ReadStream.Write(state.Buffer, 0, readBytes);
             for (Byte[] message = PipesCommon.TakeMessage(this._ReadStream); message != null; message = PipesCommon.TakeMessage(this._ReadStream)) {
                 parms = (IPCObj)Helper.Deserialize(message);
