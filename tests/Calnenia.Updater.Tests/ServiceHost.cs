@@ -54,7 +54,7 @@ namespace Calnenia.Updater.Tests
             if (Directory.Exists(Folder))
                 Directory.Delete(Folder, true);
             Directory.CreateDirectory(Folder);
-            foreach (var file in Directory.GetFiles(BuildOutput))
+            foreach (var file in Directory.GetFiles(BuildOutput).Where(x => new[] { ".dll", ".exe", ".config" }.Contains(Path.GetExtension(x))))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             Configuration.Settings.FirstRun = false;
             Configuration.Settings.IPAddress = ipAddress;
