@@ -100,6 +100,7 @@ namespace Calnenia.Updater.Tests
                 server.Invoke<object>("InstallProductManually", scripts, null, null);
                 Assert.True(ServiceHost.WaitFor(() => File.Exists(Path.Combine(client.Folder, "wa", "cScripts", "run.cmd")), 60), client.Log);
                 Assert.Equal("v2", File.ReadAllText(Path.Combine(server.Folder, "wa", "ScriptsWA", "run.cmd")));
+                Assert.True(ServiceHost.WaitFor(() => ClientWorkArea(client, "cScripts").Version == "2", 30), client.Log);
 
                 // J9: the server sees the client go offline.
                 client.Stop();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Resources;
 using Calnenia.Updater.Libs.Applications;
 using Calnenia.Updater.Libs.Classes;
@@ -75,7 +76,10 @@ namespace Calnenia.Updater.Tests
                 Assert.Equal("3.0.0.0", host.ReadConfiguration().Repositories.Single(x => x.Alias == "Shop").LastVersion);
                 Assert.Equal(Resource("sSourcePathNotExists"), host.Invoke<MessageLogger>("UploadVersionToRepository", new[] { setup + ".missing" }, shop).Errors.Single());
                 var auto = host.ReadConfiguration().Repositories.Single(x => x.Alias == "Auto");
-                Assert.NotEmpty(host.Invoke<MessageLogger>("UploadVersionToRepository", new[] { setup }, auto).Errors);
+                var service = Assembly.LoadFrom(Path.Combine(host.Folder, "Calnenia.Updater.Service.exe"));
+                var notManual = new ResourceManager("Calnenia.Updater.Service.Resources", service).GetString("sModeIsNotManual");
+                Assert.NotNull(notManual);
+                Assert.Equal(notManual, host.Invoke<MessageLogger>("UploadVersionToRepository", new[] { setup }, auto).Errors.Single());
                 Assert.False(File.Exists(Path.Combine(auto.URI, "shop-3.exe")));
             }
         }
