@@ -333,6 +333,14 @@ namespace Calnenia.Updater.Libs.Updater
             return method.Invoke(this, values);
         }
 
+        /// <summary>
+        /// The engine's own instance of a repository that came in as a copy (over the pipe).
+        /// </summary>
+        private SetupRepository GetOwnRepository(SetupRepository repository)
+        {
+            return Configuration.Repositories.FirstOrDefault(x => x.Alias == repository.Alias) ?? repository;
+        }
+
         #endregion
 
         #region Mode Operations
@@ -385,7 +393,7 @@ namespace Calnenia.Updater.Libs.Updater
         public void GetProductManually(SetupRepository repository, Dictionary<string, object> namedArgs, out Dictionary<string, string> updates)
         {
             updates = new Dictionary<string, string>();
-            repository = Configuration.Repositories.FirstOrDefault(x => x.Alias == repository.Alias) ?? repository;
+            repository = GetOwnRepository(repository);
             var sourcePaths = namedArgs.ContainsKey("SourcePaths") ? namedArgs["SourcePaths"] as string[] : null;
             if (sourcePaths == null || sourcePaths.Length == 0 || !sourcePaths.All(File.Exists))
                 throw new FileNotFoundException(Resources.sSourcePathNotExists);
@@ -423,7 +431,7 @@ namespace Calnenia.Updater.Libs.Updater
 
             _Worker.RunWorkerAsync(new Dictionary<string, object>
             {
-                ["Repository"] = Configuration.Repositories.FirstOrDefault(x => x.Alias == repository.Alias) ?? repository,
+                ["Repository"] = GetOwnRepository(repository),
                 ["File"] = specificFile,
                 ["Version"] = version
             });
@@ -711,7 +719,7 @@ namespace Calnenia.Updater.Libs.Updater
 
         public void ImmediateDownloadFromCloud(SetupRepository repository, Dictionary<string, object> namedArgs)
         {
-            repository = Configuration.Repositories.FirstOrDefault(x => x.Alias == repository.Alias) ?? repository;
+            repository = GetOwnRepository(repository);
             DownloadFromCloud(repository, Convert.ToString(namedArgs["DownloadUrl"]), Convert.ToString(namedArgs["Version"]), true);
         }
 
