@@ -20,6 +20,8 @@ namespace Calnenia.Updater.Libs.InterprocessComm
         private MemoryStream _ReadStream;
         private Dictionary<string, IPCInvokeResponse> _PendingResponses = new Dictionary<string, IPCInvokeResponse>();
         private object _Owner;
+        private string _PipeName;
+        private PipeDirection _PipeDirection;
 
         #endregion
 
@@ -30,6 +32,8 @@ namespace Calnenia.Updater.Libs.InterprocessComm
             _ClientStream = new NamedPipeClientStream(".", pipeName, pipeDirection, PipeOptions.Asynchronous);
             _ReadStream = new MemoryStream();
             _Owner = owner;
+            _PipeName = pipeName;
+            _PipeDirection = pipeDirection;
         }
 
         #endregion
@@ -199,6 +203,12 @@ namespace Calnenia.Updater.Libs.InterprocessComm
             if (recv > 0 && clientState.PipeClient.IsConnected)
             {
                 clientState.PipeClient.BeginRead(clientState.Buffer, 0, 255, ReadCallback, clientState);
+            }
+            else if (recv == 0)
+            {
+                // The server closed its end; a fresh stream counts as not connected, so the next call reconnects
+                _ClientStream = new NamedPipeClientStream(".", _PipeName, _PipeDirection, PipeOptions.Asynchronous);
+                clientState.PipeClient.Dispose();
             }
         }
 
