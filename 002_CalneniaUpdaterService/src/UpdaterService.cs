@@ -37,9 +37,9 @@ namespace Calnenia.Updater.Service
                 Logger.Info("Starting Service");
                 _PipeServerThread = new Thread(new ThreadStart(StartPipeServer));
                 _PipeServerThread.Start();
-                // _PipeServer is assigned on the pipe thread, so this pause gives it time to be
-                // set before it is handed to UpdaterEngine.Create.
-                Thread.Sleep(200);
+                // _PipeServer is assigned on the pipe thread, so it is waited for before it is
+                // handed to UpdaterEngine.Create.
+                _PipeServerThread.Join();
 
                 _Updater = UpdaterEngine.Create(_PipeServer);
                 _Updater.Start();
@@ -59,7 +59,7 @@ namespace Calnenia.Updater.Service
                 Logger.Info("Stopping Service");
                 // The engine, which was created with the pipe server, is stopped and released
                 // before the pipe server is stopped. The pipe thread is aborted last.
-                _Updater.Stop();
+                _Updater?.Stop();
                 _Updater = null;
 
                 Thread.Sleep(1000);

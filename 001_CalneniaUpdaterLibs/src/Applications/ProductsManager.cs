@@ -214,7 +214,7 @@ namespace Calnenia.Updater.Libs.Applications
                 }
                 catch (Exception)
                 {
-                    return null;
+                    return new ProductConfig();
                 }
             });
         }
@@ -281,7 +281,6 @@ namespace Calnenia.Updater.Libs.Applications
                     {
                         Console.WriteLine(ex.Message);
                     }
-                    break;
                 }
             }
             catch (Exception ex)

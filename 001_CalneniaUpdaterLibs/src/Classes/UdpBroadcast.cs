@@ -43,7 +43,15 @@ namespace Calnenia.Updater.Libs.Classes
                             while (DateTime.Now - startTime < TimeSpan.FromSeconds(3.0))
                             {
                                 IPEndPoint destendPoint = null;
-                                byte[] data = listener.Receive(ref destendPoint);
+                                byte[] data;
+                                try
+                                {
+                                    data = listener.Receive(ref destendPoint);
+                                }
+                                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut)
+                                {
+                                    break; // no more answers
+                                }
                                 object response = Helper.Deserialize(data);
 
                                 result.Add(new UpdaterServerAckResponse(destendPoint)
@@ -64,7 +72,7 @@ namespace Calnenia.Updater.Libs.Classes
                 }
             }
 
-            return result.Distinct().ToList();
+            return result.GroupBy(x => new { x.IPAddress, x.Port }).Select(x => x.First()).ToList();
         }
 
         public static void SendUdpMessage(IPEndPoint remoteEndPoint, IPEndPoint localEndPoint, UpdaterAckMessage message)

@@ -85,6 +85,7 @@ namespace Calnenia.Updater.Libs.Configuration {
                         return config;
                     }
                 } catch (Exception ex) {
+                    Logger.Error(ex);
                     return null;
                 }
                 return null;
@@ -148,6 +149,10 @@ namespace Calnenia.Updater.Libs.Configuration {
                 UpdaterConfiguration configuration = this.GetConfiguration();
                 if (configuration != null) {
                     return configuration;
+                }
+                if (File.Exists(this.GetFileName())) {
+                    // An existing file that can't be read is kept, not replaced with defaults
+                    throw new InvalidDataException(this.GetFileName());
                 }
                 configuration = new UpdaterConfiguration();
                 this.SaveConfiguration(configuration);

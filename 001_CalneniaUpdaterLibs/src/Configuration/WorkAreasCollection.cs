@@ -136,9 +136,9 @@ namespace Calnenia.Updater.Libs.Configuration
                     {
                         foreach (var name in w.GetSubKeyNames())
                         {
-                            // Opened for read/write but never disposed. A missing value becomes an
+                            // Opened for reading and disposed once read. A missing value becomes an
                             // empty string through Convert.ToString.
-                            RegistryKey registryKey = w.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                            RegistryKey registryKey = w.OpenSubKey(name, RegistryKeyPermissionCheck.ReadSubTree);
 
                             result.Add(new WorkArea
                             {
@@ -149,6 +149,7 @@ namespace Calnenia.Updater.Libs.Configuration
                                 URI = Convert.ToString(registryKey.GetValue("URI")),
                                 Origin = WorkArea.OriginEnum.Setup
                             });
+                            registryKey.Dispose();
                         }
                     }
                 }

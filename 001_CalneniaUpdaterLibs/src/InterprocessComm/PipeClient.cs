@@ -1,6 +1,7 @@
 using Calnenia.Updater.Libs.Classes;
 using Calnenia.Updater.Libs.Configuration;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
@@ -18,7 +19,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm
         private bool _Disposed;
         private static PipeClient _PipeClient;
         private MemoryStream _ReadStream;
-        private Dictionary<string, IPCInvokeResponse> _PendingResponses = new Dictionary<string, IPCInvokeResponse>();
+        private ConcurrentDictionary<string, IPCInvokeResponse> _PendingResponses = new ConcurrentDictionary<string, IPCInvokeResponse>();
         private object _Owner;
         private string _PipeName;
         private PipeDirection _PipeDirection;
@@ -117,6 +118,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm
                         {
                             throw new Exception(Resources.sServiceNotRunning);
                         }
+                        throw;
                     }
                 }
 
@@ -171,7 +173,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm
             if (_PendingResponses.ContainsKey(id))
             {
                 rv = _PendingResponses[id];
-                _PendingResponses.Remove(id);
+                _PendingResponses.TryRemove(id, out rv);
             }
             return rv;
         }

@@ -2,6 +2,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
     using Calnenia.Updater.Libs.Classes;
     using Calnenia.Updater.Libs.Configuration;
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.IO;
     using System.IO.Pipes;
@@ -21,7 +22,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
         private Object _Owner;
         private String _PipeName;
         private PipeDirection _PipeDirection;
-        private Dictionary<String, IPCInvokeResponse> _PendingResponses = new Dictionary<string, IPCInvokeResponse>(); //Key is CallID
+        private ConcurrentDictionary<String, IPCInvokeResponse> _PendingResponses = new ConcurrentDictionary<string, IPCInvokeResponse>(); //Key is CallID
         public event EventHandler<MessageReceivedEventArgs> MessageReceived;
         public NamedPipeServerStream ServerStream { get; private set; }
 
@@ -51,7 +52,9 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
         }
         private void InitPipe() {
             this.ServerStream = new NamedPipeServerStream(this._PipeName, this._PipeDirection, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            this._CancellationTokenSource?.Dispose();
             this._CancellationTokenSource = new CancellationTokenSource();
+            this._CancellationToken = this._CancellationTokenSource.Token;
         }
 
         private void ConnectionCallback(IAsyncResult ares) {
@@ -128,7 +131,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             IPCInvokeResponse obj = new IPCInvokeResponse();
             if (this._PendingResponses.ContainsKey(id)) {
                 obj = this._PendingResponses[id];
-                this._PendingResponses.Remove(id);
+                this._PendingResponses.TryRemove(id, out obj);
             }
             return obj;
         }

@@ -11,6 +11,10 @@ namespace Calnenia.Updater.Libs.Server
         public static string GetHubServerUrl(bool useExternalIP=false)
         {
             UpdaterSettings settings = UpdaterConfigFactory.Instance.GetConfiguration()?.Settings;
+            if (settings == null)
+            {
+                return null;
+            }
             var serverAddress = !string.IsNullOrEmpty(settings.IPAddress) ? settings.IPAddress : Classes.Helper.GetLocalIPAddress()?.ToString();
             if (useExternalIP &&!string.IsNullOrEmpty(settings.ExternalAddress))
             {

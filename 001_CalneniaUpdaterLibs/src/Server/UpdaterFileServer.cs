@@ -31,8 +31,8 @@ namespace Calnenia.Updater.Libs.Server
 
         public void Stop()
         {
-            _FileServer.Stop();
-            _Worker.Abort();
+            _FileServer?.Stop();
+            _Worker?.Abort();
         }
 
 

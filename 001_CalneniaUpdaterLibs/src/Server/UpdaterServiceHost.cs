@@ -22,7 +22,7 @@ namespace Calnenia.Updater.Libs.Server {
         }
         public static String GetUpdaterServiceUrl(String ipAddress, Int32? port) {
             var config = UpdaterConfigFactory.Instance.GetConfiguration()?.Settings;
-            return $@"http://{ipAddress}:{(port == null || port == 0 ? config.ServicePort : port)}/UpdaterHost";
+            return $@"http://{ipAddress}:{(port == null || port == 0 ? config?.ServicePort ?? LISTEN_PORT : port)}/UpdaterHost";
         }
     }
 
