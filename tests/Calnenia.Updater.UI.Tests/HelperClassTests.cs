@@ -3,6 +3,7 @@ using Calnenia.Updater.Libs.Configuration;
 using Calnenia.Updater.Libs.Server;
 using Calnenia.Updater.UI.HelperClasses;
 using System;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using Xunit;
@@ -97,6 +98,21 @@ namespace Calnenia.Updater.UI.Tests
             rows.Remove(second);
             Assert.Equal(heCustomBaseObject.ObjectStateEnum.Deleted, second.ObjectState);
             Assert.Same(second, rows.GetRemovedItems().Single());
+        }
+
+        [Fact]
+        public void Collection_ItemAddedCarriesTheNewIndex()
+        {
+            var rows = new WorkAreaInfoCollection();
+            rows.Add(new WorkAreaInfo(new WorkArea { URI = "a" }));
+            ListChangedEventArgs added = null;
+            rows.ListChanged += (s, e) => added = e;
+
+            rows.Add(new WorkAreaInfo(new WorkArea { URI = "b" }));
+
+            Assert.Equal(ListChangedType.ItemAdded, added.ListChangedType);
+            Assert.Equal(1, added.NewIndex);
+            Assert.Equal(-1, added.OldIndex);
         }
 
         [Fact]

@@ -98,7 +98,7 @@ namespace Calnenia.Updater.UI.HelperClasses
                 Parent.SetModified();
             }
 
-            OnListChanged(value, ListChangedType.ItemAdded, -1, List.IndexOf(value));
+            OnListChanged(value, ListChangedType.ItemAdded, index, -1);
         }
 
         /// <summary>
@@ -118,6 +118,17 @@ namespace Calnenia.Updater.UI.HelperClasses
             }
 
             OnListChanged(value, ListChangedType.ItemDeleted, index, -1);
+        }
+
+        /// <summary>
+        /// A replaced item is tracked as removed and its successor as inserted.
+        /// </summary>
+        protected override void OnSetComplete(int index, object oldValue, object newValue)
+        {
+            base.OnSetComplete(index, oldValue, newValue);
+
+            OnRemoveComplete(index, oldValue);
+            OnInsertComplete(index, newValue);
         }
 
         /// <summary>
