@@ -119,6 +119,19 @@ namespace Calnenia.Updater.UI.Tests
         }
 
         [Fact]
+        public void AddServerConnectionF_GetResult_GivesTheServicePortOnEachRead()
+        {
+            using (var form = new AddServerConnectionF(null, new UIConfigurationInfo(new UpdaterConfiguration())))
+            {
+                form.Show();
+                Find<NumericUpDown>(form, "ctrlPort").Value = 9100;
+
+                Assert.Equal(9101, form.GetResult().Port);
+                Assert.Equal(9101, form.GetResult().Port);
+            }
+        }
+
+        [Fact]
         public void AvailableServersF_Connect_ReturnsTheChosenServerOnlyAfterYes()
         {
             var servers = new List<UpdaterServerAckResponse>

@@ -113,6 +113,7 @@ namespace Calnenia.Updater.UI.Forms
             0,
             0});
             this.ctrlPort.Name = "ctrlPort";
+            this.ctrlPort.TextChanged += new System.EventHandler(this.CtrlPort_TextChanged);
             // 
             // lblStatusImg
             // 

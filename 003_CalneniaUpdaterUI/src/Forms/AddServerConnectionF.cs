@@ -110,14 +110,13 @@ namespace Calnenia.Updater.UI.Forms
         }
 
         /// <summary>
-        /// Adds one to the bound Port on every call, so entering 5000 returns 5001, the port the
-        /// lookup used. A null port stays null.
+        /// Returns a copy of the bound result with one added to Port, so entering 5000 returns
+        /// 5001, the port the lookup used, on every call. A null port stays null.
         /// </summary>
         internal UpdaterServiceResult GetResult()
         {
             UpdaterServiceResult result = bsResult.Current as UpdaterServiceResult;
-            result.Port++;
-            return result;
+            return new UpdaterServiceResult { IPAddress = result.IPAddress, Port = result.Port + 1, MachineName = result.MachineName, HubUrl = result.HubUrl };
         }
 
         private void btnOK_Click(object sender, EventArgs e)
