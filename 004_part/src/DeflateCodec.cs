@@ -286,7 +286,11 @@ internal sealed class DeflateCodec {
         }
 
         internal void ReadRaw(byte[] dat, int offset, int count) {
-            int gotten = datStr.Read(dat, offset, count);
+            int gotten = 0;
+            int read;
+            while (gotten < count && (read = datStr.Read(dat, offset + gotten, count - gotten)) > 0) {
+                gotten += read;
+            }
             BytePosition += gotten << 3;
         }
     }

@@ -143,7 +143,7 @@ internal sealed class TypeArgumentBinder : Binder
 		}
 		for (int i = 0; i < p.Length; i++)
 		{
-			if (!p[i].ParameterType.Equals(args[i].GetType()))
+			if (args[i] == null ? p[i].ParameterType.IsValueType && Nullable.GetUnderlyingType(p[i].ParameterType) == null : !p[i].ParameterType.Equals(args[i].GetType()))
 			{
 				return false;
 			}
