@@ -3,6 +3,7 @@ namespace Calnenia.Updater.Libs.Server
     #region Using Directives
 
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
@@ -93,7 +94,7 @@ namespace Calnenia.Updater.Libs.Server
         {
             #region Fields
 
-            private static readonly Dictionary<string, HubRegistration> _Registrations = new Dictionary<string, HubRegistration>();
+            private static readonly ConcurrentDictionary<string, HubRegistration> _Registrations = new ConcurrentDictionary<string, HubRegistration>();
 
             private object _Lock = new object();
 
@@ -156,7 +157,7 @@ namespace Calnenia.Updater.Libs.Server
 
                 lock (_Lock)
                 {
-                    _Registrations.Remove(Context.ConnectionId);
+                    _Registrations.TryRemove(Context.ConnectionId, out _);
                 }
                 
                 return base.OnDisconnected(stopCalled);
@@ -236,7 +237,7 @@ namespace Calnenia.Updater.Libs.Server
 
                 if (!_Registrations.TryGetValue(Context.ConnectionId, out hubRegistration))
                 {
-                    await Register(subnetKey, machineName, ipAddress, classWorkareas, runsOnServer);
+                    await Register(subnetKey, machineName, ipAddress, workAreas, runsOnServer);
                     return;
                 }
 
@@ -439,10 +440,13 @@ namespace Calnenia.Updater.Libs.Server
                 }
                 else
                 {
-                    await Clients.All.BroadCast(message);
+                    foreach (var registration in GetRegistrations())
+                    {
+                        await Clients.Client(registration.ConnectionID).BroadCast(message);
+                    }
                     Logger.Info(
                         string.Format(
-                            "Send Message of kind \"{0}\": {1} to <All Clients>",
+                            "Send Message of kind \"{0}\": {1} to <All Clients of the Subnet>",
                             message.MessageKind,
                             message.GetMessageInfo()));
 
@@ -467,17 +471,18 @@ namespace Calnenia.Updater.Libs.Server
                 var value =
                     _Registrations.FirstOrDefault(x => x.Value.Server);
                 
-                while (value.Equals(default(KeyValuePair<string, HubRegistration>)))
+                // Waits up to 30 seconds for the server's own connection to register.
+                var timeout = DateTime.Now.AddSeconds(30);
+                while (value.Equals(default(KeyValuePair<string, HubRegistration>)) && DateTime.Now < timeout)
                 {
                     Logger.Info($"Client Call. Server not registered: {message.MessageKind} {owner?.MachineName} {owner?.ConnectionID}");
                     Thread.Sleep(100);
                     value =
                         _Registrations.FirstOrDefault(x => x.Value.Server);
                 }
-                Logger.Info($"Client Call. Server registered: {message.MessageKind} {owner?.MachineName} {owner?.ConnectionID}");
-                
                 if (!value.Equals(default(KeyValuePair<string, HubRegistration>)))
                 {
+                    Logger.Info($"Client Call. Server registered: {message.MessageKind} {owner?.MachineName} {owner?.ConnectionID}");
                     await Clients.Client(value.Value.ConnectionID).BroadCast(message);
                 }
 

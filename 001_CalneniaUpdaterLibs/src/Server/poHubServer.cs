@@ -18,7 +18,9 @@ namespace Calnenia.Updater.Libs.Server
         private static poHubServer _HubServer;
         private HubConnection _HubConnection;
         private IHubProxy _HubProxy;
-        private ConcurrentBag<HubMessage> _Messages;
+        private ConcurrentQueue<HubMessage> _Messages;
+        private Thread _Resolver;
+        private bool _Relaunching;
         private bool _RunsOnServer;
         public const string HubName = "UpdaterHub";
         
@@ -44,7 +46,7 @@ namespace Calnenia.Updater.Libs.Server
 
         private poHubServer()
         {
-            _Messages = new ConcurrentBag<HubMessage>();
+            _Messages = new ConcurrentQueue<HubMessage>();
         }
 
         public bool Active { get; private set; }
@@ -79,6 +81,7 @@ namespace Calnenia.Updater.Libs.Server
                     return false;
                 }
                 ChannelAddress = hubServerUrl;
+                Active = true;
                 Launch(hubServerUrl, true);
             }
             catch (Exception ex)
@@ -161,17 +164,21 @@ namespace Calnenia.Updater.Libs.Server
             {
                 lock (_Lock)
                 {
+                    // A deliberate disconnect is not relaunched (see TryAutoLaunch).
+                    this.Active = false;
                     this.Connected = false;
                     if (_HubConnection != null)
                     {
+                        // The thread stops this connection, not one launched after it.
+                        var hubConnection = _HubConnection;
+                        _HubProxy = null;
                         new Thread(new ThreadStart(() => {
                             try
                             {
                                 try
                                 {
-                                    _HubConnection.Stop();
-                                    _HubProxy = null;
-                                    _HubConnection.Dispose();
+                                    hubConnection.Stop();
+                                    hubConnection.Dispose();
                                 }
                                 catch (Exception e1)
                                 {
@@ -193,6 +200,7 @@ namespace Calnenia.Updater.Libs.Server
         {
             try
             {
+                _HubConnection?.Dispose();
                 _HubConnection = new HubConnection(channelAddress);
                 _HubProxy = _HubConnection.CreateHubProxy(HubName);
                 _HubProxy.On<HubMessage>("Broadcast", (message) =>
@@ -236,7 +244,7 @@ namespace Calnenia.Updater.Libs.Server
                 var password = "";
                 var workAreas = UpdaterBase.Instance.WorkAreas;
                 var ipAddress = !string.IsNullOrEmpty(UpdaterBase.Instance.Settings.IPAddress) ? UpdaterBase.Instance.Settings.IPAddress : Helper.GetLocalIPAddress().ToString();
-                _ = _HubProxy.Invoke(nameof(IHubListener.Register), password, Environment.MachineName, ipAddress, workAreas, _RunsOnServer);
+                _HubProxy.Invoke(nameof(IHubListener.Register), password, Environment.MachineName, ipAddress, workAreas, _RunsOnServer).Wait();
                 if (!autoReconnect || !Connected)
                 {
                     Connected = true;
@@ -276,6 +284,7 @@ namespace Calnenia.Updater.Libs.Server
         private void AsyncHubResolver()
         {
             var thr = new Thread(ResolverJob);
+            _Resolver = thr;
             thr.Start();
         }
 
@@ -283,7 +292,7 @@ namespace Calnenia.Updater.Libs.Server
         {
             try
             {
-                _Messages.Add(message);
+                _Messages.Enqueue(message);
             }
             catch (Exception ex)
             {
@@ -297,7 +306,7 @@ namespace Calnenia.Updater.Libs.Server
             {
                 try
                 {
-                    if (_Messages.TryTake(out HubMessage message))
+                    if (_Messages.TryDequeue(out HubMessage message))
                     {
                         Console.WriteLine(message);
                         Logger.Info(string.Format("Received Message of kind \"{0}\": {1} from {2}", message.MessageKind, Helper.GetMessageInfo(message), message.Owner?.MachineName));
@@ -333,6 +342,8 @@ namespace Calnenia.Updater.Libs.Server
                                 }
                                 break;
                             case MessageKindEnum.ExecuteCommand:
+                                // Only the hub itself sends commands; a message relayed from a participant carries its owner.
+                                if (message.Owner == null)
                                 {
                                     UpdaterBase.Instance.InvokeCommand(message.CommandInfo.Command, message.CommandInfo.Arguments);
                                 }
@@ -363,14 +374,26 @@ namespace Calnenia.Updater.Libs.Server
                 {
                     Thread.Sleep(_AyncResolverSleep);
                 }
-            } while (this.Connected);
+            } while (this.Connected && _Resolver == Thread.CurrentThread);
         }
 
         private void TryAutoLaunch()
         {
-            Thread.Sleep(TimeSpan.FromSeconds(_TryAutoReconnectSec));
-
-            Launch(ChannelAddress, true);
+            // One relaunch at a time, on a thread of its own, so that Connect returns while the hub is unreachable.
+            if (_Relaunching)
+            {
+                return;
+            }
+            _Relaunching = true;
+            new Thread(() =>
+            {
+                Thread.Sleep(TimeSpan.FromSeconds(_TryAutoReconnectSec));
+                _Relaunching = false;
+                if (Active && !Connected)
+                {
+                    Launch(ChannelAddress, true);
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private void _HubConnection_Reconnected()
