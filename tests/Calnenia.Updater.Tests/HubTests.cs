@@ -83,6 +83,18 @@ namespace Calnenia.Updater.Tests
         }
 
         [Fact]
+        public void StoppedServerProcessEnds()
+        {
+            using (var server = TwoHosts.NewServer("stop-server"))
+            {
+                server.Start();
+                var pid = File.ReadAllText(Path.Combine(server.Folder, "service.lock")).Trim();
+                server.Stop();
+                Assert.True(ServiceHost.WaitFor(() => !Directory.Exists("/proc/" + pid), 10), server.Log);
+            }
+        }
+
+        [Fact]
         public void ClientThatSwitchesModeKeepsOneHubConnection()
         {
             using (var server = TwoHosts.NewServer("switch-server"))

@@ -283,7 +283,8 @@ namespace Calnenia.Updater.Libs.Server
 
         private void AsyncHubResolver()
         {
-            var thr = new Thread(ResolverJob);
+            // A background thread, so that it does not keep a stopped service's process alive.
+            var thr = new Thread(ResolverJob) { IsBackground = true };
             _Resolver = thr;
             thr.Start();
         }
