@@ -50,6 +50,7 @@ namespace Calnenia.Updater.Libs.Updater
 
         public override void Stop()
         {
+            _DownloadTimer?.Dispose();
             poHubServer.Instance.Disconnect();
         }
 
@@ -105,6 +106,10 @@ namespace Calnenia.Updater.Libs.Updater
                     if (_Worker.IsBusy && !_Worker.CancellationPending)
                     {
                         _Worker.CancelAsync();
+                        while (_Worker.IsBusy)
+                        {
+                            Thread.Sleep(100);
+                        }
                     }
                 }
 
@@ -188,7 +193,10 @@ namespace Calnenia.Updater.Libs.Updater
                             FileURL = fileVersionInfoPath,
                             DownloadStatus = !string.IsNullOrEmpty(fileVersionInfoPath) ? PendingInstallation.DownloadStatusEnum.Downloaded : PendingInstallation.DownloadStatusEnum.NotDownloaded
                         };
-                        ProcessesConfig.ClientPendingInstallations.Add(concrete);
+                        lock (_Lock)
+                        {
+                            ProcessesConfig.ClientPendingInstallations.Add(concrete);
+                        }
                         pis.Add(concrete);
                     }
                 }
@@ -213,7 +221,7 @@ namespace Calnenia.Updater.Libs.Updater
             foreach (var group in piListToInstall.Where(x=>x.Published).GroupBy(x => new { x.ProductName, x.WorkAreaID }).ToList())
 			{
                 // select unique versions ordered desc
-                var versions = group.Select(x => x).Distinct().Select(x => Helper.ParseVersion(x.Version)).ToList();
+                var versions = group.Select(x => Helper.ParseVersion(x.Version)).Distinct().ToList();
                 versions.Sort();
                 if (versions.Count > 1)
                 {
@@ -241,17 +249,20 @@ namespace Calnenia.Updater.Libs.Updater
 			// this fix is for if during a installation, the updater receives another installation notification with a bigger version
 			// so, clear all the lower versions not applied yet
 
-			// group by work area
-			foreach (var group in ProcessesConfig.ClientPendingInstallations.GroupBy(x => x.WorkAreaID).ToList())
+            lock (_Lock)
             {
-                var pendsList = group.Select(x => x).ToList();
-                // find the highest version published
-                var maxPublished = pendsList.Where(x => x.Published).Select(x => Helper.ParseVersion(x.Version)).Max();
+                // group by work area
+                foreach (var group in ProcessesConfig.ClientPendingInstallations.GroupBy(x => x.WorkAreaID).ToList())
+                {
+                    var pendsList = group.Select(x => x).ToList();
+                    // find the highest version published
+                    var maxPublished = pendsList.Where(x => x.Published).Select(x => Helper.ParseVersion(x.Version)).Max();
 
-                // remove lower versions pending
-                ProcessesConfig.ClientPendingInstallations.RemoveAll(x => x.WorkAreaID == group.Key && Helper.ParseVersion(x.Version).CompareTo(maxPublished) <0);
+                    // remove lower versions pending
+                    ProcessesConfig.ClientPendingInstallations.RemoveAll(x => x.WorkAreaID == group.Key && Helper.ParseVersion(x.Version).CompareTo(maxPublished) <0);
+                }
+                UpdaterConfigFactory.Instance.SaveProcessConfig(ProcessesConfig);
             }
-            UpdaterConfigFactory.Instance.SaveProcessConfig(ProcessesConfig);
 		}
 
         protected override InstallationResult DoInstall(DoWorkEventArgs e)
@@ -288,7 +299,7 @@ namespace Calnenia.Updater.Libs.Updater
 
                         if (installation.Published && installation.DownloadStatus != PendingInstallation.DownloadStatusEnum.Downloaded)
                         {
-                            if (string.IsNullOrEmpty(installation.FileURL) &&
+                            if ((string.IsNullOrEmpty(installation.FileURL) || installation.DownloadStatus == PendingInstallation.DownloadStatusEnum.DownloadError) &&
                                 installation.DownloadStatus != PendingInstallation.DownloadStatusEnum.Downloaded &&
                                 installation.DownloadStatus != PendingInstallation.DownloadStatusEnum.Downloading && 
                                 installation.DownloadStatus != PendingInstallation.DownloadStatusEnum.WaitToDownload)
@@ -403,7 +414,10 @@ namespace Calnenia.Updater.Libs.Updater
                                 workArea.Version = installation.Version;
                             }
 
-                            this.ProcessesConfig.ClientPendingInstallations.Remove(installation);
+                            lock (_Lock)
+                            {
+                                this.ProcessesConfig.ClientPendingInstallations.Remove(installation);
+                            }
                             UpdaterConfigFactory.Instance.SaveConfiguration(this.Configuration);
                             UpdaterConfigFactory.Instance.SaveProcessConfig(ProcessesConfig);
 
@@ -422,7 +436,10 @@ namespace Calnenia.Updater.Libs.Updater
                             {
                                 //wait a little so it can answer that the installation worked
                                 await Task.Delay(500);
-                                this.ProcessesConfig.ClientPendingInstallations.Remove(installation);
+                                lock (_Lock)
+                                {
+                                    this.ProcessesConfig.ClientPendingInstallations.Remove(installation);
+                                }
                                 UpdaterConfigFactory.Instance.SaveProcessConfig(ProcessesConfig);
                                 Logger.Info($"Installation of Updater started");
 
@@ -511,7 +528,7 @@ namespace Calnenia.Updater.Libs.Updater
 
             SetupRepository sr = this.Configuration.Repositories.FirstOrDefault(x => x.Alias == workArea.Alias);
 
-            if (sr.TimeSettings.ImmediateUpdate || ((sr.TimeSettings.StartTime != null && DateTime.Now.TimeOfDay >= sr.TimeSettings.StartTime.Value.TimeOfDay) && (sr.TimeSettings.EndTime != null && DateTime.Now.TimeOfDay <= sr.TimeSettings.EndTime.Value.TimeOfDay)))
+            if (FtpClientWorking != 1 && (sr.TimeSettings.ImmediateUpdate || ((sr.TimeSettings.StartTime != null && DateTime.Now.TimeOfDay >= sr.TimeSettings.StartTime.Value.TimeOfDay) && (sr.TimeSettings.EndTime != null && DateTime.Now.TimeOfDay <= sr.TimeSettings.EndTime.Value.TimeOfDay))))
             {
                 DownloadFromFileServer(downloadInfo);
                 return true;
@@ -738,7 +755,10 @@ namespace Calnenia.Updater.Libs.Updater
                 catch (Exception ex)
                 {
                     Logger.Error(ex);
-                    installation.DownloadStatus = PendingInstallation.DownloadStatusEnum.DownloadError;
+                    if (installation != null)
+                    {
+                        installation.DownloadStatus = PendingInstallation.DownloadStatusEnum.DownloadError;
+                    }
                     _CommComponent.InvokeClientMethod("ReportDownloadProgress", 100, downloadInfo.ProductName);
                 }
                 finally
@@ -816,7 +836,7 @@ namespace Calnenia.Updater.Libs.Updater
 
         public void ResetDownloadStatus()
         {
-
+            List<PendingInstallation> others = new List<PendingInstallation>();
             while (_PendingInstallations.Where(x => x.DownloadStatus == PendingInstallation.DownloadStatusEnum.WaitToDownload || x.DownloadStatus == PendingInstallation.DownloadStatusEnum.Downloading).Count() > 0)
             {
                 PendingInstallation pi;
@@ -828,7 +848,16 @@ namespace Calnenia.Updater.Libs.Updater
                         _PendingInstallations.Add(pi);
                         UpdaterConfigFactory.Instance.SaveProcessConfig(ProcessesConfig);
                     }
+                    else
+                    {
+                        others.Add(pi);
+                    }
                 }
+            }
+
+            foreach (PendingInstallation pi in others)
+            {
+                _PendingInstallations.Add(pi);
             }
 
         }

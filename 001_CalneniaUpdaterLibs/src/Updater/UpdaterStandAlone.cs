@@ -15,13 +15,15 @@ namespace Calnenia.Updater.Libs.Updater
 {
     public class UpdaterStandAlone : UpdaterBase
     {
+        private Timer _SearchTimer;
+
         public override void Start()
         {
             base.Start();
             InitTimer();
             if (Settings.FirstRun)
             {
-                var timer = new Timer(SearchForServers, null, 500, Timeout.Infinite);
+                _SearchTimer = new Timer(SearchForServers, null, 500, Timeout.Infinite);
             }
             var selfWidArea = Configuration.WorkAreas.FirstOrDefault(x=>x.Origin== WorkArea.OriginEnum.Self);
             TryBindWorkAreas(this.Configuration.WorkAreas,Environment.MachineName, selfWidArea?.Version, true);
@@ -73,6 +75,10 @@ namespace Calnenia.Updater.Libs.Updater
         protected override void Client_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
             base.Client_DownloadFileCompleted(sender, e);
+            if (e.Error != null || e.Cancelled)
+            {
+                return;
+            }
             var tuple = e.UserState as Tuple<string, SetupRepository>;
             var filePath = tuple.Item1;
             var repository = tuple.Item2;
