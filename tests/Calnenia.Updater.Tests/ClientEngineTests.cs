@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+using Calnenia.Updater.Libs.Applications;
+using Calnenia.Updater.Libs.Configuration;
+using Xunit;
+using Status = Calnenia.Updater.Libs.Configuration.PendingInstallation.DownloadStatusEnum;
+
+namespace Calnenia.Updater.Tests
+{
+    /// <summary>
+    /// The engine of a Client service (and the standalone engine's cloud download), driven by a
+    /// Server service on the other test host.
+    /// </summary>
+    public class ClientEngineTests : IClassFixture<TwoHosts>
+    {
+        /// <summary>
+        /// A Client service attached to the server's hub, with the work area cPlatform of Pylon Platform 1.
+        /// </summary>
+        static ServiceHost NewClient(string name)
+        {
+            var client = TwoHosts.NewClient(name);
+            client.Configuration.Settings.Mode = UpdaterSettings.UpdaterModeEnum.Client;
+            client.Configuration.ClientConnections.Add(new ClientConnection { HubServerUrl = $"http://{TwoHosts.ServerIP}:9100", Active = true });
+            client.Configuration.WorkAreas.Add(new WorkArea { ID = "cPlatform", Alias = "cPlatform", ProductName = "Pylon Platform", Version = "1.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(client.Folder, "wa", "cPlatform") });
+            return client;
+        }
+
+        /// <summary>
+        /// A Server service whose repository Platform holds version 2 for its own work area at 2.
+        /// </summary>
+        static ServiceHost NewServer(string name, bool withSetup = true)
+        {
+            var server = TwoHosts.NewServer(name);
+            var repository = new SetupRepository { Alias = "Platform", ProductName = "Pylon Platform", Mode = SetupRepository.ModeEnum.Manual, URI = Path.Combine(server.Folder, "Repositories", "Platform") };
+            server.Configuration.Repositories.Add(repository);
+            server.Configuration.WorkAreas.Add(new WorkArea { ID = "PlatformWA", Alias = "PlatformWA", ProductName = "Pylon Platform", Version = "2.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(server.Folder, "wa", "PlatformWA") });
+            if (withSetup)
+                ServiceHost.BuildSetup(Path.Combine(repository.URI, "platform-2.exe"), "Pylon Platform", "2.0.0.0");
+            return server;
+        }
+
+        static PendingInstallation Pending(string workArea, string product, Status status, bool published) =>
+            new PendingInstallation { WorkAreaID = workArea, WorkAreaAlias = workArea, ProductName = product, Version = "2.0.0.0", DownloadStatus = status, Published = published };
+
+        static string PlatformVersion(ServiceHost client) => client.ReadConfiguration().WorkAreas.SingleOrDefault(x => x.ID == "cPlatform")?.Version;
+
+        static bool Alive(ServiceHost host) => ServiceHost.Run($"kill -0 $(cat {Path.Combine(host.Folder, "service.lock")}) && echo alive").Contains("alive");
+
+        /// <summary>
+        /// The client's pending installations, as the processes file holds them, run when it registers.
+        /// </summary>
+        static void RegistrationInstalls(string name, params PendingInstallation[] pendings)
+        {
+            using (var server = TwoHosts.NewServer(name + "-server"))
+            using (var client = NewClient(name + "-client"))
+            {
+                var setup = ServiceHost.BuildSetup(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"), "Pylon Platform", "2.0.0.0");
+                foreach (var pending in pendings)
+                {
+                    pending.FileURL = pending.DownloadStatus == Status.Downloaded ? setup : null;
+                    client.Processes.ClientPendingInstallations.Add(pending);
+                }
+                server.Start();
+                client.Start();
+
+                Assert.True(ServiceHost.WaitFor(() => PlatformVersion(client) == "2.0.0.0", 60), client.Log);
+            }
+        }
+
+        [Fact]
+        public void ResettingDownloadStatusKeepsDownloadedInstallations()
+        {
+            RegistrationInstalls("reset", Pending("cPlatform", "Pylon Platform", Status.WaitToDownload, false), Pending("cPlatform", "Pylon Platform", Status.Downloaded, true));
+        }
+
+        [Fact]
+        public void TwoPendingCopiesOfTheNewestVersionStillInstall()
+        {
+            RegistrationInstalls("copies", Pending("cPlatform", "Pylon Platform", Status.Downloaded, true), Pending("cPlatform", "Pylon Platform", Status.Downloaded, true));
+        }
+
+        [Fact]
+        public void FailedDownloadIsRequestedAgain()
+        {
+            using (var server = NewServer("retry-server"))
+            using (var client = NewClient("retry-client"))
+            {
+                // A folder in the way of the downloaded file makes the first download fail.
+                var blocker = Directory.CreateDirectory(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"));
+                server.Start();
+                client.Start();
+                Assert.True(ServiceHost.WaitFor(() => client.ReadProcesses().ClientPendingInstallations.Any(x => x.DownloadStatus == Status.DownloadError), 60), client.Log);
+                blocker.Delete();
+
+                Assert.True(ServiceHost.WaitFor(() => PlatformVersion(client) == "2.0.0.0", 60), client.Log);
+            }
+        }
+
+        [Fact]
+        public void DownloadForAWorkAreaTheClientNoLongerHasLeavesItRunning()
+        {
+            using (var server = NewServer("gone-server", false))
+            using (var client = NewClient("gone-client"))
+            {
+                server.Start();
+                client.Start();
+                Assert.True(ServiceHost.WaitFor(() => client.ReadConfiguration().WorkAreas.Single(x => x.ID == "cPlatform").ServerConfigInfo?.ServerRepositoryAlias == "Platform", 30), client.Log);
+
+                // The client's user removes the work area; the server's user then publishes version 2 to it.
+                var configuration = client.ReadConfiguration();
+                configuration.WorkAreas.RemoveAll(x => x.ID == "cPlatform");
+                using (var writer = new StreamWriter(Path.Combine(client.Folder, "eb9eb5a1-33a8-4cc3-bd71-da4de845510e.xml")))
+                    new XmlSerializer(typeof(UpdaterConfiguration)).Serialize(writer, configuration);
+                client.Invoke<object>("RefreshConfiguration");
+                ServiceHost.BuildSetup(Path.Combine(server.Folder, "Repositories", "Platform", "platform-2.exe"), "Pylon Platform", "2.0.0.0");
+                server.Invoke<object>("ReloadRepositories");
+                server.Invoke<object>("NotifyClientsWorkAreaVersions", server.ReadConfiguration().WorkAreaBindings);
+
+                Assert.True(ServiceHost.WaitFor(() => client.Log.Contains("In DownloadFromFileServer"), 30), client.Log);
+                System.Threading.Thread.Sleep(2000);
+                Assert.True(Alive(client), client.Log);
+            }
+        }
+
+        [Fact]
+        public void FailedCloudDownloadInstallsNothing()
+        {
+            using (var host = new ServiceHost("cloud-fail", "127.0.0.1"))
+            {
+                var shop = new SetupRepository { Alias = "Shop", ProductName = "Pylon Shop", Mode = SetupRepository.ModeEnum.DownloadAndInstall, URI = Path.Combine(host.Folder, "Repositories", "Shop") };
+                host.Configuration.Repositories.Add(shop);
+                host.Configuration.WorkAreas.Add(new WorkArea { ID = "wa-shop", Alias = "ShopWA", ProductName = "Pylon Shop", Version = "1.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(host.Folder, "wa", "shop") });
+                host.Start();
+
+                // Nothing listens on port 9 of this test's own host.
+                host.Invoke<object>("ImmediateDownloadFromCloud", shop, new Dictionary<string, object> { ["DownloadUrl"] = "http://127.0.0.1:9/shop-3.exe", ["Version"] = "3.0.0.0" });
+
+                Assert.True(ServiceHost.WaitFor(() => host.Log.Contains("ERROR"), 30), host.Log);
+                System.Threading.Thread.Sleep(2000);
+                Assert.DoesNotContain(host.Ui.Calls, x => x.StartsWith("ShowLoggerMessages"));
+            }
+        }
+    }
+}
