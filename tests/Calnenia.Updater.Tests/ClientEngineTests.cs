@@ -45,7 +45,22 @@ namespace Calnenia.Updater.Tests
         static PendingInstallation Pending(string workArea, string product, Status status, bool published) =>
             new PendingInstallation { WorkAreaID = workArea, WorkAreaAlias = workArea, ProductName = product, Version = "2.0.0.0", DownloadStatus = status, Published = published };
 
-        static string PlatformVersion(ServiceHost client) => client.ReadConfiguration().WorkAreas.SingleOrDefault(x => x.ID == "cPlatform")?.Version;
+        static string PlatformVersion(ServiceHost client) => Settled(() => client.ReadConfiguration().WorkAreas.SingleOrDefault(x => x.ID == "cPlatform")?.Version);
+
+        /// <summary>
+        /// What the service's files hold; null while the service is writing them.
+        /// </summary>
+        static T Settled<T>(Func<T> read)
+        {
+            try
+            {
+                return read();
+            }
+            catch (InvalidOperationException)
+            {
+                return default(T);
+            }
+        }
 
         static bool Alive(ServiceHost host) => ServiceHost.Run($"kill -0 $(cat {Path.Combine(host.Folder, "service.lock")}) && echo alive").Contains("alive");
 
@@ -92,7 +107,7 @@ namespace Calnenia.Updater.Tests
                 var blocker = Directory.CreateDirectory(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"));
                 server.Start();
                 client.Start();
-                Assert.True(ServiceHost.WaitFor(() => client.ReadProcesses().ClientPendingInstallations.Any(x => x.DownloadStatus == Status.DownloadError), 60), client.Log);
+                Assert.True(ServiceHost.WaitFor(() => Settled(() => client.ReadProcesses().ClientPendingInstallations.Any(x => x.DownloadStatus == Status.DownloadError)), 60), client.Log);
                 blocker.Delete();
 
                 Assert.True(ServiceHost.WaitFor(() => PlatformVersion(client) == "2.0.0.0", 60), client.Log);
@@ -107,7 +122,7 @@ namespace Calnenia.Updater.Tests
             {
                 server.Start();
                 client.Start();
-                Assert.True(ServiceHost.WaitFor(() => client.ReadConfiguration().WorkAreas.Single(x => x.ID == "cPlatform").ServerConfigInfo?.ServerRepositoryAlias == "Platform", 30), client.Log);
+                Assert.True(ServiceHost.WaitFor(() => Settled(() => client.ReadConfiguration().WorkAreas.Single(x => x.ID == "cPlatform").ServerConfigInfo?.ServerRepositoryAlias) == "Platform", 30), client.Log);
 
                 // The client's user removes the work area; the server's user then publishes version 2 to it.
                 var configuration = client.ReadConfiguration();
