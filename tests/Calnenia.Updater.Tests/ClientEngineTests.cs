@@ -17,35 +17,39 @@ namespace Calnenia.Updater.Tests
     public class ClientEngineTests : IClassFixture<TwoHosts>
     {
         /// <summary>
-        /// A Client service attached to the server's hub, with the work area cPlatform of Pylon Platform 1.
+        /// A Client service attached to the server's hub, with the work area cPlatform of the
+        /// test's own product (servers of earlier tests may still reach the hub) at version 1.
         /// </summary>
-        static ServiceHost NewClient(string name)
+        static ServiceHost NewClient(string name, string product)
         {
             var client = TwoHosts.NewClient(name);
             client.Configuration.Settings.Mode = UpdaterSettings.UpdaterModeEnum.Client;
             client.Configuration.ClientConnections.Add(new ClientConnection { HubServerUrl = $"http://{TwoHosts.ServerIP}:9100", Active = true });
-            client.Configuration.WorkAreas.Add(new WorkArea { ID = "cPlatform", Alias = "cPlatform", ProductName = "Pylon Platform", Version = "1.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(client.Folder, "wa", "cPlatform") });
+            client.Configuration.WorkAreas.Add(new WorkArea { ID = "cPlatform", Alias = "cPlatform", ProductName = product, Version = "1.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(client.Folder, "wa", "cPlatform") });
             return client;
         }
 
         /// <summary>
-        /// A Server service whose repository Platform holds version 2 for its own work area at 2.
+        /// A Server service whose repository Platform of the product holds version 2 for its own work area at 2.
         /// </summary>
-        static ServiceHost NewServer(string name, bool withSetup = true)
+        static ServiceHost NewServer(string name, string product, bool withSetup = true)
         {
             var server = TwoHosts.NewServer(name);
-            var repository = new SetupRepository { Alias = "Platform", ProductName = "Pylon Platform", Mode = SetupRepository.ModeEnum.Manual, URI = Path.Combine(server.Folder, "Repositories", "Platform") };
+            var repository = new SetupRepository { Alias = "Platform", ProductName = product, Mode = SetupRepository.ModeEnum.Manual, URI = Path.Combine(server.Folder, "Repositories", "Platform") };
             server.Configuration.Repositories.Add(repository);
-            server.Configuration.WorkAreas.Add(new WorkArea { ID = "PlatformWA", Alias = "PlatformWA", ProductName = "Pylon Platform", Version = "2.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(server.Folder, "wa", "PlatformWA") });
+            server.Configuration.WorkAreas.Add(new WorkArea { ID = "PlatformWA", Alias = "PlatformWA", ProductName = product, Version = "2.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(server.Folder, "wa", "PlatformWA") });
             if (withSetup)
-                ServiceHost.BuildSetup(Path.Combine(repository.URI, "platform-2.exe"), "Pylon Platform", "2.0.0.0");
+                ServiceHost.BuildSetup(Path.Combine(repository.URI, "platform-2.exe"), product, "2.0.0.0");
             return server;
         }
 
-        static PendingInstallation Pending(string workArea, string product, Status status, bool published) =>
-            new PendingInstallation { WorkAreaID = workArea, WorkAreaAlias = workArea, ProductName = product, Version = "2.0.0.0", DownloadStatus = status, Published = published };
+        static PendingInstallation Pending(Status status, bool published) =>
+            new PendingInstallation { WorkAreaID = "cPlatform", WorkAreaAlias = "cPlatform", ProductName = "Pylon Pending", Version = "2.0.0.0", DownloadStatus = status, Published = published };
 
-        static string PlatformVersion(ServiceHost client) => Settled(() => client.ReadConfiguration().WorkAreas.SingleOrDefault(x => x.ID == "cPlatform")?.Version);
+        /// <summary>
+        /// Whether the setup of the product's version 2 ran into cPlatform (it writes installed.txt).
+        /// </summary>
+        static bool Installed(ServiceHost client, string product) => Settled(() => File.ReadAllText(Path.Combine(client.Folder, "wa", "cPlatform", "installed.txt")))?.StartsWith(product + " 2.0.0.0") == true;
 
         /// <summary>
         /// What the service's files hold; null while the service is writing them.
@@ -56,7 +60,7 @@ namespace Calnenia.Updater.Tests
             {
                 return read();
             }
-            catch (InvalidOperationException)
+            catch (Exception ex) when (ex is InvalidOperationException || ex is IOException)
             {
                 return default(T);
             }
@@ -70,9 +74,9 @@ namespace Calnenia.Updater.Tests
         static void RegistrationInstalls(string name, params PendingInstallation[] pendings)
         {
             using (var server = TwoHosts.NewServer(name + "-server"))
-            using (var client = NewClient(name + "-client"))
+            using (var client = NewClient(name + "-client", "Pylon Pending"))
             {
-                var setup = ServiceHost.BuildSetup(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"), "Pylon Platform", "2.0.0.0");
+                var setup = ServiceHost.BuildSetup(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"), "Pylon Pending", "2.0.0.0");
                 foreach (var pending in pendings)
                 {
                     pending.FileURL = pending.DownloadStatus == Status.Downloaded ? setup : null;
@@ -81,27 +85,27 @@ namespace Calnenia.Updater.Tests
                 server.Start();
                 client.Start();
 
-                Assert.True(ServiceHost.WaitFor(() => PlatformVersion(client) == "2.0.0.0", 60), client.Log);
+                Assert.True(ServiceHost.WaitFor(() => Installed(client, "Pylon Pending"), 60), client.Log);
             }
         }
 
         [Fact]
         public void ResettingDownloadStatusKeepsDownloadedInstallations()
         {
-            RegistrationInstalls("reset", Pending("cPlatform", "Pylon Platform", Status.WaitToDownload, false), Pending("cPlatform", "Pylon Platform", Status.Downloaded, true));
+            RegistrationInstalls("reset", Pending(Status.WaitToDownload, false), Pending(Status.Downloaded, true));
         }
 
         [Fact]
         public void TwoPendingCopiesOfTheNewestVersionStillInstall()
         {
-            RegistrationInstalls("copies", Pending("cPlatform", "Pylon Platform", Status.Downloaded, true), Pending("cPlatform", "Pylon Platform", Status.Downloaded, true));
+            RegistrationInstalls("copies", Pending(Status.Downloaded, true), Pending(Status.Downloaded, true));
         }
 
         [Fact]
         public void FailedDownloadIsRequestedAgain()
         {
-            using (var server = NewServer("retry-server"))
-            using (var client = NewClient("retry-client"))
+            using (var server = NewServer("retry-server", "Pylon Retry"))
+            using (var client = NewClient("retry-client", "Pylon Retry"))
             {
                 // A folder in the way of the downloaded file makes the first download fail.
                 var blocker = Directory.CreateDirectory(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"));
@@ -110,15 +114,15 @@ namespace Calnenia.Updater.Tests
                 Assert.True(ServiceHost.WaitFor(() => Settled(() => client.ReadProcesses().ClientPendingInstallations.Any(x => x.DownloadStatus == Status.DownloadError)), 60), client.Log);
                 blocker.Delete();
 
-                Assert.True(ServiceHost.WaitFor(() => PlatformVersion(client) == "2.0.0.0", 60), client.Log);
+                Assert.True(ServiceHost.WaitFor(() => Installed(client, "Pylon Retry"), 60), client.Log);
             }
         }
 
         [Fact]
         public void DownloadForAWorkAreaTheClientNoLongerHasLeavesItRunning()
         {
-            using (var server = NewServer("gone-server", false))
-            using (var client = NewClient("gone-client"))
+            using (var server = NewServer("gone-server", "Pylon Gone", false))
+            using (var client = NewClient("gone-client", "Pylon Gone"))
             {
                 server.Start();
                 client.Start();
@@ -130,9 +134,9 @@ namespace Calnenia.Updater.Tests
                 using (var writer = new StreamWriter(Path.Combine(client.Folder, "eb9eb5a1-33a8-4cc3-bd71-da4de845510e.xml")))
                     new XmlSerializer(typeof(UpdaterConfiguration)).Serialize(writer, configuration);
                 client.Invoke<object>("RefreshConfiguration");
-                ServiceHost.BuildSetup(Path.Combine(server.Folder, "Repositories", "Platform", "platform-2.exe"), "Pylon Platform", "2.0.0.0");
+                ServiceHost.BuildSetup(Path.Combine(server.Folder, "Repositories", "Platform", "platform-2.exe"), "Pylon Gone", "2.0.0.0");
                 server.Invoke<object>("ReloadRepositories");
-                server.Invoke<object>("NotifyClientsWorkAreaVersions", server.ReadConfiguration().WorkAreaBindings);
+                server.Invoke<object>("NotifyClientsWorkAreaVersions", server.ReadConfiguration().WorkAreaBindings.Where(x => x.ClientWorkAreaID == "cPlatform").ToList());
 
                 Assert.True(ServiceHost.WaitFor(() => client.Log.Contains("In DownloadFromFileServer"), 30), client.Log);
                 System.Threading.Thread.Sleep(2000);
