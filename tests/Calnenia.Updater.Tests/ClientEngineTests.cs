@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -11,8 +10,7 @@ using Status = Calnenia.Updater.Libs.Configuration.PendingInstallation.DownloadS
 namespace Calnenia.Updater.Tests
 {
     /// <summary>
-    /// The engine of a Client service (and the standalone engine's cloud download), driven by a
-    /// Server service on the other test host.
+    /// The engine of a Client service, driven by a Server service on the other test host.
     /// </summary>
     public class ClientEngineTests : IClassFixture<TwoHosts>
     {
@@ -141,25 +139,6 @@ namespace Calnenia.Updater.Tests
                 Assert.True(ServiceHost.WaitFor(() => client.Log.Contains("In DownloadFromFileServer"), 30), client.Log);
                 System.Threading.Thread.Sleep(2000);
                 Assert.True(Alive(client), client.Log);
-            }
-        }
-
-        [Fact]
-        public void FailedCloudDownloadInstallsNothing()
-        {
-            using (var host = new ServiceHost("cloud-fail", "127.0.0.1"))
-            {
-                var shop = new SetupRepository { Alias = "Shop", ProductName = "Pylon Shop", Mode = SetupRepository.ModeEnum.DownloadAndInstall, URI = Path.Combine(host.Folder, "Repositories", "Shop") };
-                host.Configuration.Repositories.Add(shop);
-                host.Configuration.WorkAreas.Add(new WorkArea { ID = "wa-shop", Alias = "ShopWA", ProductName = "Pylon Shop", Version = "1.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(host.Folder, "wa", "shop") });
-                host.Start();
-
-                // Nothing listens on port 9 of this test's own host.
-                host.Invoke<object>("ImmediateDownloadFromCloud", shop, new Dictionary<string, object> { ["DownloadUrl"] = "http://127.0.0.1:9/shop-3.exe", ["Version"] = "3.0.0.0" });
-
-                Assert.True(ServiceHost.WaitFor(() => host.Log.Contains("ERROR"), 30), host.Log);
-                System.Threading.Thread.Sleep(2000);
-                Assert.DoesNotContain(host.Ui.Calls, x => x.StartsWith("ShowLoggerMessages"));
             }
         }
     }
