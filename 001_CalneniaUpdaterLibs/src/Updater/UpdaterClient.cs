@@ -411,6 +411,8 @@ namespace Calnenia.Updater.Libs.Updater
 
                             if (!logger.HasErrors())
                             {
+                                // A Configuration message may have reloaded the configuration while the setup ran
+                                workArea = this.Configuration.WorkAreas.FirstOrDefault(x => x.ID == workArea.ID) ?? workArea;
                                 workArea.Version = installation.Version;
                             }
 
@@ -525,6 +527,10 @@ namespace Calnenia.Updater.Libs.Updater
         {
             string ownerWorkAreaIDs = downloadInfo.WorkAreaIDs.FirstOrDefault();
             WorkArea workArea = WorkAreas.FirstOrDefault(x => ownerWorkAreaIDs == x.ID);
+            if (workArea == null)
+            {
+                return false; // the work area was removed; the download stays pending
+            }
 
             SetupRepository sr = this.Configuration.Repositories.FirstOrDefault(x => x.Alias == workArea.Alias);
 
