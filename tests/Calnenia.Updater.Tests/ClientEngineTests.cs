@@ -47,22 +47,7 @@ namespace Calnenia.Updater.Tests
         /// <summary>
         /// Whether the setup of the product's version 2 ran into cPlatform (it writes installed.txt).
         /// </summary>
-        static bool Installed(ServiceHost client, string product) => Settled(() => File.ReadAllText(Path.Combine(client.Folder, "wa", "cPlatform", "installed.txt")))?.StartsWith(product + " 2.0.0.0") == true;
-
-        /// <summary>
-        /// What the service's files hold; null while the service is writing them.
-        /// </summary>
-        static T Settled<T>(Func<T> read)
-        {
-            try
-            {
-                return read();
-            }
-            catch (Exception ex) when (ex is InvalidOperationException || ex is IOException)
-            {
-                return default(T);
-            }
-        }
+        static bool Installed(ServiceHost client, string product) => File.ReadAllText(Path.Combine(client.Folder, "wa", "cPlatform", "installed.txt")).StartsWith(product + " 2.0.0.0");
 
         static bool Alive(ServiceHost host) => ServiceHost.Run($"kill -0 $(cat {Path.Combine(host.Folder, "service.lock")}) && echo alive").Contains("alive");
 
@@ -109,7 +94,7 @@ namespace Calnenia.Updater.Tests
                 var blocker = Directory.CreateDirectory(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"));
                 server.Start();
                 client.Start();
-                Assert.True(ServiceHost.WaitFor(() => Settled(() => client.ReadProcesses().ClientPendingInstallations.Any(x => x.DownloadStatus == Status.DownloadError)), 60), client.Log);
+                Assert.True(ServiceHost.WaitFor(() => client.ReadProcesses().ClientPendingInstallations.Any(x => x.DownloadStatus == Status.DownloadError), 60), client.Log);
                 blocker.Delete();
 
                 Assert.True(ServiceHost.WaitFor(() => Installed(client, "Pylon Retry"), 60), client.Log);
@@ -124,7 +109,7 @@ namespace Calnenia.Updater.Tests
             {
                 server.Start();
                 client.Start();
-                Assert.True(ServiceHost.WaitFor(() => Settled(() => client.ReadConfiguration().WorkAreas.Single(x => x.ID == "cPlatform").ServerConfigInfo?.ServerRepositoryAlias) == "Platform", 30), client.Log);
+                Assert.True(ServiceHost.WaitFor(() => client.ReadConfiguration().WorkAreas.Single(x => x.ID == "cPlatform").ServerConfigInfo?.ServerRepositoryAlias == "Platform", 30), client.Log);
 
                 // The client's user removes the work area; the server's user then publishes version 2 to it.
                 var configuration = client.ReadConfiguration();

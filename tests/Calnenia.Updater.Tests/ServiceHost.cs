@@ -121,16 +121,31 @@ namespace Calnenia.Updater.Tests
 
         #region Helpers
 
+        /// <summary>
+        /// Waits until the condition holds; a file that the service is still writing counts as not yet.
+        /// </summary>
         public static bool WaitFor(Func<bool> condition, int seconds)
         {
             var end = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
+            while (!Holds(condition))
             {
                 if (DateTime.Now > end)
                     return false;
                 Thread.Sleep(200);
             }
             return true;
+        }
+
+        static bool Holds(Func<bool> condition)
+        {
+            try
+            {
+                return condition();
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is IOException)
+            {
+                return false;
+            }
         }
 
         public static string Run(string command, string env = "")
