@@ -172,7 +172,6 @@ namespace Calnenia.Updater.Libs.InterprocessComm
             var rv = new IPCInvokeResponse();
             if (_PendingResponses.ContainsKey(id))
             {
-                rv = _PendingResponses[id];
                 _PendingResponses.TryRemove(id, out rv);
             }
             return rv;

@@ -130,7 +130,6 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             }
             IPCInvokeResponse obj = new IPCInvokeResponse();
             if (this._PendingResponses.ContainsKey(id)) {
-                obj = this._PendingResponses[id];
                 this._PendingResponses.TryRemove(id, out obj);
             }
             return obj;
