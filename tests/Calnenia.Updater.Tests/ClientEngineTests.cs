@@ -15,19 +15,6 @@ namespace Calnenia.Updater.Tests
     public class ClientEngineTests : IClassFixture<TwoHosts>
     {
         /// <summary>
-        /// A Client service attached to the server's hub, with the work area cPlatform of the
-        /// test's own product (servers of earlier tests may still reach the hub) at version 1.
-        /// </summary>
-        static ServiceHost NewClient(string name, string product)
-        {
-            var client = TwoHosts.NewClient(name);
-            client.Configuration.Settings.Mode = UpdaterSettings.UpdaterModeEnum.Client;
-            client.Configuration.ClientConnections.Add(new ClientConnection { HubServerUrl = $"http://{TwoHosts.ServerIP}:9100", Active = true });
-            client.Configuration.WorkAreas.Add(new WorkArea { ID = "cPlatform", Alias = "cPlatform", ProductName = product, Version = "1.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(client.Folder, "wa", "cPlatform") });
-            return client;
-        }
-
-        /// <summary>
         /// A Server service whose repository Platform of the product holds version 2 for its own work area at 2.
         /// </summary>
         static ServiceHost NewServer(string name, string product, bool withSetup = true)
@@ -57,7 +44,7 @@ namespace Calnenia.Updater.Tests
         static void RegistrationInstalls(string name, params PendingInstallation[] pendings)
         {
             using (var server = TwoHosts.NewServer(name + "-server"))
-            using (var client = NewClient(name + "-client", "Pylon Pending"))
+            using (var client = TwoHosts.NewAttachedClient(name + "-client", "Pylon Pending"))
             {
                 var setup = ServiceHost.BuildSetup(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"), "Pylon Pending", "2.0.0.0");
                 foreach (var pending in pendings)
@@ -88,7 +75,7 @@ namespace Calnenia.Updater.Tests
         public void FailedDownloadIsRequestedAgain()
         {
             using (var server = NewServer("retry-server", "Pylon Retry"))
-            using (var client = NewClient("retry-client", "Pylon Retry"))
+            using (var client = TwoHosts.NewAttachedClient("retry-client", "Pylon Retry"))
             {
                 // A folder in the way of the downloaded file makes the first download fail.
                 var blocker = Directory.CreateDirectory(Path.Combine(client.Folder, "Repositories", "cPlatform", "platform-2.exe"));
@@ -105,7 +92,7 @@ namespace Calnenia.Updater.Tests
         public void DownloadForAWorkAreaTheClientNoLongerHasLeavesItRunning()
         {
             using (var server = NewServer("gone-server", "Pylon Gone", false))
-            using (var client = NewClient("gone-client", "Pylon Gone"))
+            using (var client = TwoHosts.NewAttachedClient("gone-client", "Pylon Gone"))
             {
                 server.Start();
                 client.Start();

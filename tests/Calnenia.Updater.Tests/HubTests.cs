@@ -19,18 +19,6 @@ namespace Calnenia.Updater.Tests
     {
         static readonly string HubUrl = $"http://{TwoHosts.ServerIP}:9100";
 
-        /// <summary>
-        /// A client service that is attached to the server and registers on its hub at start.
-        /// </summary>
-        static ServiceHost NewAttachedClient(string name)
-        {
-            var client = TwoHosts.NewClient(name);
-            client.Configuration.WorkAreas.Add(new WorkArea { ID = client.Folder + "cPlatform", Alias = "cPlatform", ProductName = "Pylon Platform", Version = "1.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(client.Folder, "wa", "cPlatform") });
-            client.Configuration.Settings.Mode = UpdaterSettings.UpdaterModeEnum.Client;
-            client.Configuration.ClientConnections.Add(new ClientConnection { HubServerUrl = HubUrl, Active = true });
-            return client;
-        }
-
         static bool ClientRegistered(ServiceHost server) => server.Invoke<List<HubRegistration>>("GetRegistrations").Any(x => x.MachineName == "calnenia-cli");
 
         static IHubProxy Participant(HubConnection connection, string subnetKey, string machineName, ConcurrentQueue<HubMessage> received = null)
@@ -46,7 +34,7 @@ namespace Calnenia.Updater.Tests
         public void ClientsRunNoCommandThatAnotherParticipantSends()
         {
             using (var server = TwoHosts.NewServer("cmd-server"))
-            using (var client = NewAttachedClient("cmd-client"))
+            using (var client = TwoHosts.NewAttachedClient("cmd-client", "Pylon Platform"))
             {
                 server.Start();
                 client.Start();
@@ -55,7 +43,7 @@ namespace Calnenia.Updater.Tests
                 using (var connection = new HubConnection(HubUrl))
                 {
                     var proxy = Participant(connection, "", "participant");
-                    var command = new HubMessage { MessageKind = MessageKindEnum.ExecuteCommand, CommandInfo = new ExecuteCommandInfo { Command = "RefreshHubRegistration" }, InstallationInfo = new InstallationInfo { WorkAreaIDs = { client.Folder + "cPlatform" } } };
+                    var command = new HubMessage { MessageKind = MessageKindEnum.ExecuteCommand, CommandInfo = new ExecuteCommandInfo { Command = "RefreshHubRegistration" }, InstallationInfo = new InstallationInfo { WorkAreaIDs = { "cPlatform" } } };
                     proxy.Invoke("Send", command).Wait();
 
                     Assert.True(ServiceHost.WaitFor(() => client.Log.Contains("Received Message of kind \"ExecuteCommand\": ") && client.Log.Contains(" from participant"), 20), client.Log);
@@ -98,7 +86,7 @@ namespace Calnenia.Updater.Tests
         public void ClientThatSwitchesModeKeepsOneHubConnection()
         {
             using (var server = TwoHosts.NewServer("switch-server"))
-            using (var client = NewAttachedClient("switch-client"))
+            using (var client = TwoHosts.NewAttachedClient("switch-client", "Pylon Platform"))
             {
                 server.Start();
                 client.Start();

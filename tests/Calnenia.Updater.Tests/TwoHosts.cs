@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using Calnenia.Updater.Libs.Configuration;
 using Xunit;
 
 namespace Calnenia.Updater.Tests
@@ -31,6 +33,19 @@ namespace Calnenia.Updater.Tests
         }
 
         public static ServiceHost NewClient(string name) => new ServiceHost(name, ClientIP, ClientNetns, "calnenia-cli");
+
+        /// <summary>
+        /// A Client service attached to the server's hub, with the work area cPlatform of the
+        /// product at version 1.
+        /// </summary>
+        public static ServiceHost NewAttachedClient(string name, string product)
+        {
+            var client = NewClient(name);
+            client.Configuration.Settings.Mode = UpdaterSettings.UpdaterModeEnum.Client;
+            client.Configuration.ClientConnections.Add(new ClientConnection { HubServerUrl = $"http://{ServerIP}:9100", Active = true });
+            client.Configuration.WorkAreas.Add(new WorkArea { ID = "cPlatform", Alias = "cPlatform", ProductName = product, Version = "1.0.0.0", Origin = WorkArea.OriginEnum.User, URI = Path.Combine(client.Folder, "wa", "cPlatform") });
+            return client;
+        }
 
         public void Dispose()
         {
