@@ -73,7 +73,9 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             if (this._Disposed) {
                 throw new ObjectDisposedException(typeof(PipeServer).Name);
             }
-            this._CancellationTokenSource.Cancel();
+            lock (_Lock) {
+                this._CancellationTokenSource.Cancel(); // a read callback that restarts the pipe finishes first
+            }
             try {
                 if (this.ServerStream.IsConnected) {
                     this.ServerStream.Disconnect();
@@ -152,14 +154,16 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
                     this.OnMessageReceived(new MessageReceivedEventArgs(received.CallID) { Result = received });
                 });
             }
-            if (!this._CancellationToken.IsCancellationRequested && !state.ExternalCancellationToken.IsCancellationRequested) {
-                if (readBytes > 0 && state.PipeServer.IsConnected) {
-                    state.PipeServer.BeginRead(state.Buffer, 0, 255, this.ReadCallback, state);
-                    return;
+            lock (_Lock) {
+                if (!this._CancellationToken.IsCancellationRequested && !state.ExternalCancellationToken.IsCancellationRequested) {
+                    if (readBytes > 0 && state.PipeServer.IsConnected) {
+                        state.PipeServer.BeginRead(state.Buffer, 0, 255, this.ReadCallback, state);
+                        return;
+                    }
+                    state.PipeServer.Close();
+                    state.PipeServer.Dispose();
+                    this.Start();
                 }
-                state.PipeServer.Close();
-                state.PipeServer.Dispose();
-                this.Start();
             }
         }
 
