@@ -53,7 +53,7 @@ namespace Calnenia.Updater.Tests
                 client.Start();
                 Assert.NotNull(server.Pipe);
 
-                // J5, J6, J7: discovery over UDP, lookup over the server's web service, attach.
+                // Discovery over UDP, lookup over the server's web service, attach.
                 var found = client.Invoke<List<UpdaterServerAckResponse>>("SearchForServers").Single();
                 Assert.Equal(TwoHosts.ServerIP, found.IPAddress.ToString());
                 Assert.Equal(9101, found.ServicePort);
@@ -65,16 +65,16 @@ namespace Calnenia.Updater.Tests
                 Assert.Equal(UpdaterSettings.UpdaterModeEnum.Client, client.ReadConfiguration().Settings.Mode);
                 client.Invoke<object>("SwitchUpdaterMode");
 
-                // J9, J17: registration, bindings and the server's configuration on the client.
+                // Registration, bindings and the server's configuration on the client.
                 Assert.True(ServiceHost.WaitFor(() => server.Invoke<List<HubRegistration>>("GetRegistrations").Any(x => x.MachineName == "calnenia-cli"), 30), server.Log);
                 Assert.True(ServiceHost.WaitFor(() => ClientWorkArea(client, "cPlatform").ServerConfigInfo?.ServerRepositoryAlias == "Platform", 30), client.Log);
                 Assert.True(File.Exists(Path.Combine(client.Folder, "wa", "cPlatform", "Storage", "Global", "Config", "CalneniaUpdater", "dc7b0656-fafe-423a-af9a-924e2d38dfdc.cfg")));
 
-                // J14: the outdated client work area gets the server's version.
+                // The outdated client work area gets the server's version.
                 Assert.True(ServiceHost.WaitFor(() => ClientWorkArea(client, "cWms").Version == "3.0.0.0", 60), client.Log);
                 Assert.Contains("Pylon WMS 3.0.0.0", File.ReadAllText(Path.Combine(client.Folder, "wa", "cWms", "installed.txt")));
 
-                // J10, J11: publishing by hand sends the file to the client's repository over FTP.
+                // Publishing by hand sends the file to the client's repository over FTP.
                 var setup = ServiceHost.BuildSetup(Path.Combine(server.Folder, "upload", "platform-2.exe"), "Pylon Platform", "2.0.0.0");
                 var upload = server.Invoke<MessageLogger>("UploadVersionToRepository", new[] { setup }, platform);
                 Assert.False(upload.HasErrors(), upload + server.Log);
@@ -83,14 +83,14 @@ namespace Calnenia.Updater.Tests
                 Assert.Equal(File.ReadAllBytes(setup), File.ReadAllBytes(downloaded));
                 Assert.Equal("1.0.0.0", ClientWorkArea(client, "cPlatform").Version);
 
-                // J13, J12: installing on the server installs on the client too.
+                // Installing on the server installs on the client too.
                 server.Invoke<object>("InstallProductManually", platform, null, null);
                 Assert.True(ServiceHost.WaitFor(() => ClientWorkArea(client, "cPlatform").Version == "2.0.0.0", 60), client.Log);
                 Assert.Contains("Pylon Platform 2.0.0.0", File.ReadAllText(Path.Combine(server.Folder, "wa", "PlatformWA", "installed.txt")));
                 Assert.Contains("Pylon Platform 2.0.0.0", File.ReadAllText(Path.Combine(client.Folder, "wa", "cPlatform", "installed.txt")));
                 Assert.Contains(client.Ui.Calls, x => x == "NotifyBeginInstall cPlatform");
 
-                // J12 for a custom archive.
+                // The same for a custom archive.
                 Directory.CreateDirectory(Path.Combine(server.Folder, "zip"));
                 File.WriteAllText(Path.Combine(server.Folder, "zip", "run.cmd"), "v2");
                 var archive = Path.Combine(server.Folder, "upload", "Scripts_v2.zip");
@@ -102,7 +102,7 @@ namespace Calnenia.Updater.Tests
                 Assert.Equal("v2", File.ReadAllText(Path.Combine(server.Folder, "wa", "ScriptsWA", "run.cmd")));
                 Assert.True(ServiceHost.WaitFor(() => ClientWorkArea(client, "cScripts").Version == "2", 30), client.Log);
 
-                // J9: the server sees the client go offline.
+                // The server sees the client go offline.
                 client.Stop();
                 Assert.True(ServiceHost.WaitFor(() => server.Ui.Calls.Contains("RefreshRegistrationStatus calnenia-cli False"), 60), server.Log);
             }
