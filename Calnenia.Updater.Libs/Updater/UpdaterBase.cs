@@ -509,8 +509,8 @@ namespace Calnenia.Updater.Libs.Updater
 
         protected virtual void OnInstallProgressReport(ProgressChangedEventArgs e)
         {
-            var dic = e.UserState as Dictionary<string, object>;
-            _CommComponent?.InvokeClientMethod(nameof(ICommunicationService.ReportInstallationProgress), e.ProgressPercentage, Convert.ToString(dic?["ProductName"]), Convert.ToString(dic?["WorkAreaURI"]));
+            var progressInfo = e.UserState as Dictionary<string, object>;
+            _CommComponent?.InvokeClientMethod(nameof(ICommunicationService.ReportInstallationProgress), e.ProgressPercentage, Convert.ToString(progressInfo?["ProductName"]), Convert.ToString(progressInfo?["WorkAreaURI"]));
         }
 
         protected virtual void OnInstallationCompleted(RunWorkerCompletedEventArgs e)

@@ -36,7 +36,6 @@ namespace Calnenia.Updater.Libs.Updater
             base.Start();
 
 
-            MessageLogger logger = new MessageLogger();
             ConnectToHubServer();
 
             Thread.Sleep(2000);
@@ -60,20 +59,20 @@ namespace Calnenia.Updater.Libs.Updater
 
         private void ConnectToHubServer()
         {
-            Thread t = new Thread(new ParameterizedThreadStart((args) =>
+            Thread t = new Thread((args) =>
             {
 
-                MessageLogger loggerParent = new MessageLogger();
+                MessageLogger logger = new MessageLogger();
 
-                bool conected = poHubServer.Instance.Connect(Configuration.GetActiveConnection()?.HubServerUrl);
-                if (!conected)
+                bool connected = poHubServer.Instance.Connect(Configuration.GetActiveConnection()?.HubServerUrl);
+                if (!connected)
                 {
-                    loggerParent.AddError(Resources.sCouldNotConnectServer);
+                    logger.AddError(Resources.sCouldNotConnectServer);
                     Logger.Error(Resources.sCouldNotConnectServer);
-                    _CommComponent?.InvokeClientMethod("NotifyConnectionStatus", conected, loggerParent);
-                    conected = poHubServer.Instance.Connect(Configuration.GetActiveConnection()?.HubServerUrl);
+                    _CommComponent?.InvokeClientMethod("NotifyConnectionStatus", connected, logger);
+                    poHubServer.Instance.Connect(Configuration.GetActiveConnection()?.HubServerUrl);
                 }                
-            }));
+            });
 
             t.Start();
             
@@ -176,28 +175,28 @@ namespace Calnenia.Updater.Libs.Updater
                 if (pis.Count == 0)
                 {
                     //if there's no pending installations that has the work area and version specified, we have to create one
-                    foreach(string waID in installationInfo.WorkAreaIDs)
+                    foreach(string workAreaID in installationInfo.WorkAreaIDs)
                     {
-                        string wAlias = Configuration.WorkAreas.FirstOrDefault(x => x.ID == waID)?.Alias;
+                        string workAreaAlias = Configuration.WorkAreas.FirstOrDefault(x => x.ID == workAreaID)?.Alias;
 
-                        var fileVersionInfoPath = Applications.SetupRepository.GetFileNameByVersion(wAlias, installationInfo.Version, installationInfo.ProductName, installationInfo.ProductClassification);
+                        var setupFilePath = SetupRepository.GetFileNameByVersion(workAreaAlias, installationInfo.Version, installationInfo.ProductName, installationInfo.ProductClassification);
 
-                        PendingInstallation concrete = new PendingInstallation
+                        PendingInstallation newInstallation = new PendingInstallation
                         {
-                            WorkAreaID = waID,
+                            WorkAreaID = workAreaID,
                             Published = true,
-                            WorkAreaAlias = wAlias,
+                            WorkAreaAlias = workAreaAlias,
                             ProductName = installationInfo.ProductName,
                             Version = installationInfo.Version,
                             ProductClassification = installationInfo.ProductClassification,
-                            FileURL = fileVersionInfoPath,
-                            DownloadStatus = !string.IsNullOrEmpty(fileVersionInfoPath) ? PendingInstallation.DownloadStatusEnum.Downloaded : PendingInstallation.DownloadStatusEnum.NotDownloaded
+                            FileURL = setupFilePath,
+                            DownloadStatus = !string.IsNullOrEmpty(setupFilePath) ? PendingInstallation.DownloadStatusEnum.Downloaded : PendingInstallation.DownloadStatusEnum.NotDownloaded
                         };
                         lock (_Lock)
                         {
-                            ProcessesConfig.ClientPendingInstallations.Add(concrete);
+                            ProcessesConfig.ClientPendingInstallations.Add(newInstallation);
                         }
-                        pis.Add(concrete);
+                        pis.Add(newInstallation);
                     }
                 }
 
@@ -254,9 +253,8 @@ namespace Calnenia.Updater.Libs.Updater
                 // group by work area
                 foreach (var group in ProcessesConfig.ClientPendingInstallations.GroupBy(x => x.WorkAreaID).ToList())
                 {
-                    var pendsList = group.Select(x => x).ToList();
                     // find the highest version published
-                    var maxPublished = pendsList.Where(x => x.Published).Select(x => Helper.ParseVersion(x.Version)).Max();
+                    var maxPublished = group.Where(x => x.Published).Select(x => Helper.ParseVersion(x.Version)).Max();
 
                     // remove lower versions pending
                     ProcessesConfig.ClientPendingInstallations.RemoveAll(x => x.WorkAreaID == group.Key && Helper.ParseVersion(x.Version).CompareTo(maxPublished) <0);
@@ -269,10 +267,7 @@ namespace Calnenia.Updater.Libs.Updater
         {
             MessageLogger logger = new MessageLogger();
             int progress = 0;
-            int pCount = this._PendingInstallations.Count;
             
-            int last = 0;
-            int id = 0;
             if (_Worker.CancellationPending)
             {
                 e.Cancel = true;
@@ -281,8 +276,6 @@ namespace Calnenia.Updater.Libs.Updater
             {
                 try
                 {
-                    id = _PendingInstallations.Count;
-
                     if (_Worker.CancellationPending)
                     {                        
                         e.Cancel = true;
@@ -352,7 +345,6 @@ namespace Calnenia.Updater.Libs.Updater
                             ["ProductName"] = installation.ProductName,
                             ["WorkAreaURI"] = workArea.URI
                         });
-                        last++;
                             
                         if ((installation.ProductClassification == ProductClassificationEnum.Custom || installation.ProductClassification == ProductClassificationEnum.Product))
                         {
@@ -364,12 +356,12 @@ namespace Calnenia.Updater.Libs.Updater
                             if (installation.ProductClassification == ProductClassificationEnum.Custom )
                             {
 
-                                SetupRepository sr = this.Configuration.Repositories.FirstOrDefault(x => x.Alias == workArea.Alias);
+                                SetupRepository repository = this.Configuration.Repositories.FirstOrDefault(x => x.Alias == workArea.Alias);
 
-                                var basepath = GetBaseInstallationPath(workArea.URI, "Apps");
-                                WorkArea originalWa = this.Configuration.WorkAreas.FirstOrDefault(x => x.ProductName == sr.ProductName && !x.IsCustom && String.Compare(NormalizePath(new DirectoryInfo(x.URI).FullName), NormalizePath(new DirectoryInfo(basepath).FullName), StringComparison.OrdinalIgnoreCase) == 0);
+                                var basePath = GetBaseInstallationPath(workArea.URI, "Apps");
+                                WorkArea originalWa = this.Configuration.WorkAreas.FirstOrDefault(x => x.ProductName == repository.ProductName && !x.IsCustom && String.Compare(NormalizePath(new DirectoryInfo(x.URI).FullName), NormalizePath(new DirectoryInfo(basePath).FullName), StringComparison.OrdinalIgnoreCase) == 0);
 
-                                BeforeRunCustomInstallation(sr, originalWa);
+                                BeforeRunCustomInstallation(repository, originalWa);
 
                                 progress += 30;
 
@@ -391,13 +383,12 @@ namespace Calnenia.Updater.Libs.Updater
                                     ["ProductName"] = installation.ProductName,
                                     ["WorkAreaURI"] = workArea.URI
                                 });
-                                AfterRunCustomInstallation(sr, originalWa);
+                                AfterRunCustomInstallation(repository, originalWa);
 
                             }
                             else
                             {
-                                var result = RunSilentSetup(installation.FileURL, workArea.URI);
-                                logger.Merge(result);
+                                logger.Merge(RunSilentSetup(installation.FileURL, workArea.URI));
 
                                 FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(installation.FileURL);
                                 string fileVersion = Helper.ParseVersion(fvi.ProductVersion).ToString();
@@ -472,10 +463,10 @@ namespace Calnenia.Updater.Libs.Updater
 
         protected override void OnInstallProgressReport(ProgressChangedEventArgs e)
         {
-            Dictionary<string, object> dic = e.UserState as Dictionary<string, object>;
+            Dictionary<string, object> progressInfo = e.UserState as Dictionary<string, object>;
 
-            string productName = Convert.ToString(dic["ProductName"]);
-            string uri = Convert.ToString(dic["WorkAreaURI"]);
+            string productName = Convert.ToString(progressInfo["ProductName"]);
+            string uri = Convert.ToString(progressInfo["WorkAreaURI"]);
             _CommComponent.InvokeClientMethod("ReportInstallationProgress", e.ProgressPercentage, productName, uri);
         }
 
@@ -525,16 +516,16 @@ namespace Calnenia.Updater.Libs.Updater
 
         public override bool CheckDownloadFromFileServer(DownloadInfo downloadInfo, bool addPending = false)
         {
-            string ownerWorkAreaIDs = downloadInfo.WorkAreaIDs.FirstOrDefault();
-            WorkArea workArea = WorkAreas.FirstOrDefault(x => ownerWorkAreaIDs == x.ID);
+            string ownerWorkAreaID = downloadInfo.WorkAreaIDs.FirstOrDefault();
+            WorkArea workArea = WorkAreas.FirstOrDefault(x => ownerWorkAreaID == x.ID);
             if (workArea == null)
             {
                 return false; // the work area was removed; the download stays pending
             }
 
-            SetupRepository sr = this.Configuration.Repositories.FirstOrDefault(x => x.Alias == workArea.Alias);
+            SetupRepository repository = this.Configuration.Repositories.FirstOrDefault(x => x.Alias == workArea.Alias);
 
-            if (FtpClientWorking != 1 && (sr.TimeSettings.ImmediateUpdate || ((sr.TimeSettings.StartTime != null && DateTime.Now.TimeOfDay >= sr.TimeSettings.StartTime.Value.TimeOfDay) && (sr.TimeSettings.EndTime != null && DateTime.Now.TimeOfDay <= sr.TimeSettings.EndTime.Value.TimeOfDay))))
+            if (FtpClientWorking != 1 && (repository.TimeSettings.ImmediateUpdate || ((repository.TimeSettings.StartTime != null && DateTime.Now.TimeOfDay >= repository.TimeSettings.StartTime.Value.TimeOfDay) && (repository.TimeSettings.EndTime != null && DateTime.Now.TimeOfDay <= repository.TimeSettings.EndTime.Value.TimeOfDay))))
             {
                 DownloadFromFileServer(downloadInfo);
                 return true;
@@ -612,7 +603,7 @@ namespace Calnenia.Updater.Libs.Updater
                 return;
             }
 
-            Thread t = new Thread(new ParameterizedThreadStart((args) =>
+            Thread t = new Thread((args) =>
             {
                 FTPConnectionInfo connectionInfo = downloadInfo.ConnectionInfo;
                 List<string> ownerWorkAreaIDs = downloadInfo.WorkAreaIDs;
@@ -696,7 +687,7 @@ namespace Calnenia.Updater.Libs.Updater
 
                         Logger.Info("BEFORE OPEN FILE STREAM");
                         Exception ftpEx = null;
-                        bool notify = false;
+                        bool beginNotified = false;
                         for (int retries = 1; retries <= 15; retries++)
                         {
                             using (FileStream fileStream = new FileStream(fileURL, FileMode.Create, FileAccess.ReadWrite))
@@ -714,21 +705,21 @@ namespace Calnenia.Updater.Libs.Updater
                                 {                                    
                                     Logger.Info($"Retry {retries}: DOWNLOAD FROM {connectionInfo.DownloadUrl}");
                                     
-                                    ftpClient.LegacyLogger = (FtpTraceLevel, s) =>
+                                    ftpClient.LegacyLogger = (level, message) =>
                                     {
-                                        File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ftplog.txt"), $"{FtpTraceLevel} | {s}\r\n");
+                                        File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ftplog.txt"), $"{level} | {message}\r\n");
                                     };
-                                    ftpClient.DownloadStream(fileStream, connectionInfo.DownloadUrl, 0, (pr) =>
+                                    ftpClient.DownloadStream(fileStream, connectionInfo.DownloadUrl, 0, (ftpProgress) =>
                                     {
-                                        if (!notify)
+                                        if (!beginNotified)
                                         {
-                                            notify = true;
+                                            beginNotified = true;
                                             _CommComponent.InvokeClientMethod("NotifyBeginDownload", installation.WorkAreaAlias, installation.ProductName);                                            
                                         }
 
-                                        if (Convert.ToInt32(pr.Progress) != lastReported)
+                                        if (Convert.ToInt32(ftpProgress.Progress) != lastReported)
                                         {
-                                            lastReported = Convert.ToInt32(pr.Progress);
+                                            lastReported = Convert.ToInt32(ftpProgress.Progress);
                                             _CommComponent.InvokeClientMethod("ReportDownloadProgress", lastReported, downloadInfo.ProductName);
                                         }
                                     });
@@ -779,7 +770,7 @@ namespace Calnenia.Updater.Libs.Updater
                 Thread.Sleep(200);
                 RunPendingInstallations();
 
-            }));
+            });
 
             t.Start();
 
@@ -794,21 +785,21 @@ namespace Calnenia.Updater.Libs.Updater
                 ConfigurationInfo newRepConfig = serverConfigInfos.FirstOrDefault(k => k.WorkAreaID == workArea.ID);
                 if (newRepConfig != null)
                 {
-                    ConfigurationInfo rep = workArea.ServerConfigInfo;
+                    ConfigurationInfo configInfo = workArea.ServerConfigInfo;
 
-                    if (rep == null)
+                    if (configInfo == null)
                     {
-                        rep = new ConfigurationInfo 
+                        configInfo = new ConfigurationInfo 
                         { 
                             WorkAreaID = newRepConfig.WorkAreaID, 
                             WorkAreaAlias = newRepConfig.WorkAreaAlias 
                         };
-                        workArea.ServerConfigInfo = rep;
+                        workArea.ServerConfigInfo = configInfo;
                     }
 
-                    rep.ServerRepositoryAlias = newRepConfig?.ServerRepositoryAlias;
-                    rep.RepTimeSettings = newRepConfig?.RepTimeSettings?.ShallowCopy();
-                    isControlled[workArea] = !string.IsNullOrEmpty(rep.ServerRepositoryAlias);
+                    configInfo.ServerRepositoryAlias = newRepConfig?.ServerRepositoryAlias;
+                    configInfo.RepTimeSettings = newRepConfig?.RepTimeSettings?.ShallowCopy();
+                    isControlled[workArea] = !string.IsNullOrEmpty(configInfo.ServerRepositoryAlias);
                 }
             }
 

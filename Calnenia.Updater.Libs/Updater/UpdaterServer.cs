@@ -80,24 +80,24 @@ namespace Calnenia.Updater.Libs.Updater
             (
                 (args) =>
                 {
-                    var curLogger = new MessageLogger();
-                    var result = poHubServer.Instance.Connect(HubServerSetup.GetHubServerUrl(false), true);
+                    var logger = new MessageLogger();
+                    var connected = poHubServer.Instance.Connect(HubServerSetup.GetHubServerUrl(false), true);
                     // After a failed attempt the status is reported once, then exactly one more
                     // attempt is made. Its outcome is not reported.
-                    if (!result)
+                    if (!connected)
                     {
-                        curLogger.AddError(Resources.sCouldNotConnectServer);
-                        _CommComponent?.InvokeClientMethod("NotifyConnectionStatus", result, curLogger);
-                        result = poHubServer.Instance.Connect(HubServerSetup.GetHubServerUrl(false), true);
+                        logger.AddError(Resources.sCouldNotConnectServer);
+                        _CommComponent?.InvokeClientMethod("NotifyConnectionStatus", connected, logger);
+                        poHubServer.Instance.Connect(HubServerSetup.GetHubServerUrl(false), true);
                     }
                 }
             );
             t.Start();
         }
 
-        protected override void OnReceiveBroadcast(UdpClient client, IPEndPoint sender, UpdaterAckMessage message)
+        protected override void OnReceiveBroadcast(UdpClient client, IPEndPoint endPoint, UpdaterAckMessage message)
         {
-            base.OnReceiveBroadcast(client, sender, message);
+            base.OnReceiveBroadcast(client, endPoint, message);
 
             // Only client broadcasts are answered. The reply is flagged IsServer, so servers never
             // answer each other's replies.
@@ -106,7 +106,7 @@ namespace Calnenia.Updater.Libs.Updater
                 // The reply goes out through the listening socket, so it comes from the UDP port. It
                 // carries the service port so the client can reach the web service.
                 var reply = Helper.Serialize(new UpdaterAckMessage { IsServer = true, ServicePort = Settings.ServicePort.GetValueOrDefault() });
-                client.Send(reply, reply.Length, sender);
+                client.Send(reply, reply.Length, endPoint);
             }
         }
 
@@ -134,7 +134,7 @@ namespace Calnenia.Updater.Libs.Updater
                 // Enables JSONP callbacks for cross-domain script callers.
                 webHttp.CrossDomainScriptAccessEnabled = true;
 
-                ServiceEndpoint ep = _Host.AddServiceEndpoint(typeof(IUpdaterService), webHttp, uri);
+                ServiceEndpoint endpoint = _Host.AddServiceEndpoint(typeof(IUpdaterService), webHttp, uri);
                 WebHttpBehavior webHttpBehaviour = new WebHttpBehavior();
                 webHttpBehaviour.DefaultOutgoingResponseFormat = WebMessageFormat.Json;
                 webHttpBehaviour.DefaultOutgoingRequestFormat = WebMessageFormat.Json;
@@ -143,7 +143,7 @@ namespace Calnenia.Updater.Libs.Updater
                 webHttpBehaviour.DefaultBodyStyle = WebMessageBodyStyle.WrappedRequest;
                 webHttpBehaviour.FaultExceptionEnabled = true;
                 webHttpBehaviour.HelpEnabled = true;
-                ep.Behaviors.Add(webHttpBehaviour);
+                endpoint.Behaviors.Add(webHttpBehaviour);
 
                 var throttlingBehavior = new ServiceThrottlingBehavior
                 {
@@ -395,12 +395,12 @@ namespace Calnenia.Updater.Libs.Updater
                 if (registration != null)
                 {
                     var clientWorkAreas = new WorkAreasCollection(registration.ClientWorkAreas.Where(x => clientWaIDs.Contains(x.ID)).ToList());
-                    var installationInfos = CheckRemoteWAProductVersions(group.Key, clientWorkAreas);
-                    if (installationInfos.Count > 0)
+                    var messages = CheckRemoteWAProductVersions(group.Key, clientWorkAreas);
+                    if (messages.Count > 0)
                     {
-                        foreach (var installationInfo in installationInfos)
+                        foreach (var message in messages)
                         {
-                            poHubServer.Instance.Send(installationInfo);
+                            poHubServer.Instance.Send(message);
                             // Spaces consecutive sends 200 ms apart.
                             Thread.Sleep(200); //wait 0.2 secs to send next request
                         }
@@ -411,7 +411,7 @@ namespace Calnenia.Updater.Libs.Updater
 
         public List<HubMessage> CheckRemoteWAProductVersions(string machineName, WorkAreasCollection workAreas)
         {
-            var versionInfos = new List<HubMessage>();
+            var messages = new List<HubMessage>();
             foreach (var workArea in workAreas)
             {
                 // Resolves client binding, then repository, then the server binding for that
@@ -438,12 +438,12 @@ namespace Calnenia.Updater.Libs.Updater
 
                     if (message.DownloadInfo != null)
                     {
-                        versionInfos.Add(message);
+                        messages.Add(message);
                     }
                 }
             }
 
-            return versionInfos;
+            return messages;
         }
 
         public void SendDownloadInfo(InstallationInfo installationInfo)

@@ -25,8 +25,8 @@ namespace Calnenia.Updater.Libs.Updater
             {
                 _SearchTimer = new Timer(SearchForServers, null, 500, Timeout.Infinite);
             }
-            var selfWidArea = Configuration.WorkAreas.FirstOrDefault(x=>x.Origin== WorkArea.OriginEnum.Self);
-            TryBindWorkAreas(this.Configuration.WorkAreas,Environment.MachineName, selfWidArea?.Version, true);
+            var selfWorkArea = Configuration.WorkAreas.FirstOrDefault(x=>x.Origin== WorkArea.OriginEnum.Self);
+            TryBindWorkAreas(this.Configuration.WorkAreas,Environment.MachineName, selfWorkArea?.Version, true);
         }
 
         public override void Stop()
@@ -50,12 +50,11 @@ namespace Calnenia.Updater.Libs.Updater
 
         public override void HandleNewVersion(SetupRepository repository, Dictionary<string, object> namedArgs)
         {
-            var mode = repository.Mode;
-            switch (mode)
+            switch (repository.Mode)
             {
                 case SetupRepository.ModeEnum.Manual:
-                    Dictionary<string, string> reasons = null;
-                    GetProductManually(repository, namedArgs,out reasons);
+                    Dictionary<string, string> updates;
+                    GetProductManually(repository, namedArgs,out updates);
                     break;
                 case SetupRepository.ModeEnum.DownloadAndInstall:
                     DownloadFromCloud(repository, Convert.ToString(namedArgs["DownloadUrl"]), Convert.ToString(namedArgs["Version"]), false);
@@ -80,7 +79,6 @@ namespace Calnenia.Updater.Libs.Updater
                 return;
             }
             var tuple = e.UserState as Tuple<string, SetupRepository>;
-            var filePath = tuple.Item1;
             var repository = tuple.Item2;
             HandleDownloadedVersion(repository);
         }
@@ -98,8 +96,8 @@ namespace Calnenia.Updater.Libs.Updater
         public override void RefreshConfiguration()
         {
             base.RefreshConfiguration();
-            var selfWidArea = Configuration.WorkAreas.FirstOrDefault(x => x.Origin == WorkArea.OriginEnum.Self);
-            TryBindWorkAreas(this.Configuration.WorkAreas, Environment.MachineName, selfWidArea?.Version, true);
+            var selfWorkArea = Configuration.WorkAreas.FirstOrDefault(x => x.Origin == WorkArea.OriginEnum.Self);
+            TryBindWorkAreas(this.Configuration.WorkAreas, Environment.MachineName, selfWorkArea?.Version, true);
         }
         #endregion
     }
