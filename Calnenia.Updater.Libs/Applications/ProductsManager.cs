@@ -109,7 +109,7 @@ namespace Calnenia.Updater.Libs.Applications
             get
             {
                 return _Products
-                    .Where(X => X.UpdaterControl)
+                    .Where(x => x.UpdaterControl)
                     .Select(x => x.Name).ToList();
             }
         }
@@ -185,10 +185,9 @@ namespace Calnenia.Updater.Libs.Applications
                         {
                             //This is temporary to support previous version
                             var ser = new XmlSerializer(typeof(ProductControl));
-                            ProductControl graph = null;
                             using (var reader = new StreamReader(filename))
                             {
-                                graph = (ProductControl)ser.Deserialize(reader);
+                                var graph = (ProductControl)ser.Deserialize(reader);
                                 return new ProductConfig() { ControlFlag = graph.ControlFlag };
                             }
                         }
@@ -239,37 +238,35 @@ namespace Calnenia.Updater.Libs.Applications
             return Path.Combine(uri, CONTROLFLAG_FILENAME + ".cfg");
         }
 
-        static bool KillProcess(string sname, string descr, bool checkWindowHandle)
+        static bool KillProcess(string exeName, string description, bool checkWindowHandle)
         {
-            bool bFlag = false;
+            bool found = false;
 
             Console.WriteLine();
-            Console.WriteLine(descr + ",   CHECKING");
+            Console.WriteLine(description + ",   CHECKING");
             System.Threading.Thread.Sleep(200);
             try
             {
-                string temp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sname);
-
-                Process[] p1 = Process.GetProcessesByName(sname.Substring(0, (sname.Length - ".exe".Length)));
+                Process[] processes = Process.GetProcessesByName(exeName.Substring(0, (exeName.Length - ".exe".Length)));
 
                 if (checkWindowHandle)
                 {
-                    p1 = p1.Where(p => p.MainWindowHandle != IntPtr.Zero).ToArray();
+                    processes = processes.Where(p => p.MainWindowHandle != IntPtr.Zero).ToArray();
                 }
 
-                int numb = 0;
+                int count = 0;
 
-                foreach (Process p2 in p1)
+                foreach (Process process in processes)
                 {
                     try
                     {
                         try
                         {
-                            bFlag = true;
-                            numb++;
-                            Console.WriteLine(descr + "(" + numb.ToString() + "),   RUNNING");
-                            p2.Kill();
-                            Console.WriteLine(descr + "(" + numb.ToString() + "),   KILLED");
+                            found = true;
+                            count++;
+                            Console.WriteLine(description + "(" + count.ToString() + "),   RUNNING");
+                            process.Kill();
+                            Console.WriteLine(description + "(" + count.ToString() + "),   KILLED");
                             System.Threading.Thread.Sleep(200);
                         }
                         catch (Exception ex)
@@ -288,16 +285,16 @@ namespace Calnenia.Updater.Libs.Applications
                 Console.WriteLine(ex.Message);
             }
 
-            if (!bFlag)
+            if (!found)
             {
-                Console.WriteLine(descr + ",   NOT RUNNING");
+                Console.WriteLine(description + ",   NOT RUNNING");
             }
             else
             {
                 Console.WriteLine();
             }
 
-            return bFlag;
+            return found;
         }
 
         #endregion

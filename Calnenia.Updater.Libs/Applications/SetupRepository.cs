@@ -67,8 +67,7 @@ namespace Calnenia.Updater.Libs.Applications
         {
             if (classification == ProductClassificationEnum.Custom)
             {
-                var result = Path.Combine(UpdaterConfigFactory.Instance.RepositoryRootPath, repositoryAlias, repositoryAlias.Replace(' ', '_') + "_v" + version + ".zip");
-                return result;
+                return Path.Combine(UpdaterConfigFactory.Instance.RepositoryRootPath, repositoryAlias, repositoryAlias.Replace(' ', '_') + "_v" + version + ".zip");
             }
             else
             {

@@ -23,7 +23,7 @@ namespace Calnenia.Updater.Libs.Classes
         {
             this._Listener = new UdpClient(port ?? LISTEN_PORT);
 
-            IPEndPoint groupEP = new IPEndPoint(IPAddress.Any, port ?? LISTEN_PORT);
+            IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, port ?? LISTEN_PORT);
 
             this._Worker = new Thread(() =>
             {
@@ -35,11 +35,11 @@ namespace Calnenia.Updater.Libs.Classes
 
                         try
                         {
-                            object deserializedObject = Helper.Deserialize(this._Listener.Receive(ref groupEP));
+                            object deserializedObject = Helper.Deserialize(this._Listener.Receive(ref remoteEndPoint));
 
                             if (deserializedObject is UpdaterAckMessage)
                             {
-                                onReceiveCallback(this._Listener, groupEP, (deserializedObject as UpdaterAckMessage));
+                                onReceiveCallback(this._Listener, remoteEndPoint, (deserializedObject as UpdaterAckMessage));
                             }
                         }
                         catch (Exception ex)

@@ -28,25 +28,25 @@ namespace Calnenia.Updater.Libs.Classes
                 {
                     try
                     {
-                        using (UdpClient listener = new UdpClient(new IPEndPoint(hostAddress, 0)))
+                        using (UdpClient client = new UdpClient(new IPEndPoint(hostAddress, 0)))
                         {
-                            listener.EnableBroadcast = true;
-                            listener.Client.SendTimeout = 2000;
-                            listener.Client.ReceiveTimeout = 3000;
+                            client.EnableBroadcast = true;
+                            client.Client.SendTimeout = 2000;
+                            client.Client.ReceiveTimeout = 3000;
 
                             byte[] buffer = Helper.Serialize(message);
-                            IPEndPoint ep = new IPEndPoint(Helper.GetDefaultClientBroadcastAddress(hostAddress), UDPListener.LISTEN_PORT);
+                            IPEndPoint broadcastEndPoint = new IPEndPoint(Helper.GetDefaultClientBroadcastAddress(hostAddress), UDPListener.LISTEN_PORT);
 
-                            listener.Send(buffer, buffer.Length, ep);
+                            client.Send(buffer, buffer.Length, broadcastEndPoint);
                             DateTime startTime = DateTime.Now;
 
                             while (DateTime.Now - startTime < TimeSpan.FromSeconds(3.0))
                             {
-                                IPEndPoint destendPoint = null;
+                                IPEndPoint responderEndPoint = null;
                                 byte[] data;
                                 try
                                 {
-                                    data = listener.Receive(ref destendPoint);
+                                    data = client.Receive(ref responderEndPoint);
                                 }
                                 catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut)
                                 {
@@ -54,14 +54,14 @@ namespace Calnenia.Updater.Libs.Classes
                                 }
                                 object response = Helper.Deserialize(data);
 
-                                result.Add(new UpdaterServerAckResponse(destendPoint)
+                                result.Add(new UpdaterServerAckResponse(responderEndPoint)
                                 {
                                     MachineName = (response as UpdaterAckMessage).MachineName,
                                     ServicePort = (response as UpdaterAckMessage).ServicePort
                                 });
                             }
 
-                            listener.Close();
+                            client.Close();
                         }
                     }
                     catch (Exception ex)
@@ -79,16 +79,16 @@ namespace Calnenia.Updater.Libs.Classes
         {
             try
             {
-                using (Socket newsock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
                     if (localEndPoint != null)
-                        newsock.Bind(localEndPoint);
+                        socket.Bind(localEndPoint);
 
                     byte[] data = Helper.Serialize(message);
 
                     if (message != null)
                     {
-                        newsock.SendTo(data, remoteEndPoint);
+                        socket.SendTo(data, remoteEndPoint);
                         Console.WriteLine("Message sent to the broadcast address");
                     }
                 }

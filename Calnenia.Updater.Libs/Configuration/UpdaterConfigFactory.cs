@@ -73,7 +73,6 @@ namespace Calnenia.Updater.Libs.Configuration {
                     if (File.Exists(serializedFile)) {
                         XmlSerializer serializer = new XmlSerializer(typeof(UpdaterConfiguration));
                         Boolean save = false;
-                        config = null;
                         using (StreamReader reader = new StreamReader(serializedFile)) {
                             config = (UpdaterConfiguration)serializer.Deserialize(reader);
                             save = config.LoadSubSystems();
@@ -100,7 +99,6 @@ namespace Calnenia.Updater.Libs.Configuration {
 
                     if (File.Exists(serializedFile)) {
                         XmlSerializer serializer = new XmlSerializer(typeof(ProcessesConfiguration));
-                        config = null;
                         using (StreamReader reader = new StreamReader(serializedFile)) {
                             config = (ProcessesConfiguration)serializer.Deserialize(reader);
                         }

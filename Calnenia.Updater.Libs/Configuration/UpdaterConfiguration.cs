@@ -73,17 +73,17 @@ namespace Calnenia.Updater.Libs.Configuration
 
             List<Tuple<string, string, string>> result = new List<Tuple<string, string, string>>();
 
-            foreach (var f in files)
+            foreach (var productFiles in files)
             {
-                List<Version> versions = f.Select(x => x.Item2).ToList();
+                List<Version> versions = productFiles.Select(x => x.Item2).ToList();
                 versions.Sort();
 
                 var lastVersion = versions.LastOrDefault().ToString();
 
                 // If two files have the same top version, the first one found wins.
-                var filePath = f.Select(x => x).FirstOrDefault(x => x.Item2.ToString() == lastVersion)?.Item3;
+                var filePath = productFiles.FirstOrDefault(x => x.Item2.ToString() == lastVersion)?.Item3;
 
-                result.Add(new Tuple<string, string, string>(f.Key, lastVersion, filePath));
+                result.Add(new Tuple<string, string, string>(productFiles.Key, lastVersion, filePath));
             }
 
             return result;
@@ -166,14 +166,14 @@ namespace Calnenia.Updater.Libs.Configuration
             }
             else
             {
-                var lteVersion = GetLastProdVersions(new DirectoryInfo(repository.URI).FullName).FirstOrDefault();
+                var latestVersion = GetLastProdVersions(new DirectoryInfo(repository.URI).FullName).FirstOrDefault();
 
-                if (lteVersion != null && repository.Classification == ProductClassificationEnum.Product && !String.IsNullOrEmpty(lteVersion.Item1))
-                    repository.ProductName = lteVersion.Item1;
+                if (latestVersion != null && repository.Classification == ProductClassificationEnum.Product && !String.IsNullOrEmpty(latestVersion.Item1))
+                    repository.ProductName = latestVersion.Item1;
 
                 // When the folder has no executables, both values become null.
-                repository.LastVersion = lteVersion?.Item2;
-                repository.LastVersionFile = lteVersion?.Item3;
+                repository.LastVersion = latestVersion?.Item2;
+                repository.LastVersionFile = latestVersion?.Item3;
             }
 
         }
@@ -209,14 +209,14 @@ namespace Calnenia.Updater.Libs.Configuration
                         // bindings are cleared below. If there was no such binding, it defaults to
                         // Product.
                         var prevRepAlias = WorkAreaBindings.FirstOrDefault(x => x.ClientWorkAreaID == workArea.ID)?.RepositoryAlias;
-                        var sr = Repositories.FirstOrDefault(x => x.Alias == prevRepAlias);
+                        var previousRepository = Repositories.FirstOrDefault(x => x.Alias == prevRepAlias);
 
                         Repositories.Add(new SetupRepository
                         {
                             Alias = workArea.Alias,
                             Mode = SetupRepository.ModeEnum.DownloadAndInstall,
                             ProductName = workArea.ProductName,
-                            Classification = sr?.Classification ?? ProductClassificationEnum.Product
+                            Classification = previousRepository?.Classification ?? ProductClassificationEnum.Product
                         });
                     }
 
@@ -254,7 +254,7 @@ namespace Calnenia.Updater.Libs.Configuration
         {
             var workAreaID = WorkAreaBindings.FirstOrDefault(x => x.RunsOnServer && x.Active && x.RepositoryAlias == repository.Alias)?.ClientWorkAreaID;
 
-            return WorkAreas.FirstOrDefault(k => k.ID == workAreaID);
+            return WorkAreas.FirstOrDefault(x => x.ID == workAreaID);
         }
 
         /// <summary>
@@ -262,15 +262,15 @@ namespace Calnenia.Updater.Libs.Configuration
         /// </summary>
         public UpdaterConfiguration Copy()
         {
-            using (MemoryStream m = new MemoryStream())
+            using (MemoryStream stream = new MemoryStream())
             {
                 // PreserveObjectReferences keeps shared and circular references intact in the deep
                 // copy.
-                DataContractSerializer b = new DataContractSerializer(typeof(UpdaterConfiguration), new DataContractSerializerSettings { PreserveObjectReferences = true });
-                b.WriteObject(m, this);
-                m.Position = 0;
+                DataContractSerializer serializer = new DataContractSerializer(typeof(UpdaterConfiguration), new DataContractSerializerSettings { PreserveObjectReferences = true });
+                serializer.WriteObject(stream, this);
+                stream.Position = 0;
 
-                return (UpdaterConfiguration)b.ReadObject(m);
+                return (UpdaterConfiguration)serializer.ReadObject(stream);
             }
         }
 
@@ -281,11 +281,11 @@ namespace Calnenia.Updater.Libs.Configuration
         /// </summary>
         public bool FieldIsModified(object graph, string propertyName)
         {
-            if (graph is WorkArea wk)
+            if (graph is WorkArea workArea)
             {
-                var wOriginal = _ConfigSnapshot.WorkAreas.FirstOrDefault(x => x.ID == wk.ID);
+                var originalWorkArea = _ConfigSnapshot.WorkAreas.FirstOrDefault(x => x.ID == workArea.ID);
 
-                return (wOriginal == null || !Equals(wOriginal.GetType().GetProperty(propertyName).GetValue(wOriginal, null), wk.GetType().GetProperty(propertyName).GetValue(wk, null)));
+                return (originalWorkArea == null || !Equals(originalWorkArea.GetType().GetProperty(propertyName).GetValue(originalWorkArea, null), workArea.GetType().GetProperty(propertyName).GetValue(workArea, null)));
             }
 
             return false;
@@ -299,11 +299,11 @@ namespace Calnenia.Updater.Libs.Configuration
         {
             object originalValue = null;
 
-            if (graph is WorkArea wk)
+            if (graph is WorkArea workArea)
             {
-                var wOriginal = _ConfigSnapshot.WorkAreas.FirstOrDefault(x => x.ID == wk.ID);
+                var originalWorkArea = _ConfigSnapshot.WorkAreas.FirstOrDefault(x => x.ID == workArea.ID);
 
-                originalValue = wOriginal?.GetType().GetProperty(propertyName)?.GetValue(wOriginal, null);
+                originalValue = originalWorkArea?.GetType().GetProperty(propertyName)?.GetValue(originalWorkArea, null);
             }
 
             if (originalValue == null)
@@ -356,10 +356,10 @@ namespace Calnenia.Updater.Libs.Configuration
         public int? FileServerPort { get; set; }
 
         [XmlElement]
-        public int? UdpPort { get; set; } = 11000;
+        public int? UdpPort { get; set; } = UDPListener.LISTEN_PORT;
 
         [XmlElement]
-        public int? ServicePort { get; set; } = 11001;
+        public int? ServicePort { get; set; } = Server.UpdaterServiceSetup.LISTEN_PORT;
 
         [XmlElement]
         public int? FileServerFromPort { get; set; }

@@ -34,7 +34,7 @@ namespace Calnenia.Updater.Libs.Configuration
         /// </summary>
         private void AddBinding(string repositoryAlias, WorkArea clientWorkArea, WorkAreaBinding.KindEnum kind,string machineName,bool runsOnServer, string updaterVersion)
         {
-            WorkAreaBinding wkbDefaultR = new WorkAreaBinding
+            WorkAreaBinding binding = new WorkAreaBinding
             {
                 Kind = kind,
                 ProductName = clientWorkArea?.ProductName,
@@ -48,7 +48,7 @@ namespace Calnenia.Updater.Libs.Configuration
                 ClientUpdaterVersion = updaterVersion
             };
 
-            this.Add(wkbDefaultR);
+            this.Add(binding);
         }
     }
 }

@@ -34,9 +34,9 @@ namespace Calnenia.Updater.Libs.Configuration
             WorkAreasCollection regWorkAreas = GetFromRegistry();
 
             var regWaIDs = regWorkAreas.Select(x => x.ID).ToList();
-            var nonExistRegWas = this.Where(x => x.Origin == WorkArea.OriginEnum.Setup && !regWaIDs.Contains(x.ID)).Select(x=>x.ID).ToList();
+            var missingSetupIDs = this.Where(x => x.Origin == WorkArea.OriginEnum.Setup && !regWaIDs.Contains(x.ID)).Select(x=>x.ID).ToList();
 
-            var isModified = RemoveAll(x => nonExistRegWas.Contains(x.ID)) > 0;
+            var isModified = RemoveAll(x => missingSetupIDs.Contains(x.ID)) > 0;
 
             foreach (var regWorkArea in regWorkAreas)
             {
@@ -71,10 +71,10 @@ namespace Calnenia.Updater.Libs.Configuration
                 }
             }
 
-            var wa = this.FirstOrDefault(x => x.Origin == WorkArea.OriginEnum.Self);
-            if (wa == null)
+            var selfWorkArea = this.FirstOrDefault(x => x.Origin == WorkArea.OriginEnum.Self);
+            if (selfWorkArea == null)
             {
-                wa = new WorkArea
+                selfWorkArea = new WorkArea
                 {
                     Alias = "$eUpdater",
                     ID = Guid.NewGuid().ToString(),
@@ -84,15 +84,15 @@ namespace Calnenia.Updater.Libs.Configuration
                     URI = AppDomain.CurrentDomain.BaseDirectory
                 };
 
-                Add(wa);
+                Add(selfWorkArea);
                 isModified = true;
             }
 
-            var vStr = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Calnenia.Updater.UI.exe"))?.ProductVersion;
+            var uiVersion = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Calnenia.Updater.UI.exe"))?.ProductVersion;
 
-            if (Helper.ParseVersion(vStr).CompareTo(Helper.ParseVersion(wa.Version ?? "0.0.0.0")) != 0)
+            if (Helper.ParseVersion(uiVersion).CompareTo(Helper.ParseVersion(selfWorkArea.Version ?? "0.0.0.0")) != 0)
             {
-                wa.Version = vStr;
+                selfWorkArea.Version = uiVersion;
                 isModified = true;
             }
 
@@ -100,14 +100,14 @@ namespace Calnenia.Updater.Libs.Configuration
             // own work area is hidden.
             if (isClient)
             {
-                foreach (var w in this)
+                foreach (var workArea in this)
                 {
-                    if (!Directory.Exists(Path.Combine(UpdaterConfigFactory.Instance.RepositoryRootPath, w.Alias)))
+                    if (!Directory.Exists(Path.Combine(UpdaterConfigFactory.Instance.RepositoryRootPath, workArea.Alias)))
                     {
-                        var d = Directory.CreateDirectory(Path.Combine(UpdaterConfigFactory.Instance.RepositoryRootPath, w.Alias));
+                        var folder = Directory.CreateDirectory(Path.Combine(UpdaterConfigFactory.Instance.RepositoryRootPath, workArea.Alias));
 
-                        if (w.Origin == WorkArea.OriginEnum.Self)
-                            d.Attributes = FileAttributes.Hidden | FileAttributes.Directory;
+                        if (workArea.Origin == WorkArea.OriginEnum.Self)
+                            folder.Attributes = FileAttributes.Hidden | FileAttributes.Directory;
 
                         isModified = true;
                     }
@@ -130,15 +130,15 @@ namespace Calnenia.Updater.Libs.Configuration
 
             using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
             {
-                using (var w = hklm.OpenSubKey(@"Software\CalneniaNet\Updater", false))
+                using (var updaterKey = hklm.OpenSubKey(@"Software\CalneniaNet\Updater", false))
                 {
-                    if (w != null)
+                    if (updaterKey != null)
                     {
-                        foreach (var name in w.GetSubKeyNames())
+                        foreach (var name in updaterKey.GetSubKeyNames())
                         {
                             // Opened for reading and disposed once read. A missing value becomes an
                             // empty string through Convert.ToString.
-                            RegistryKey registryKey = w.OpenSubKey(name, RegistryKeyPermissionCheck.ReadSubTree);
+                            RegistryKey registryKey = updaterKey.OpenSubKey(name, RegistryKeyPermissionCheck.ReadSubTree);
 
                             result.Add(new WorkArea
                             {

@@ -81,12 +81,12 @@ namespace Calnenia.Updater.Libs.InterprocessComm
             }
         }
 
-        public void Send(IPCObj res)
+        public void Send(IPCObj message)
         {
             if (_Disposed)
                 throw new ObjectDisposedException(nameof(PipeClient));
 
-            var buffer = PipesCommon.Frame(Helper.Serialize(res));
+            var buffer = PipesCommon.Frame(Helper.Serialize(message));
             _ClientStream.BeginWrite(buffer, 0, buffer.Length,
                 (ares) =>
                 {
@@ -161,7 +161,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm
             var sendTime = DateTime.Now;
             while (!_PendingResponses.ContainsKey(id))
             {
-                if ((DateTime.Now - sendTime).TotalMilliseconds > 10000)
+                if ((DateTime.Now - sendTime).TotalMilliseconds > PipesCommon.TOTAL_PROCESS_WAIT)
                     break;
 
                 Thread.Sleep(200);
@@ -169,12 +169,12 @@ namespace Calnenia.Updater.Libs.InterprocessComm
 
             // If we got a response, return the value to  the caller
             // Otherwise return an empty response to the caller
-            var rv = new IPCInvokeResponse();
+            var response = new IPCInvokeResponse();
             if (_PendingResponses.ContainsKey(id))
             {
-                _PendingResponses.TryRemove(id, out rv);
+                _PendingResponses.TryRemove(id, out response);
             }
-            return rv;
+            return response;
         }
 
         private void SendCallback(IAsyncResult ares)
@@ -185,27 +185,25 @@ namespace Calnenia.Updater.Libs.InterprocessComm
 
         private void ReadCallback(IAsyncResult ares)
         {
-            IPCObj parms;
             var clientState = (PipeClientState)ares.AsyncState;
             if (!clientState.PipeClient.IsConnected)
                 return;
 
-            var recv = clientState.PipeClient.EndRead(ares);
-            _ReadStream.Write(clientState.Buffer, 0, recv);
+            var readBytes = clientState.PipeClient.EndRead(ares);
+            _ReadStream.Write(clientState.Buffer, 0, readBytes);
             for (var message = PipesCommon.TakeMessage(_ReadStream); message != null; message = PipesCommon.TakeMessage(_ReadStream))
             {
-                parms = (IPCObj)Helper.Deserialize(message);
-                var received = parms;
+                var received = (IPCObj)Helper.Deserialize(message);
                 Task.Run(() =>
                 {
                     OnMessageReceived(new MessageReceivedEventArgs(received.CallID) { Result = received });
                 });
             }
-            if (recv > 0 && clientState.PipeClient.IsConnected)
+            if (readBytes > 0 && clientState.PipeClient.IsConnected)
             {
                 clientState.PipeClient.BeginRead(clientState.Buffer, 0, 255, ReadCallback, clientState);
             }
-            else if (recv == 0)
+            else if (readBytes == 0)
             {
                 // The server closed its end; a fresh stream counts as not connected, so the next call reconnects
                 _ClientStream = new NamedPipeClientStream(".", _PipeName, _PipeDirection, PipeOptions.Asynchronous);

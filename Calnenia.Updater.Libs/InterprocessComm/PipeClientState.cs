@@ -3,11 +3,11 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
     using System.IO.Pipes;
     class PipeClientState {
         private const int BufferSize = 8125;
-        public PipeClientState(NamedPipeClientStream pipeServer) : this(pipeServer, new byte[BufferSize]) {
+        public PipeClientState(NamedPipeClientStream pipeClient) : this(pipeClient, new byte[BufferSize]) {
         }
 
-        public PipeClientState(NamedPipeClientStream pipeServer, byte[] buffer) {
-            this.PipeClient = pipeServer;
+        public PipeClientState(NamedPipeClientStream pipeClient, byte[] buffer) {
+            this.PipeClient = pipeClient;
             this.Buffer = buffer;
         }
 

@@ -88,38 +88,38 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             }
         }
 
-        public void Send(IPCObj res) {
+        public void Send(IPCObj message) {
             if (this._Disposed) {
                 throw new ObjectDisposedException(typeof(PipeServer).Name);
             }
-            Byte[] message = PipesCommon.Frame(Helper.Serialize(res));
-            this.ServerStream.BeginWrite(message, 0, message.Length, (IAsyncResult ares) => {
+            Byte[] buffer = PipesCommon.Frame(Helper.Serialize(message));
+            this.ServerStream.BeginWrite(buffer, 0, buffer.Length, (IAsyncResult ares) => {
                 ServerStream.EndWrite(ares);
             }, this.ServerStream);
         }
 
         public object InvokeClientMethod(String methodName, params Object[] args) {
-            IPCInvokeResponse result = null;
+            IPCInvokeResponse response = null;
             try {
                 if (this._Disposed) {
                     throw new ObjectDisposedException(typeof(PipeServer).Name);
                 }
-                IPCInvokeParams param = new IPCInvokeParams(methodName, args);
-                Byte[] message = PipesCommon.Frame(Helper.Serialize(param));
+                IPCInvokeParams request = new IPCInvokeParams(methodName, args);
+                Byte[] message = PipesCommon.Frame(Helper.Serialize(request));
                 if (!this.ServerStream.IsConnected) {
                     return null;
                 }
                 this.ServerStream.BeginWrite(message, 0, message.Length, (IAsyncResult ares) => {
                     ServerStream.EndWrite(ares);
-                }, param.CallID);
-                result = this.WaitForResponse(param.CallID);
+                }, request.CallID);
+                response = this.WaitForResponse(request.CallID);
             } catch (Exception ex) {
                 Logger.Error(ex);
             }
-            if (result != null && !String.IsNullOrEmpty(result.ErrorMessage)) {
-                throw new Exception(result.ErrorMessage);
+            if (response != null && !String.IsNullOrEmpty(response.ErrorMessage)) {
+                throw new Exception(response.ErrorMessage);
             }
-            return result?.Result;
+            return response?.Result;
         }
 
         private IPCInvokeResponse WaitForResponse(String id) {
@@ -130,15 +130,14 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
                 }
                 Thread.Sleep(200);
             }
-            IPCInvokeResponse obj = new IPCInvokeResponse();
+            IPCInvokeResponse response = new IPCInvokeResponse();
             if (this._PendingResponses.ContainsKey(id)) {
-                this._PendingResponses.TryRemove(id, out obj);
+                this._PendingResponses.TryRemove(id, out response);
             }
-            return obj;
+            return response;
         }
 
         private void ReadCallback(IAsyncResult ares) {
-            IPCObj parms = null;
             PipeServerState state = (PipeServerState)ares.AsyncState;
             int readBytes;
             try {
@@ -148,8 +147,7 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
             }
             this._ReadStream.Write(state.Buffer, 0, readBytes);
             for (Byte[] message = PipesCommon.TakeMessage(this._ReadStream); message != null; message = PipesCommon.TakeMessage(this._ReadStream)) {
-                parms = (IPCObj)Helper.Deserialize(message);
-                IPCObj received = parms;
+                IPCObj received = (IPCObj)Helper.Deserialize(message);
                 Task.Run(() => {
                     this.OnMessageReceived(new MessageReceivedEventArgs(received.CallID) { Result = received });
                 });
@@ -170,13 +168,13 @@ namespace Calnenia.Updater.Libs.InterprocessComm {
         private async void OnMessageReceived(MessageReceivedEventArgs e) {
             if (!String.IsNullOrEmpty(e.CallID) && e.Result is IPCInvokeParams) {
                 try {
-                    var passedParam = e.Result as IPCInvokeParams;
-                    MethodInfo method = this._Owner.GetType().GetMethod(passedParam.MethodName);
+                    var invokeRequest = e.Result as IPCInvokeParams;
+                    MethodInfo method = this._Owner.GetType().GetMethod(invokeRequest.MethodName);
                     if (method == null) {
                         throw new MissingMemberException();
                     }
-                    var val = method.Invoke(this._Owner, passedParam.Args);
-                    this.Send(new IPCInvokeResponse() { CallID = passedParam.CallID, Result = val });
+                    var returnValue = method.Invoke(this._Owner, invokeRequest.Args);
+                    this.Send(new IPCInvokeResponse() { CallID = invokeRequest.CallID, Result = returnValue });
                 } catch (Exception ex) {
                     Logger.Error(ex);
                     this.Send(new IPCInvokeResponse() { CallID = e.CallID, ErrorMessage = ex.Message });

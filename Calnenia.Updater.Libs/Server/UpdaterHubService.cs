@@ -212,12 +212,12 @@ namespace Calnenia.Updater.Libs.Server
                 WorkAreasCollection workAreas,
                 bool runsOnServer)
             {
-                var classWorkareas = new WorkAreasCollection(workAreas.Where(x => x.Public).ToList());
+                var publicWorkAreas = new WorkAreasCollection(workAreas.Where(x => x.Public).ToList());
                 var updaterVersion = workAreas.FirstOrDefault(x => x.Origin == WorkArea.OriginEnum.Self)?.Version;
                 
                 var registration = new HubRegistration(subnetKey, Context.ConnectionId, machineName, ipAddress, updaterVersion);
 
-                await ProcessRegistration(registration, machineName, classWorkareas, updaterVersion, runsOnServer, true);
+                await ProcessRegistration(registration, machineName, publicWorkAreas, updaterVersion, runsOnServer, true);
 
                 Logger.Info("Client Registered: <" + GetHubRegistrationInfo(Context) + ">.");
                 Console.WriteLine("Client Registered: <" + GetHubRegistrationInfo(Context) + ">.");
@@ -232,7 +232,7 @@ namespace Calnenia.Updater.Libs.Server
                 bool runsOnServer)
             {
                 HubRegistration hubRegistration = null;
-                var classWorkareas = new WorkAreasCollection(workAreas.Where(x => x.Public).ToList());
+                var publicWorkAreas = new WorkAreasCollection(workAreas.Where(x => x.Public).ToList());
                 var updaterVersion = workAreas.FirstOrDefault(x => x.Origin == WorkArea.OriginEnum.Self)?.Version;
 
                 if (!_Registrations.TryGetValue(Context.ConnectionId, out hubRegistration))
@@ -241,7 +241,7 @@ namespace Calnenia.Updater.Libs.Server
                     return;
                 }
 
-                await ProcessRegistration(hubRegistration, machineName, classWorkareas, updaterVersion, runsOnServer, false);
+                await ProcessRegistration(hubRegistration, machineName, publicWorkAreas, updaterVersion, runsOnServer, false);
 
                 Logger.Info("Client Re-registered: <" + GetHubRegistrationInfo(Context) + ">.");
                 Console.WriteLine("Client Re-registered: <" + GetHubRegistrationInfo(Context) + ">.");
@@ -295,13 +295,13 @@ namespace Calnenia.Updater.Libs.Server
                                 }
 
                                 Task.Delay(300).Wait();
-                                var selfDowngrades =
+                                var updateMessages =
                                     (UpdaterBase.Instance as UpdaterServer).CheckRemoteWAProductVersions(machineName, workAreas);
-                                if (selfDowngrades.Count > 0)
+                                if (updateMessages.Count > 0)
                                 {
-                                    foreach (var downgradeMsg in selfDowngrades)
+                                    foreach (var updateMessage in updateMessages)
                                     {
-                                        Clients.Caller.Broadcast(downgradeMsg);
+                                        Clients.Caller.Broadcast(updateMessage);
                                         Task.Delay(100).Wait();
                                     }
                                 }
@@ -324,17 +324,17 @@ namespace Calnenia.Updater.Libs.Server
                     throw ex;
                 }
 
-                var ret = new List<HubRegistration>();
+                var registrations = new List<HubRegistration>();
                 lock (_Lock)
                 {
                     foreach (var p in _Registrations.Where(p => p.Value.SubnetKey == owner.SubnetKey))
                     {
-                        ret.Add(p.Value);
+                        registrations.Add(p.Value);
                     }
                 }
 
                 Logger.Info("Get Registrations: <" + GetHubRegistrationInfo(Context) + ">");
-                return ret;
+                return registrations;
             }
 
             public async Task Send(HubMessage message)
@@ -468,22 +468,22 @@ namespace Calnenia.Updater.Libs.Server
                 }
 
                 message.Owner = owner;
-                var value =
+                var serverRegistration =
                     _Registrations.FirstOrDefault(x => x.Value.Server);
                 
                 // Waits up to 30 seconds for the server's own connection to register.
                 var timeout = DateTime.Now.AddSeconds(30);
-                while (value.Equals(default(KeyValuePair<string, HubRegistration>)) && DateTime.Now < timeout)
+                while (serverRegistration.Equals(default(KeyValuePair<string, HubRegistration>)) && DateTime.Now < timeout)
                 {
                     Logger.Info($"Client Call. Server not registered: {message.MessageKind} {owner?.MachineName} {owner?.ConnectionID}");
                     Thread.Sleep(100);
-                    value =
+                    serverRegistration =
                         _Registrations.FirstOrDefault(x => x.Value.Server);
                 }
-                if (!value.Equals(default(KeyValuePair<string, HubRegistration>)))
+                if (!serverRegistration.Equals(default(KeyValuePair<string, HubRegistration>)))
                 {
                     Logger.Info($"Client Call. Server registered: {message.MessageKind} {owner?.MachineName} {owner?.ConnectionID}");
-                    await Clients.Client(value.Value.ConnectionID).BroadCast(message);
+                    await Clients.Client(serverRegistration.Value.ConnectionID).BroadCast(message);
                 }
 
                 Logger.Info(

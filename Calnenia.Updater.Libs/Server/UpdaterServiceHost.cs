@@ -38,11 +38,11 @@ namespace Calnenia.Updater.Libs.Server {
         }
 
         private String GetCallerIPAddress() {
-           var context = OperationContext.Current.IncomingMessageProperties;
-            var endpoint = context[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
+           var properties = OperationContext.Current.IncomingMessageProperties;
+            var endpoint = properties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
             String ip = String.Empty;
-            if (context.Keys.Contains(HttpRequestMessageProperty.Name)) {
-                HttpRequestMessageProperty httpInfo = context[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
+            if (properties.Keys.Contains(HttpRequestMessageProperty.Name)) {
+                HttpRequestMessageProperty httpInfo = properties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
                 if (httpInfo != null && httpInfo.Headers["X-Forwarded-For"] != null) {
                     ip = httpInfo.Headers["X-Forwarded-For"];
                 }

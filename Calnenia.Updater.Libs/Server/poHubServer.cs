@@ -12,7 +12,7 @@ namespace Calnenia.Updater.Libs.Server
 {
     public class poHubServer
     {
-        private const int _AyncResolverSleep = 30;
+        private const int _AsyncResolverSleep = 30;
         private const int _TryAutoReconnectSec = 15;
         private bool _Debug = false;
         private static poHubServer _HubServer;
@@ -218,8 +218,8 @@ namespace Calnenia.Updater.Libs.Server
                 _HubConnection.ConnectionSlow -= HubConnection_ConnectionSlow;
                 _HubConnection.ConnectionSlow += HubConnection_ConnectionSlow;
 
-                _HubConnection.Reconnected -= _HubConnection_Reconnected; 
-                _HubConnection.Reconnected += _HubConnection_Reconnected;
+                _HubConnection.Reconnected -= HubConnection_Reconnected; 
+                _HubConnection.Reconnected += HubConnection_Reconnected;
                 Register(autoReconnect);
             }
             catch (Exception ex)
@@ -284,9 +284,9 @@ namespace Calnenia.Updater.Libs.Server
         private void AsyncHubResolver()
         {
             // A background thread, so that it does not keep a stopped service's process alive.
-            var thr = new Thread(ResolverJob) { IsBackground = true };
-            _Resolver = thr;
-            thr.Start();
+            var resolver = new Thread(ResolverJob) { IsBackground = true };
+            _Resolver = resolver;
+            resolver.Start();
         }
 
         private void Listen(HubMessage message)
@@ -373,7 +373,7 @@ namespace Calnenia.Updater.Libs.Server
                 }
                 finally
                 {
-                    Thread.Sleep(_AyncResolverSleep);
+                    Thread.Sleep(_AsyncResolverSleep);
                 }
             } while (this.Connected && _Resolver == Thread.CurrentThread);
         }
@@ -397,7 +397,7 @@ namespace Calnenia.Updater.Libs.Server
             }) { IsBackground = true }.Start();
         }
 
-        private void _HubConnection_Reconnected()
+        private void HubConnection_Reconnected()
         {
             try
             {
@@ -417,9 +417,9 @@ namespace Calnenia.Updater.Libs.Server
         {
         }
 
-        private void HubConnection_Error(Exception obj)
+        private void HubConnection_Error(Exception ex)
         {
-            Logger.Error(obj);
+            Logger.Error(ex);
             if (this._Status != HubClientStatus.Error)
             {
                 this._Status = HubClientStatus.Error;
