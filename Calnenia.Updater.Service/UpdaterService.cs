@@ -88,7 +88,7 @@ namespace Calnenia.Updater.Service
 
         void StartPipeServer()
         {
-            _PipeServer = new PipeServer("UpdaterPipe", System.IO.Pipes.PipeDirection.InOut, this);
+            _PipeServer = new PipeServer(PipesCommon.PIPE_NAME, System.IO.Pipes.PipeDirection.InOut, this);
             _PipeServer.Start();
         }
 
@@ -163,9 +163,9 @@ namespace Calnenia.Updater.Service
         public void NotifyClientsWorkAreaVersions(List<WorkAreaBinding> bindings)
         {
             // Only a server-role engine notifies clients. Otherwise the call does nothing.
-            if (_Updater is UpdaterServer updaterserver)
+            if (_Updater is UpdaterServer updaterServer)
             {
-                updaterserver.NotifyClientsWorkAreaVersions(bindings);
+                updaterServer.NotifyClientsWorkAreaVersions(bindings);
             }
         }
 
@@ -190,11 +190,11 @@ namespace Calnenia.Updater.Service
             {
                 // The engine receives the source files under the "SourcePaths" key. Exceptions
                 // come back as log errors rather than being thrown.
-                Dictionary<string, object> dict = new Dictionary<string, object>()
+                Dictionary<string, object> namedArgs = new Dictionary<string, object>()
                 {
                     ["SourcePaths"] = sourceFileNames,
                 };
-                _Updater.HandleNewVersion(repository, dict);
+                _Updater.HandleNewVersion(repository, namedArgs);
             }
             catch (Exception ex)
             {

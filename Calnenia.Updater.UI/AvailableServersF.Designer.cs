@@ -17,7 +17,7 @@ namespace Calnenia.Updater.UI
         {
             this.components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(AvailableServersF));
-            this.BindingSource = new System.Windows.Forms.BindingSource(this.components);
+            this.bsServers = new System.Windows.Forms.BindingSource(this.components);
             this.label2 = new System.Windows.Forms.Label();
             this.dataGridView1 = new System.Windows.Forms.DataGridView();
             this.colIPAddress = new System.Windows.Forms.DataGridViewTextBoxColumn();
@@ -25,7 +25,7 @@ namespace Calnenia.Updater.UI
             this.colMachineName = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.btnConnect = new System.Windows.Forms.Button();
             this.btnCancel = new System.Windows.Forms.Button();
-            ((System.ComponentModel.ISupportInitialize)(this.BindingSource)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.bsServers)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridView1)).BeginInit();
             this.SuspendLayout();
             // 
@@ -45,7 +45,7 @@ namespace Calnenia.Updater.UI
             this.colIPAddress,
             this.colPort,
             this.colMachineName});
-            this.dataGridView1.DataSource = this.BindingSource;
+            this.dataGridView1.DataSource = this.bsServers;
             resources.ApplyResources(this.dataGridView1, "dataGridView1");
             this.dataGridView1.Name = "dataGridView1";
             this.dataGridView1.ReadOnly = true;
@@ -97,13 +97,13 @@ namespace Calnenia.Updater.UI
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "AvailableServersF";
-            ((System.ComponentModel.ISupportInitialize)(this.BindingSource)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.bsServers)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridView1)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
         }
 
-        private System.Windows.Forms.BindingSource BindingSource;
+        private System.Windows.Forms.BindingSource bsServers;
         private System.Windows.Forms.Label label2;
         private System.Windows.Forms.DataGridView dataGridView1;
         private System.Windows.Forms.Button btnConnect;

@@ -33,13 +33,13 @@ namespace Calnenia.Updater.UI
 
             // Each server is wrapped in ServerInfo because the grid does not auto-generate
             // columns. It binds only IPAddress, Port and MachineName by name.
-            BindingSource.DataSource = _AvailableServers
+            bsServers.DataSource = _AvailableServers
                 .Select(x => new ServerInfo(x))
                 .ToList();
             // Mono binds the columns by name only when the grid's data source is set, so it is set
             // again now that the list holds ServerInfo rows.
             dataGridView1.DataSource = null;
-            dataGridView1.DataSource = BindingSource;
+            dataGridView1.DataSource = bsServers;
 
             btnConnect.Click += BtnConnect_Click;
 
@@ -73,7 +73,7 @@ namespace Calnenia.Updater.UI
 
             // Current is null when the list is empty, so an OK result can carry a null
             // SelectedServer.
-            this.SelectedServer = (BindingSource.Current as ServerInfo)?.Server;
+            this.SelectedServer = (bsServers.Current as ServerInfo)?.Server;
             this.DialogResult = DialogResult.OK;
         }
 
@@ -84,9 +84,9 @@ namespace Calnenia.Updater.UI
         {
             public UpdaterServerAckResponse Server;
 
-            public ServerInfo(UpdaterServerAckResponse usAckResp)
+            public ServerInfo(UpdaterServerAckResponse server)
             {
-                Server = usAckResp;
+                Server = server;
             }
 
             public string IPAddress => Server.IPAddress.ToString();

@@ -35,7 +35,6 @@ namespace Calnenia.Updater.UI
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            var initialMode = args.Contains("-I", StringComparer.OrdinalIgnoreCase);
             // Subscribed before Run so that UI-thread exceptions are logged and shown, and the app
             // keeps running.
             Application.ThreadException += Application_ThreadException;

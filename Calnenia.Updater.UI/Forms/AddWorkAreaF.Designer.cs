@@ -146,7 +146,7 @@ namespace Calnenia.Updater.UI.Forms
             this.Name = "AddWorkAreaF";
             this.ShowIcon = false;
             this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
-            this.Load += new System.EventHandler(this.AddRepositoryF_Load);
+            this.Load += new System.EventHandler(this.AddWorkAreaF_Load);
             this.groupBox1.ResumeLayout(false);
             this.groupBox1.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)(this.ctrlCustomVersion)).EndInit();

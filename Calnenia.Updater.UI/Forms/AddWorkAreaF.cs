@@ -49,7 +49,7 @@ namespace Calnenia.Updater.UI.Forms
             _WorkArea = workArea;
         }
 
-        private void AddRepositoryF_Load(object sender, EventArgs e)
+        private void AddWorkAreaF_Load(object sender, EventArgs e)
         {
             // Order matters. The product list is filled before SelectedItem is bound so the stored
             // name can be selected, and the proxy must be the data source before the bindings are
@@ -73,9 +73,7 @@ namespace Calnenia.Updater.UI.Forms
 
         private void SetDatasource()
         {
-            WorkAreaProxy workArea = new WorkAreaProxy(_WorkArea);
-
-            this.bsWorkArea.DataSource = workArea;
+            this.bsWorkArea.DataSource = new WorkAreaProxy(_WorkArea);
         }
 
         private void SetDataBindings()

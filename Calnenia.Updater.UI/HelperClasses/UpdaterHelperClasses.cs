@@ -154,9 +154,9 @@ namespace Calnenia.Updater.UI.HelperClasses
 
                 if (config != null && config.Mode == UpdaterSettings.UpdaterModeEnum.Client)
                 {
-                    var repInfo = config.Repositories.FirstOrDefault(x => x.Alias == Alias);
+                    var repository = config.Repositories.FirstOrDefault(x => x.Alias == Alias);
 
-                    return repInfo?.LastVersion;
+                    return repository?.LastVersion;
                 }
 
                 return null;
@@ -233,22 +233,22 @@ namespace Calnenia.Updater.UI.HelperClasses
                 // With the override flag the repository's time settings apply; otherwise those
                 // from ServerConfigInfo. Immediate update gives an empty string. "hh:mm tt" is
                 // 12-hour, so 14:05 shows as 02:05 plus the culture's PM designator.
-                var ts = _WorkArea.OverrideSrvTimeSettings ? GetRepositoryTimeSettings() : _WorkArea.ServerConfigInfo?.RepTimeSettings;
+                var timeSettings = _WorkArea.OverrideSrvTimeSettings ? GetRepositoryTimeSettings() : _WorkArea.ServerConfigInfo?.RepTimeSettings;
                 string result = "";
 
-                if (Convert.ToBoolean(ts?.ImmediateUpdate))
+                if (Convert.ToBoolean(timeSettings?.ImmediateUpdate))
                 {
                     return result;
                 } 
                 
-                if (ts != null && ts.StartTime != null)
+                if (timeSettings != null && timeSettings.StartTime != null)
                 {
-                    result = Resources.sFrom + " " + ts.StartTime?.ToString("hh:mm tt");
+                    result = Resources.sFrom + " " + timeSettings.StartTime?.ToString("hh:mm tt");
                 }
 
-                if (ts != null && ts.EndTime != null)
+                if (timeSettings != null && timeSettings.EndTime != null)
                 {
-                    result = result + " " + Resources.sTo + " " + ts.EndTime?.ToString("hh:mm tt");
+                    result = result + " " + Resources.sTo + " " + timeSettings.EndTime?.ToString("hh:mm tt");
                 }
 
                 return result;

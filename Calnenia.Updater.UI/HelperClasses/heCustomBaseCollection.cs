@@ -27,7 +27,7 @@ namespace Calnenia.Updater.UI.HelperClasses
             {
                 // Any state other than Unchanged counts. Removed items keep the collection dirty
                 // even when it is empty.
-                return this.Cast<heCustomBaseObject>().Any(x => x.ObjectState != 0) || _RemovedItems.Count > 0;
+                return this.Cast<heCustomBaseObject>().Any(x => x.ObjectState != heCustomBaseObject.ObjectStateEnum.Unchanged) || _RemovedItems.Count > 0;
             }
         }
         /// <summary>

@@ -64,13 +64,13 @@ namespace Calnenia.Updater.UI.HelperClasses
 
             foreach (var propertyInfo in properties)
             {
-                object obj = Activator.CreateInstance(propertyInfo.PropertyType);
-                var pInfo = obj.GetType().GetProperty("Parent");
-                if (pInfo != null)
+                object detailCollection = Activator.CreateInstance(propertyInfo.PropertyType);
+                var parentProperty = detailCollection.GetType().GetProperty("Parent");
+                if (parentProperty != null)
                 {
-                    pInfo.SetValue(obj, this, null);
+                    parentProperty.SetValue(detailCollection, this, null);
                 }
-                propertyInfo.SetValue(this, obj, null);
+                propertyInfo.SetValue(this, detailCollection, null);
             }
         }
 
@@ -133,11 +133,11 @@ namespace Calnenia.Updater.UI.HelperClasses
 
         public T GetValue<T>(string propertyName)
         {
-            var obj = GetValue(this, propertyName);
+            var value = GetValue(this, propertyName);
 
             // A non-null value must unbox to exactly T; a boxed int read as long throws
             // InvalidCastException.
-            return obj != null ? (T) obj : default(T);
+            return value != null ? (T) value : default(T);
         }
         public T GetOriginalValue<T>(string propertyName)
         {
@@ -147,11 +147,11 @@ namespace Calnenia.Updater.UI.HelperClasses
 
             if (pInfo == null) return default(T);
 
-            var obj = pInfo.GetValue(UpdaterObjectSnapshot, null);
+            var value = pInfo.GetValue(UpdaterObjectSnapshot, null);
 
-            if (obj == null) return default(T);
+            if (value == null) return default(T);
             
-            return (T)obj;
+            return (T)value;
         }
 
         internal object GetValue(object obj, string propertyName)
@@ -214,10 +214,10 @@ namespace Calnenia.Updater.UI.HelperClasses
         /// </summary>
         public bool FieldIsModified(string propertyName)
         {
-            var val1 = GetValue(this, propertyName);
-            var val2 = GetValue(UpdaterObjectSnapshot, propertyName);
+            var currentValue = GetValue(this, propertyName);
+            var originalValue = GetValue(UpdaterObjectSnapshot, propertyName);
             
-            return Comparer.Default.Compare(val1, val2) != 0;
+            return Comparer.Default.Compare(currentValue, originalValue) != 0;
         }
 
         private string GetColumnError(string columnName)
@@ -252,18 +252,18 @@ namespace Calnenia.Updater.UI.HelperClasses
             return HasChangesInDetails(new List<ObjectStateEnum> { ObjectStateEnum.Deleted });
         }
 
-        internal bool HasChangesInDetails(List<ObjectStateEnum> whatStates)
+        internal bool HasChangesInDetails(List<ObjectStateEnum> states)
         {
             bool result = false;
             
             // A null or empty state list always gives false.
-            if (whatStates == null || whatStates.Count == 0) return result;
+            if (states == null || states.Count == 0) return result;
 
             var properties = GetDetailCollections();
 
             foreach (PropertyInfo propertyInfo in properties)
             {
-                result = (propertyInfo.GetValue(this, null) as heCustomBaseCollection).HasChanges(whatStates);
+                result = (propertyInfo.GetValue(this, null) as heCustomBaseCollection).HasChanges(states);
 
                 if (result) break;
             }
