@@ -4,11 +4,11 @@ using System.IO;
 internal sealed class DeflateCodec {
 
     public static void CopyStream(Stream input, Stream output) {
-        byte[] b = new byte[4096];
-        InflateStream inputStream = new InflateStream(input);
-        int r;
-        while ((r = inputStream.Read(b, 0, b.Length)) > 0) {
-            output.Write(b, 0, r);
+        byte[] buffer = new byte[4096];
+        InflateStream inflater = new InflateStream(input);
+        int read;
+        while ((read = inflater.Read(buffer, 0, buffer.Length)) > 0) {
+            output.Write(buffer, 0, read);
         }
     }
 
@@ -188,33 +188,32 @@ internal sealed class DeflateCodec {
                 return baseDistance;
             }
 
-            int extra = reader.ReadBits(extraBits);
-            return baseDistance + extra;
+            return baseDistance + reader.ReadBits(extraBits);
         }
 
         private void ReadDynamicTrees(BitReader reader, out CodeNode[] literalNodes, out CodeNode[] distanceNodes) {
-            int highestRL = reader.ReadBits(5) + 257;
-            int positions = reader.ReadBits(5) + 1;
-            int held = reader.ReadBits(4) + 4;
-            int[] codeLengths = DeflateTables.CodeLengthOrder;
-            int[] litAndDistances = new int[19];
-            for (int z = 0; z < held; z++) {
-                litAndDistances[codeLengths[z]] = reader.ReadBits(3);
+            int literalCount = reader.ReadBits(5) + 257;
+            int distanceCount = reader.ReadBits(5) + 1;
+            int codeLengthCodeCount = reader.ReadBits(4) + 4;
+            int[] codeLengthOrder = DeflateTables.CodeLengthOrder;
+            int[] codeLengthCodeLengths = new int[19];
+            for (int i = 0; i < codeLengthCodeCount; i++) {
+                codeLengthCodeLengths[codeLengthOrder[i]] = reader.ReadBits(3);
             }
 
-            HuffmanNode blockBitsHuff = DeflateTables.BuildTree(DeflateTables.CreateNodes(litAndDistances));
-            int[] decodedLiteralsAndDistances = ReadCodeLengths(reader, blockBitsHuff, highestRL + positions);
+            HuffmanNode codeLengthTree = DeflateTables.BuildTree(DeflateTables.CreateNodes(codeLengthCodeLengths));
+            int[] literalAndDistanceLengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
 
-            literalNodes = new CodeNode[highestRL];
-            for (int z = 0; z < highestRL; z++) {
-                literalNodes[z].Length = decodedLiteralsAndDistances[z];
+            literalNodes = new CodeNode[literalCount];
+            for (int i = 0; i < literalCount; i++) {
+                literalNodes[i].Length = literalAndDistanceLengths[i];
             }
 
             DeflateTables.AssignCodes(literalNodes);
 
-            distanceNodes = new CodeNode[positions];
-            for (int z = 0; z < positions; z++) {
-                distanceNodes[z].Length = decodedLiteralsAndDistances[z + highestRL];
+            distanceNodes = new CodeNode[distanceCount];
+            for (int i = 0; i < distanceCount; i++) {
+                distanceNodes[i].Length = literalAndDistanceLengths[i + literalCount];
             }
 
             DeflateTables.AssignCodes(distanceNodes);
@@ -223,20 +222,20 @@ internal sealed class DeflateCodec {
         private static int[] ReadCodeLengths(BitReader reader, HuffmanNode tree, int count) {
             var lengths = new int[count];
             for (int i = 0; i < count; i++) {
-                int num = DecodeSymbol(reader, tree);
-                if (num < 16) {
-                    lengths[i] = num;
-                } else if (num == 16) {
+                int symbol = DecodeSymbol(reader, tree);
+                if (symbol < 16) {
+                    lengths[i] = symbol;
+                } else if (symbol == 16) {
                     int repeat = reader.ReadBits(2) + 3;
                     for (int j = 0; j < repeat; j++) {
                         lengths[i + j] = lengths[i - 1];
                     }
 
                     i += repeat - 1;
-                } else if (num == 17) {
+                } else if (symbol == 17) {
                     int zeros = reader.ReadBits(3) + 3;
                     i += zeros - 1;
-                } else if (num == 18) {
+                } else if (symbol == 18) {
                     int zeros = reader.ReadBits(7) + 11;
                     i += zeros - 1;
                 }
@@ -250,17 +249,17 @@ internal sealed class DeflateCodec {
         private uint buffer;
         private int shiftBits;
         private int bitsInBuffer;
-        private readonly Stream datStr;
-        internal long BytePosition;
+        private readonly Stream stream;
+        internal long BitPosition;
 
-        internal BitReader(Stream str) {
-            datStr = str;
+        internal BitReader(Stream stream) {
+            this.stream = stream;
         }
 
         internal int ReadBits(int bits) {
-            BytePosition += bits;
+            BitPosition += bits;
             for (int count = bits - (bitsInBuffer - shiftBits); count > 0; count -= 8) {
-                buffer |= checked((uint)datStr.ReadByte()) << bitsInBuffer;
+                buffer |= checked((uint)stream.ReadByte()) << bitsInBuffer;
                 bitsInBuffer += 8;
             }
             int result = (int)(buffer >> shiftBits) & ((1 << bits) - 1);
@@ -279,19 +278,19 @@ internal sealed class DeflateCodec {
 
         internal void AlignToByte() {
             if (bitsInBuffer != shiftBits) {
-                BytePosition += bitsInBuffer - shiftBits;
+                BitPosition += bitsInBuffer - shiftBits;
             }
             bitsInBuffer = shiftBits = 0;
             buffer = 0u;
         }
 
-        internal void ReadRaw(byte[] dat, int offset, int count) {
+        internal void ReadRaw(byte[] data, int offset, int count) {
             int gotten = 0;
             int read;
-            while (gotten < count && (read = datStr.Read(dat, offset + gotten, count - gotten)) > 0) {
+            while (gotten < count && (read = stream.Read(data, offset + gotten, count - gotten)) > 0) {
                 gotten += read;
             }
-            BytePosition += gotten << 3;
+            BitPosition += gotten << 3;
         }
     }
 

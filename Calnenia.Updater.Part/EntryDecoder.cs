@@ -4,37 +4,37 @@ internal class EntryDecoder
 {
 	public static MemoryStream ReadEntryStream(Stream stream)
 	{
-		var majorReader = new BinaryReader(stream);
-		majorReader.ReadBoolean();
-		bool isDecompress = majorReader.ReadBoolean();
-		int entryDirLen = majorReader.ReadUInt16();
-		var buf = new byte[entryDirLen];
-		majorReader.Read(buf, 0, entryDirLen);
+		var streamReader = new BinaryReader(stream);
+		streamReader.ReadBoolean();
+		bool isCompressed = streamReader.ReadBoolean();
+		int headerLength = streamReader.ReadUInt16();
+		var header = new byte[headerLength];
+		streamReader.Read(header, 0, headerLength);
 		var key = new byte[4];
-		majorReader.Read(key, 0, 4);
-		for (int i = 0; i < entryDirLen; ++i) {
-			buf[i] ^= key[i % 4];
+		streamReader.Read(key, 0, 4);
+		for (int i = 0; i < headerLength; ++i) {
+			header[i] ^= key[i % 4];
 		}
 
-		BinaryReader reader = new BinaryReader(new MemoryStream(buf, false));
-		string name = reader.ReadString();
+		BinaryReader headerReader = new BinaryReader(new MemoryStream(header, false));
+		string name = headerReader.ReadString();
 
 		MemoryStream result = new MemoryStream();
-		if (isDecompress) {
-			DeflateCodec.CopyStream(majorReader.BaseStream, result);
+		if (isCompressed) {
+			DeflateCodec.CopyStream(streamReader.BaseStream, result);
 		} 
 		else {		
-			CopyStream(majorReader.BaseStream, result);
+			CopyStream(streamReader.BaseStream, result);
 		}
 		result.Position = 0;
 		return result;
 	}
 
 	private static void CopyStream(Stream input, Stream output) {
-		byte[] buf = new byte[4096];
-		int r;
-		while ((r = input.Read(buf, 0, buf.Length)) > 0) {
-			output.Write(buf, 0, r);
+		byte[] buffer = new byte[4096];
+		int read;
+		while ((read = input.Read(buffer, 0, buffer.Length)) > 0) {
+			output.Write(buffer, 0, read);
 		}
 	}
 }

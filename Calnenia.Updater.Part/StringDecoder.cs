@@ -1,8 +1,8 @@
 internal sealed class StringDecoder
 {
-  internal static string Decode(string l, int s)
+  internal static string Decode(string text, int key)
   {
-    return XorDecoder.Instance.XorDecode(l, s);
+    return XorDecoder.Instance.XorDecode(text, key);
   }
   private sealed class XorDecoder
   {
@@ -10,15 +10,15 @@ internal sealed class StringDecoder
     private XorDecoder()
     {
     }
-    public string XorDecode(string l, int s)
+    public string XorDecode(string text, int key)
     {
-      int num = l.Length;
-      char[] array = l.ToCharArray();
-      while (--num >= 0)
+      int index = text.Length;
+      char[] chars = text.ToCharArray();
+      while (--index >= 0)
       {
-        array[num] = (char)(array[num] ^ s);
+        chars[index] = (char)(chars[index] ^ key);
       }
-      return new string(array);
+      return new string(chars);
     }
     static XorDecoder()
     {

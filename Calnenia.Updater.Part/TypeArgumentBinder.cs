@@ -53,16 +53,14 @@ internal sealed class TypeArgumentBinder : Binder
 
 	public override object ChangeType(object value, Type type, CultureInfo culture)
 	{
-		object result;
 		try
 		{
-			result = Convert.ChangeType(value, type);
+			return Convert.ChangeType(value, type);
 		}
 		catch (InvalidCastException)
 		{
-			result = null;
+			return null;
 		}
-		return result;
 	}
 
 	public override void ReorderArgumentArray(ref object[] args, object state)
@@ -75,13 +73,13 @@ internal sealed class TypeArgumentBinder : Binder
 		for (int i = 0; i < match.Length; i++)
 		{
 			MethodBase methodBase = match[i];
-			bool flag = this.genericMethodRequested == methodBase.IsGenericMethodDefinition;
-			if (flag && this.genericMethodRequested)
+			bool isCandidate = this.genericMethodRequested == methodBase.IsGenericMethodDefinition;
+			if (isCandidate && this.genericMethodRequested)
 			{
 				Type[] genericArguments = methodBase.GetGenericArguments();
-				flag = (genericArguments.Length == this.genericParameters.Length);
+				isCandidate = (genericArguments.Length == this.genericParameters.Length);
 			}
-			if (flag)
+			if (isCandidate)
 			{
 				MethodInfo methodInfo = methodBase as MethodInfo;
 				if (methodInfo != null)
@@ -102,9 +100,7 @@ internal sealed class TypeArgumentBinder : Binder
 						continue;
 					}
 				}
-				ParameterInfo[] parameters = methodBase.GetParameters();
-				flag = !MatchParameterTypes(parameters, types);
-				if (!flag)
+				if (MatchParameterTypes(methodBase.GetParameters(), types))
 				{
 					result = methodBase;
 					break;
@@ -120,12 +116,12 @@ internal sealed class TypeArgumentBinder : Binder
 		for (int i = 0; i < match.Length; i++)
 		{
 			PropertyInfo propertyInfo = match[i];
-			bool flag = match[i].PropertyType.Equals(returnType);
-			if (flag)
+			bool isMatch = match[i].PropertyType.Equals(returnType);
+			if (isMatch)
 			{
 				ParameterInfo[] indexParameters = propertyInfo.GetIndexParameters();
-				flag = MatchParameterTypes(indexParameters, indexes);
-				if (flag)
+				isMatch = MatchParameterTypes(indexParameters, indexes);
+				if (isMatch)
 				{
 					result = propertyInfo;
 					break;
@@ -135,15 +131,15 @@ internal sealed class TypeArgumentBinder : Binder
 		return result;
 	}
 
-	private bool MatchParameterTypes(ParameterInfo[] p, object[] args)
+	private bool MatchParameterTypes(ParameterInfo[] parameters, object[] args)
 	{
-		if (p.Length != args.Length)
+		if (parameters.Length != args.Length)
 		{
 			return false;
 		}
-		for (int i = 0; i < p.Length; i++)
+		for (int i = 0; i < parameters.Length; i++)
 		{
-			if (args[i] == null ? p[i].ParameterType.IsValueType && Nullable.GetUnderlyingType(p[i].ParameterType) == null : !p[i].ParameterType.Equals(args[i].GetType()))
+			if (args[i] == null ? parameters[i].ParameterType.IsValueType && Nullable.GetUnderlyingType(parameters[i].ParameterType) == null : !parameters[i].ParameterType.Equals(args[i].GetType()))
 			{
 				return false;
 			}
@@ -151,15 +147,15 @@ internal sealed class TypeArgumentBinder : Binder
 		return true;
 	}
 
-	private static bool MatchParameterTypes(ParameterInfo[] p, Type[] args)
+	private static bool MatchParameterTypes(ParameterInfo[] parameters, Type[] args)
 	{
-		if (p.Length != args.Length)
+		if (parameters.Length != args.Length)
 		{
 			return false;
 		}
-		for (int i = 0; i < p.Length; i++)
+		for (int i = 0; i < parameters.Length; i++)
 		{
-			if (!p[i].ParameterType.Equals(args[i]))
+			if (!parameters[i].ParameterType.Equals(args[i]))
 			{
 				return false;
 			}

@@ -3,108 +3,103 @@ using System.Reflection;
 
 internal sealed class TypeResolver
 {
-  private static Module nz;
-  private static ModuleHandle oa;
-  internal static Type ResolveType(TypeSignature l, GenericContext s = null)
+  private static Module _Module;
+  private static ModuleHandle _ModuleHandle;
+  internal static Type ResolveType(TypeSignature signature, GenericContext context = null)
   {
-    Type _ = null;
-    if (l.Kind == TypeKind.Type)
+    Type result = null;
+    if (signature.Kind == TypeKind.Type)
     {
-      if (((SignatureBase)l).Packed == 0)
+      if (signature.Packed == 0)
       {
-        _ = GetTypeByName(l);
+        result = GetTypeByName(signature);
       }
       else
       {
-        RuntimeTypeHandle dt = oa.ResolveTypeHandle(((SignatureBase)l).Packed);
-        _ = Type.GetTypeFromHandle(dt);
+        result = Type.GetTypeFromHandle(_ModuleHandle.ResolveTypeHandle(signature.Packed));
       }
     }
-    else if (l.IsGeneric)
+    else if (signature.IsGeneric)
     {
-      GenericArgumentsSignature xj = (GenericArgumentsSignature)(object)l;
-      Type yz = ResolveType(((WrapperSignature)xj).Inner, s);
-      _ = yz.MakeGenericType(ResolveTypes(xj.Arguments, s));
+      GenericArgumentsSignature genericSignature = (GenericArgumentsSignature)signature;
+      result = ResolveType(genericSignature.Inner, context).MakeGenericType(ResolveTypes(genericSignature.Arguments, context));
     }
-    else if (l.IsNamed)
+    else if (signature.IsNamed)
     {
-      if (s?.Method == null)
+      if (context?.Method == null)
       {
-        throw new InvalidOperationException(string.Format(StringDecoder.Decode("UH_[b1(t", 60728), l.DisplayName));
+        throw new InvalidOperationException(string.Format(StringDecoder.Decode("UH_[b1(t", 60728), signature.DisplayName));
       }
-      NamedSignature xs = (NamedSignature)(object)l;
-      if (xs.Payload is TypeSignature)
+      NamedSignature namedSignature = (NamedSignature)signature;
+      if (namedSignature.Payload is TypeSignature)
       {
-        Type[] yp = s.Method.DeclaringType.GetGenericArguments();
-        _ = yp[xs.Tag];
+        result = context.Method.DeclaringType.GetGenericArguments()[namedSignature.Tag];
       }
-      else if (xs.Payload is FlaggedSignature)
+      else if (namedSignature.Payload is FlaggedSignature)
       {
-        Type[] yr = s.Method.GetGenericArguments();
-        _ = yr[xs.Tag];
+        result = context.Method.GetGenericArguments()[namedSignature.Tag];
       }
     }
-    else if (l.IsRanked)
+    else if (signature.IsRanked)
     {
-      ArrayRankSuffix yt = (ArrayRankSuffix)(object)l;
-      _ = ResolveType(((WrapperSignature)yt).Inner, s);
-      bool yu = yt.Rank > 1;
-      if (yu)
+      ArrayRankSuffix rankedSignature = (ArrayRankSuffix)signature;
+      result = ResolveType(rankedSignature.Inner, context);
+      if (rankedSignature.Rank > 1)
       {
-        _ = _.MakeArrayType(yt.Rank);
+        result = result.MakeArrayType(rankedSignature.Rank);
       }
       else
       {
-        _ = _.MakeArrayType();
+        result = result.MakeArrayType();
       }
     }
-    else if (l.IsPointer)
+    else if (signature.IsPointer)
     {
-      PointerSignature yw = (PointerSignature)(object)l;
-      _ = ResolveType(yw.Inner, s).MakeByRefType();
+      PointerSignature pointerSignature = (PointerSignature)signature;
+      result = ResolveType(pointerSignature.Inner, context).MakeByRefType();
     }
-    else if (l.IsArray)
+    else if (signature.IsArray)
     {
-      ArraySignature yy = (ArraySignature)(object)l;
-      _ = ResolveType(yy.Inner, s).MakePointerType();
+      ArraySignature arraySignature = (ArraySignature)signature;
+      result = ResolveType(arraySignature.Inner, context).MakePointerType();
     }
-    return _;
+    return result;
   }
-  internal static Type GetTypeByName(TypeSignature l)
+  internal static Type GetTypeByName(TypeSignature signature)
   {
-    object _ = Type.GetType(l.DisplayName);
-    if (_ == null)
+    Type type = Type.GetType(signature.DisplayName);
+    if (type == null)
     {
-      _ = Type.GetType(l.Text);
-      if (_ == null && l.Text != StringDecoder.Decode(l: "UH_6", s: 63142))
+      type = Type.GetType(signature.Text);
+      if (type == null && signature.Text != StringDecoder.Decode(text: "UH_6", key: 63142))
       {
-        throw new InvalidOperationException(string.Format(StringDecoder.Decode(l: "Qsb.%r'\u001a", s: 62890), l.DisplayName));
+        throw new InvalidOperationException(string.Format(StringDecoder.Decode(text: "Qsb.%r'\u001a", key: 62890), signature.DisplayName));
       }
     }
-    return (Type)_;
+    return type;
   }
-  internal static Type[] ResolveTypes(TypeSignature[] l, GenericContext s = null)
+  internal static Type[] ResolveTypes(TypeSignature[] signatures, GenericContext context = null)
   {
-    Type[] _ = new Type[l.Length];
-    for (int i = 0; i < l.Length; i++)
+    Type[] types = new Type[signatures.Length];
+    for (int i = 0; i < signatures.Length; i++)
     {
-      _[i] = ResolveType(l[i], s);
+      types[i] = ResolveType(signatures[i], context);
     }
-    return _;
+    return types;
   }
-  private static Assembly oe(object l, ResolveEventArgs s)
+  private static Assembly OnAssemblyResolve(object sender, ResolveEventArgs args)
   {
-    Assembly _ = typeof(AssemblyMarker).Assembly;
-    if (s.Name == _.FullName)
+    Assembly assembly = typeof(AssemblyMarker).Assembly;
+    if (args.Name == assembly.FullName)
     {
-      return _;
+      return assembly;
     }
     return null;
   }
   static TypeResolver()
   {
-    AppDomain.CurrentDomain.AssemblyResolve += oe;
-    nz = typeof(TypeResolver).Assembly.ManifestModule;
-    oa = nz.ModuleHandle;
+    AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
+    _Module = typeof(TypeResolver).Assembly.ManifestModule;
+    _ModuleHandle = _Module.ModuleHandle;
   }
 }
